@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Markup;
 using mimeNo.Core.Helpers;
 using mimeNo.Core.Models;
 using mimeNo.Core.Services;
-using mimeNo.Core.Security;
 using mimeNo.UI;
 using mimeNo.UI.Dialogs;
 using mimeNo.UI.Pages;
@@ -94,7 +93,7 @@ public partial class App : Application
         var reconcileMs = Math.Max(10, ConfigManager.Current.StationReconcileIntervalSeconds) * 1000;
         // The Timer fires on a thread-pool thread, so the reconcile is marshalled onto the UI
         // dispatcher.
-        _idleReconcileTimer = new Timer(_ => _dispatcher?.TryEnqueue(() => _ = PeriodicStationReconcileAsync()),
+        _idleReconcileTimer = new Timer(_ => _dispatcher?.TryEnqueue(() => _ = ReconcileIdleAsync()),
             null, reconcileMs, reconcileMs);
         CustomerProfileStore.ProfileChanged += p => GameTracker.SetLoggedInCustomer(p?.Id);
         GameTracker.GameActivityChanged += running =>
@@ -132,19 +131,16 @@ public partial class App : Application
 
     private void WireReservationEvents()
     {
-        ReservationConnector.ReservationShow += OnReservationShow;
-        ReservationConnector.ReservationUpdated += OnReservationUpdated;
-        ReservationConnector.ReservationCancelled += OnReservationCancelled;
-        ReservationConnector.Unlocked += _ => ShowScreen("/home");
-        ReservationConnector.Locked += OnStationLockedAsync;
-        ReservationConnector.ConnectivityChanged += _ => _dispatcher?.TryEnqueue(RefreshConnectivityOverlay);
-        ReservationConnector.Reconciled += (stat, active) => _dispatcher?.TryEnqueue(() => ApplyReconciledState(stat, active));
-        ReservationConnector.RuntimeSettingsUpdated += p =>
-        {
-            _dispatcher?.TryEnqueue(() => OnRuntimeSettingsUpdated(p));
-            return Task.CompletedTask;
-        };
-        ReservationConnector.OrderStatusChanged += _ => { };
+        ReservationConnector.ReservationShow += OnPredictionCommand;
+        ReservationConnector.ReservationUpdated += OnPredictionUpdate;
+        ReservationConnector.ReservationCancelled += OnPredictionCancel;
+        ReservationConnector.Unlocked += OnLockScreenCommandAsync;
+        ReservationConnector.Locked += OnLockScreenUpdateAsync;
+        ReservationConnector.Locked += OnLockBillingStop;
+        ReservationConnector.ConnectivityChanged += OnConnectivityChanged;
+        ReservationConnector.Reconciled += (stat, active) => { if (stat != null) OnReconciledSignal(stat, active); };
+        ReservationConnector.RuntimeSettingsUpdated += OnStationRuntimeSettingsChangedAsync;
+        ReservationConnector.OrderStatusChanged += OnSessionOrderStatusSignal;
         // Unlocked and Locked each have a second handler. Both events count as the backend
         // confirming that the session ended.
         ReservationConnector.Unlocked += _ =>
@@ -157,9 +153,9 @@ public partial class App : Application
             _dispatcher?.TryEnqueue(() => OnBackendConfirmedSessionEnded());
             return Task.CompletedTask;
         };
-        BillingPoller.Updated += b => _dispatcher?.TryEnqueue(() => OnBillingUpdated(b));
-        BillingPoller.Cleared += () => _dispatcher?.TryEnqueue(() => OnBillingCleared());
-        BillingPoller.SessionEndedDetected += () => _dispatcher?.TryEnqueue(() => OnBillingPollerSessionEnded());
+        BillingPoller.Updated += OnLiveBillingCore;
+        BillingPoller.Cleared += OnLockoutBillingSync;
+        BillingPoller.SessionEndedDetected += OnSessionEndedFromServer;
         // A session counts as active exactly when billing data is present.
         GameLauncher.ActiveSessionCheck = () => LatestBilling is not null;
         // Warm-up is allowed only with no billing and no package switch in progress.
@@ -168,34 +164,35 @@ public partial class App : Application
             (ConfigManager.Current.KioskMode || ShellManager.IsCustomShell, ConfigManager.Current.KioskAutoLaunchSteam);
         HeartbeatService.KioskDegradedProvider = () => _mainWindow?.KioskDegraded ?? false;
 
-        Restrictions.SustainedKioskDegrade += () => HeartbeatService.ReportKioskDegradedNow();
+        Restrictions.SustainedKioskDegrade += () => Heartbeat.ReportKioskDegradedNow();
+        Restrictions.SustainedKioskDegrade += OnDegradedToKiosk;
 
         HeartbeatService.UpdateStatusProvider = MapUpdateStatusForHeartbeat;
-        GameLauncher.SessionBlocked += () => _dispatcher?.TryEnqueue(SteamLaunchAttempted);
-        GameLauncher.LaunchFailed += f => _dispatcher?.TryEnqueue(() => OnGameLaunchFailed(f));
+        GameLauncher.SessionBlocked += OnInsufficientBalance;
+        GameLauncher.LaunchFailed += OnGameLaunchFailedSignal;
         GameLauncher.LaunchFired += () => _dispatcher?.TryEnqueue(() => { _ = ReservationConnector.ReconcileNowAsync(); });
-        GameLauncher.LaunchBusy += () => _dispatcher?.TryEnqueue(() => ToastService.ShowInfo(Localizer.L("app.gameBusy")));
-        SteamManager.SignInRequired += () => _dispatcher?.TryEnqueue(OnSteamSignInRequired);
-        QrRotator.QrUpdated += OnQrUpdated;
-        QrRotator.QrCleared += OnQrCleared;
-        ReservationConnector.MaintenanceChanged += OnMaintenanceChanged;
-        ReservationConnector.SessionWarning += OnSessionWarning;
-        ReservationConnector.MessageReceived += OnMessageReceived;
-        ReservationConnector.LowBalanceWarning += OnLowBalance;
-        ReservationConnector.BalanceUpdated += OnBalanceUpdated;
+        GameLauncher.LaunchBusy += OnGameLaunchBusy;
+        SteamManager.SignInRequired += OnGameLaunchSteamSignIn;
+        QrRotator.QrUpdated += OnQrUpdate;
+        QrRotator.QrCleared += OnQrInvalidated;
+        ReservationConnector.MaintenanceChanged += OnMaintenance;
+        ReservationConnector.SessionWarning += OnSessionWarningUi;
+        ReservationConnector.MessageReceived += OnMessageSignalUi;
+        ReservationConnector.LowBalanceWarning += OnLowBalanceUi;
+        ReservationConnector.BalanceUpdated += OnBalanceUpdateSignalUi;
         ReservationConnector.RefreshRequested += TriggerRefreshAll;
         ReservationConnector.CollectLogsRequested += OnCollectLogsRequested;
         ReservationConnector.DiagnosticsStartRequested += (s, e) => OnDiagnosticsStartRequested(s, e);
         ReservationConnector.DiagnosticsStopRequested += OnDiagnosticsStopRequested;
-        ReservationConnector.RestartRequested += OnRestartRequestedAsync;
-        ReservationConnector.ShutdownRequested += OnShutdownRequestedAsync;
+        ReservationConnector.RestartRequested += OnPowerRestartSignalAsync;
+        ReservationConnector.ShutdownRequested += OnPowerShutdownSignalAsync;
         ReservationConnector.LaunchGameRequested += OnLaunchGameRequested;
         ReservationConnector.UpdateGameManifestsRequested += OnUpdateGameManifestsRequested;
         ReservationConnector.SyncGameRequested += OnSyncGameRequested;
         ReservationConnector.BecomeContentSourceRequested += OnBecomeContentSourceRequested;
         ReservationConnector.WakeStationRequested += OnWakeStationRequested;
-        ReservationConnector.UpdateAvailableRequested += OnUpdateAvailableRequested;
-        ReservationConnector.RestrictionsUpdated += OnRestrictionsUpdated;
+        ReservationConnector.UpdateAvailableRequested += OnUpdateAvailable;
+        ReservationConnector.RestrictionsUpdated += () => _ = ApplyKioskProfileAsync();
         ReservationConnector.CleanupPolicyUpdated += OnCleanupPolicyUpdated;
         ReservationConnector.OverlayConfigUpdated += () => _dispatcher?.TryEnqueue(() => ApplyOverlayConfigAsync());
         ReservationConnector.CancelGameSyncRequested += OnCancelGameSyncRequested;

@@ -179,7 +179,7 @@ public partial class App : Application, IXamlMetadataProvider
             var restart = kind == "restart";
             var confirm = await CountdownDialog.ShowAsync(xamlRoot, restart ? Localizer.L("app.restartQ") : Localizer.L("app.shutdownQ"),
                 restart ? Localizer.L("app.restartCountdown") : Localizer.L("app.shutdownCountdown"),
-                30, restart ? Localizer.L("app.restartBtn") : Localizer.L("app.shutdownBtn"), Localizer.L("common.cancel"), destructive: true);
+                30, restart ? Localizer.L("app.restartBtn") : Localizer.L("app.shutdownBtn"), Localizer.L("common.cancel"), danger: true);
             // The dialog already showed the countdown, so the command is sent with delay 0 and
             // OnPowerCommand skips its own warning toast.
             if (confirm)
@@ -291,7 +291,7 @@ public partial class App : Application, IXamlMetadataProvider
             try
             {
                 AgentLogger.Info("Session-end: running privacy wipe...");
-                var c = Cleanup.RunAsync(removeWindowsProfile: true);
+                var c = Cleanup.RunAsync();
                 if (await Task.WhenAny(c, Task.Delay(TimeSpan.FromSeconds(6))) != c)
                     AgentLogger.Info("Session-end: cleanup exceeded 6s — revealing login; wipe finishes in background.");
                 else
@@ -425,7 +425,7 @@ public partial class App : Application, IXamlMetadataProvider
                 // The gate is cleared before the resweep starts. The resweep catches a game that
                 // was still starting when the kills above ran.
                 GameLauncher.ClearLaunchGate();
-                _ = ResweepGamesAfterLockAsync(reason);
+                _ = WaitThenKillSurvivorsAsync(reason);
             }
             GameTracker.ClearContext();
             Updater.SessionActive = false;

@@ -9,7 +9,6 @@ using System.Security.Principal;
 using mimeNo.Core.Helpers;
 using mimeNo.Core.Services;
 using mimeNo.Core.Models;
-using mimeNo.Core.Native;
 using mimeNo.UI.Dialogs;
 using mimeNo.UI.Services;
 using LiteDB;
@@ -20,135 +19,6 @@ namespace mimeNo
 {
 public partial class App : Application
 {
-    /// <summary>
-    /// Restore a playing GameTracker right after the shell loads, from the billing
-    /// state (GameBundleName / GameCommand). No-op if any game is already playing
-    /// or there is no bundle in the payload.
-    /// </summary>
-    private async Task RestoreGameTrackerFromBillingAsync()
-    {
-        // The outer catch matters because callers fire this method without awaiting it. Without
-        // it, a failure would surface as an unobserved task exception.
-        try
-        {
-            // Leaves a tracker that is already past Idle untouched, so a running game's context is
-            // not replaced.
-            if (GameTracker.CurrentState != GameTrackerState.Idle) return;
-            string bundle = BillingClient.LastResult?.State?.GameBundleName;
-            if (string.IsNullOrWhiteSpace(bundle)) return;
-
-            string launchMode = BillingClient.LastResult?.State?.GameLaunchMode;
-
-            // GameCommand ON lets the tracker auto-launch; any other value seeds the
-            // bundle without launching. Unknown values are reported as normalised to OFF.
-            bool launchEnabled = string.Equals(
-                BillingClient.LastResult?.State?.GameCommand, StationCommands.GameCommandOn,
-                StringComparison.OrdinalIgnoreCase);
-            // Only a non-null GameCommand that is neither ON nor OFF after trimming and
-            // upper-casing is reported as normalised. A null command is never reported that way.
-            bool normalized = BillingClient.LastResult?.State?.GameCommand != null &&
-                              BillingClient.LastResult.State.GameCommand.Trim().ToUpperInvariant()
-                                  is not StationCommands.GameCommandOn
-                                   and not StationCommands.GameCommandOff;
-
-            AgentLogger.Info($"GameLaunchMode=\"{launchMode ?? "default"}\"");
-            AgentLogger.Diag($"LaunchIntent: game_command=" +
-                $"{(launchEnabled ? StationCommands.GameCommandOn : StationCommands.GameCommandOff)}" +
-                $"{(normalized ? " (normalized)" : "")}");
-            AgentLogger.Info($"Login state has bundle \"{bundle}\" and GameCommand {(launchEnabled ? "ON" : "'OFF'")} - restoring GameTracker" +
-                (launchEnabled ? " (launch-if-configured)" : (normalized ? " (normalized to OFF)" : ""))
-                + " (catches the boot-order race where billing answered before its context latched).");
-            GameTracker.SetContext(bundle, launchIfConfigured: launchEnabled, perGameOverride: GameConfigManager.GetOverrideFor(bundle), launchMode: launchMode);
-            // SetContext may leave the tracker Idle. Detection runs only when it did not, and only
-            // the Idle case tries the API fallback.
-            if (GameTracker.CurrentState != GameTrackerState.Idle)
-                GameTracker.DetectGame();
-            else
-            {
-                // Fallback: read the station's game config straight from the API.
-                // Only runs while idle and unarmed.
-                try
-                {
-                    var fb = await BillingClient.GetStationConfigAsync(
-                        WatchFilesFeature.ComputerName, CancellationToken.None);
-                    // Idle and the controller are re-checked after the await, because another path
-                    // may have armed the tracker while the config was being fetched.
-                    if (fb is { IsSuccess: true } &&
-                        GameTracker.CurrentState == GameTrackerState.Idle &&
-                        !GameTracker.IsControllerActive)
-                    {
-                        bool fbLaunch = string.Equals(fb.GameCommand, StationCommands.GameCommandOn,
-                            StringComparison.OrdinalIgnoreCase);
-                        GameTracker.SetContext(fb.BundleName, launchIfConfigured: fbLaunch,
-                            perGameOverride: GameConfigManager.GetOverrideFor(fb.BundleName),
-                            launchMode: fb.LaunchMode);
-                        if (GameTracker.CurrentState != GameTrackerState.Idle)
-                            GameTracker.DetectGame();
-                    }
-                }
-                catch (Exception fe) { AgentLogger.Debug($"game-config fallback threw: {fe.Message}"); }
-            }
-
-            // With an active controller, apply the block-menu guard now instead of
-            // waiting for the next heartbeat tick.
-            if (GameTracker.IsControllerActive)
-            {
-                try
-                {
-                    // Task.Run keeps EnsureApplied off the calling thread; its failure is only
-                    // logged.
-                    await Task.Run(() => BlockMenuGuard.EnsureApplied(GameConfigManager.CurrentGeneration));
-                }
-                catch (Exception be)
-                {
-                    AgentLogger.Warn($"BlockMenuGuard mid-session handback at login said: {be.Message}");
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            AgentLogger.Warn($"RestoreGameTrackerFromBillingAsync threw: {ex.Message}");
-        }
-    }
-
-    /// <summary>
-    /// Seed the customer profile store from the login payload (name, mail, phone).
-    /// A login without any identity disarms the store.
-    /// </summary>
-    private async Task SeedIdentityFromBillingAsync()
-    {
-        try
-        {
-            CustomerProfile profile = BillingClient.LastResult?.Client;
-            var store = CustomerProfileStore;
-            if (store == null) return;
-
-            string mail = DataEncoding.Clean(profile?.CustomerMail);
-            // A mail-only login still gets a name by falling back to the mail value.
-            string name = DataEncoding.Clean(profile?.CustomerName) ?? mail;
-            string phone = DataEncoding.Clean(profile?.CustomerPhone);
-            // Identity is absent only when all three cleaned values are null.
-            bool hasIdentity = name != null || mail != null || phone != null;
-            if (!hasIdentity)
-            {
-                AgentLogger.Debug("Login payload has no customer identity; profile store disarmed.");
-                store.Disarm();
-                return;
-            }
-
-            // The store is armed before the refresh; an unarmed store is left disarmed on the
-            // early return above.
-            store.Arm();
-            await store.RefreshAsync(mail: mail, name: name, phone: phone,
-                blankNameMeansUnknown: true, ct: CancellationToken.None);
-            AgentLogger.Diag("CustomerIdentity seeded from billing login payload.");
-        }
-        catch (Exception ex)
-        {
-            AgentLogger.Warn($"SeedIdentityFromBillingAsync threw: {ex.Message}");
-        }
-    }
-
     // On an order status update: a toast for the customer + refresh of the ShellPage orders view.
     private void OnOrderStatusChanged(OrderStatusPayload p)
     {
@@ -241,23 +111,6 @@ public partial class App : Application
             OnReservationCleared();
             if (_mainWindow?.AppFrame.Content is not LoginPage)
                 _mainWindow?.AppFrame.Navigate(typeof(LoginPage));
-        }
-    }
-
-    /// <summary>
-    /// Periodic fallback reconcile of the station status.
-    /// </summary>
-    private async Task PeriodicStationReconcileAsync()
-    {
-        try
-        {
-            // After an exception the loop is not restarted from here; periodic reconciling stops
-            // for this run.
-            await StationStatusPoller.ReconcileLoopAsync();
-        }
-        catch (Exception ex)
-        {
-            AgentLogger.Warn($"PeriodicStationReconcileAsync: {ex.Message}");
         }
     }
 
@@ -392,26 +245,6 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Re-sweeps game windows a few times after the lock face appears, to catch
-    /// games that were still starting.
-    /// </summary>
-    private async Task ResweepGamesAfterLockAsync(string reason)
-    {
-        // The delays add up, so sweeps run about 1, 4, 10 and 22 seconds after the call. The
-        // sweeps stop once the tracker leaves Idle, so an armed game is not minimised.
-        foreach (var delay in new[] { 1, 3, 6, 12 })
-        {
-            await Task.Delay(TimeSpan.FromSeconds(delay));
-            if (GameTracker.CurrentState != GameTrackerState.Idle)
-            {
-                AgentLogger.Info($"Lock face ({reason}): sweep cancelled - tracker state {GameTracker.CurrentState}.");
-                return;
-            }
-            HideRunningGameWindows();
-        }
-    }
-
-    /// <summary>
     /// Lock face with a structured reason. A lock face already showing applies
     /// the reason in place; otherwise the frame navigates to it.
     /// </summary>
@@ -431,7 +264,7 @@ public partial class App : Application
     public async Task OpenSettingsAsync()
     {
         if (_mainWindow?.Content is not FrameworkElement root) return;
-        if (!await AdminPinGateAsync(root.XamlRoot, Localizer.L("app.pinSettings"))) return;
+        if (!await VerifyPinAsync(root.XamlRoot, Localizer.L("app.pinSettings"))) return;
         _mainWindow.AppFrame.Navigate(typeof(AgentSettingsPage));
     }
 
@@ -442,7 +275,7 @@ public partial class App : Application
     {
         if (_mainWindow?.Content is not UIElement content) return;
         if (content is not FrameworkElement root) return;
-        if (!await AdminPinGateAsync(root.XamlRoot, Localizer.L("app.pinApiKey"))) return;
+        if (!await VerifyPinAsync(root.XamlRoot, Localizer.L("app.pinApiKey"))) return;
         await ApiKeySetupDialog.RequestAsync(root.XamlRoot);
     }
 
@@ -453,33 +286,8 @@ public partial class App : Application
     public async Task OpenGamesFolderPickerAsync()
     {
         if (_mainWindow?.Content is not FrameworkElement root) return;
-        if (!await AdminPinGateAsync(root.XamlRoot, Localizer.L("app.pinGamesFolder"))) return;
-        await PickGamesFolderInnerAsync();
-    }
-
-    private async Task PickGamesFolderInnerAsync()
-    {
-        if (_mainWindow?.Content is not FrameworkElement root) return;
-
-        var path = await ApiKeySetupDialog.PickFolderAsync(root.XamlRoot);
-        // A blank or null path leaves the games config unchanged.
-        if (string.IsNullOrWhiteSpace(path)) return; // dialog cancelled
-
-        var result = await GameConfigManager.UpdateGameConfigPathAsync(path);
-        if (result.ok)
-        {
-            AgentLogger.Info($"Games folder changed mid-session to \"{path}\" - server {result.serverFiles} .exe, tracked {result.trackedFiles}.");
-            NotificationService.ShowInfo(
-                Localizer.L("games.changedTitle"),
-                string.Format(Localizer.L("games.changedBody"), result.serverFiles, result.trackedFiles));
-        }
-        else
-        {
-            AgentLogger.Warn($"Games folder change to \"{path}\" failed validation (existing config kept).");
-            NotificationService.ShowWarning(
-                Localizer.L("games.changedTitle"),
-                string.Format(Localizer.L("games.changeFailedBody"), path));
-        }
+        if (!await VerifyPinAsync(root.XamlRoot, Localizer.L("app.pinGamesFolder"))) return;
+        await PickGamesDirectoryAsync();
     }
 
     /// <summary>
@@ -732,99 +540,7 @@ public partial class App : Application
         AgentLogger.Diag("OnCustomerLoginSucceeded: AFTER EnableKiosk()");
         SetSecondaryDisplaysBlanked(false);
         AgentLogger.Diag("OnCustomerLoginSucceeded: DONE (kiosk engaged, self-service starting)");
-        _ = TryStartSelfServiceSessionAsync();
-    }
-
-    /// <summary>
-    /// Self-service: fetch the station packages, let the customer pick one (or
-    /// pay-as-you-go) and start the session. Best-effort: the lockdown stands regardless.
-    /// </summary>
-    private async Task TryStartSelfServiceSessionAsync()
-    {
-        try
-        {
-            var r = await BillingClient.GetStationPackagesRawAsync(CancellationToken.None);
-            if (r == null || !r.IsSuccess)
-            {
-                AgentLogger.Warn("self-service-session: station packages not available (needs API routing + station_packages).");
-                return;
-            }
-            string currency = StationContext.Theme?.Currency;
-            // Tariffs feed the pay-as-you-go price line; fetched off the picker's critical path.
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    var tariffs = await AgentApi.GetTariffsAsync(CancellationToken.None);
-                    string subtitle = PayAsYouGoSubtitle(tariffs, currency);
-                    if (subtitle != null) BillingClient.PaygSubtitle = subtitle;
-                }
-                catch (Exception ex) { AgentLogger.Debug($"picker payg subtitle: {ex.Message}"); }
-            });
-
-            BillingClient.LastStationPackages = r;
-
-            // NoSeq offers the full catalog; NoBalance and every other kind offer only the
-            // affordable one, and any kind other than those two also sets ppr007Only. A null
-            // catalog for the chosen kind throws into the catch below and ends this attempt.
-            var (ppr007Only, packages) = r.Kind switch
-            {
-                StationPackagesKind.NoSeq => (false, r.Catalog!),
-                StationPackagesKind.NoBalance => (false, r.AffordableCatalog!),
-                _ /* PPR007 */ => (true, r.AffordableCatalog!),
-            };
-
-            // An empty list ends the flow with a toast and no retry.
-            if (packages.Length == 0)
-            {
-                // No packages: signal it to the customer; not a dead end.
-                var reasonKey = ppr007Only ? "picker.ppr007" : "picker.noPackages";
-                NotificationService.ShowWarning(Localizer.L("session.unavailableTitle"),
-                    Localizer.L(reasonKey));
-                AgentLogger.Warn($"Package unavailability signalled via toast ({reasonKey}).");
-                return;
-            }
-
-            var choice = await ShowPackagePickerAsync(packages);
-            switch (choice.Kind)
-            {
-                case PackageChoiceKind.Package:
-                    NotificationService.ShowInfo(Localizer.L("session.selectedTitle"), choice.Package.Name);
-                    await ExecutePackageStartAsync(choice.Package);
-                    break;
-                case PackageChoiceKind.PayAsYouGo:
-                    // The backend decides the balance, as with packages.
-                    await ExecutePayAsYouGoStartAsync();
-                    break;
-                case PackageChoiceKind.TopUp:
-                    // Enough balance: start pay-as-you-go; otherwise reopen the picker.
-                    if (CustomerProfileStore?.BalanceLoaded == true
-                        && CustomerProfileStore.Balance >= (StationContext.Theme?.PaygMinBalance ?? 0))
-                    {
-                        NotificationService.ShowInfo(Localizer.L("picker.payAsYouGoHint"),
-                            Localizer.L("picker.payAsYouGoHintBody"));
-                        await ExecutePayAsYouGoStartAsync();
-                    }
-                    else
-                    {
-                        NotificationService.ShowWarning(Localizer.L("picker.payAsYouGoNoBalanceTitle"),
-                            Localizer.L("picker.payAsYouGoNoBalanceBody"));
-                        _ = TryStartSelfServiceSessionAsync();
-                    }
-                    break;
-                default:                                             // Cancelled: pick again (idle-logout governs abandonment)
-                    NotificationService.ShowInfo(Localizer.L("session.pickAgainTitle"), Localizer.L("session.pickAgainBody2"));
-                    // Re-enters the whole flow: packages are fetched again and the picker reopens.
-                    // The flow ends only on a package, a pay-as-you-go start, an empty list or an
-                    // exception.
-                    _ = TryStartSelfServiceSessionAsync();
-                    break;
-            }
-        }
-        catch (Exception ex)
-        {
-            AgentLogger.Warn($"self-service session start threw: {ex.Message}");
-        }
+        _ = StartSelfServiceSessionAsync();
     }
 
     /// <summary>

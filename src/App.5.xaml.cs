@@ -235,11 +235,6 @@ namespace mimeNo
             }
             return _switcher;
         }
-        private async Task ApplyOverlayConfigAsync()
-        {
-            var newCfg = await AgentApi.GetOverlayConfigAsync(CancellationToken.None);
-            if (newCfg != null) _overlayConfig = newCfg;
-        }
         public async Task RefreshAllAsync()
         {
             AgentLogger.Info("RefreshAll: re-fetching server-driven config…");
@@ -251,7 +246,7 @@ namespace mimeNo
                 SafeRun(RefreshRestrictionsAsync),
                 SafeRun(ApplyOverlayConfigAsync),
                 SafeRun(RefreshCleanupPolicyAsync),
-                SafeRun(async () => await QuickApps.ResolveAsync(force: true)) );
+                SafeRun(async () => await QuickApps.ResolveAsync(forceRefresh: true)) );
             try { Updater.TriggerCheckNow(); } catch { }
             AgentLogger.Info("RefreshAll: done.");
         }
@@ -314,7 +309,7 @@ namespace mimeNo
         private async Task ShowAdminUnlockDialogAsync()
         {
             if (!(_mainWindow?.Content is FrameworkElement root)) return;
-            if (!await AdminPinGateAsync(root.XamlRoot, Localizer.L("app.pinUnlock"))) return;
+            if (!await VerifyPinAsync(root.XamlRoot, Localizer.L("app.pinUnlock"))) return;
             // Unlike DisableKiosk, this leaves DownloadGuard running and the saved KioskMode
             // unchanged.
             Restrictions.DisableRestrictions();
@@ -329,7 +324,7 @@ namespace mimeNo
             _stopDialogOpen = true;
             try
             {
-                if (!await AdminPinGateAsync(root.XamlRoot, Localizer.L("app.pinStopAgent"))) return;
+                if (!await VerifyPinAsync(root.XamlRoot, Localizer.L("app.pinStopAgent"))) return;
                 AgentLogger.Info("Agent stop requested by admin PIN — lifting lockdown and exiting.");
                 ShutdownAgent();
             }
@@ -346,7 +341,7 @@ namespace mimeNo
             if (_operatorPanelOpen) return;
             if (!(_mainWindow?.Content is FrameworkElement root)) return;
             // The panel flag is set only after the PIN succeeds.
-            if (!await AdminPinGateAsync(root.XamlRoot, Localizer.L("app.pinOperator"))) return;
+            if (!await VerifyPinAsync(root.XamlRoot, Localizer.L("app.pinOperator"))) return;
             _operatorPanelOpen = true;
             // The current page is saved so closing can return there. An empty frame falls back to
             // ShellPage.
@@ -364,7 +359,7 @@ namespace mimeNo
         public static System.Threading.Tasks.Task OperatorGamesFolderAsync()
         {
             if (Current is not App app) return System.Threading.Tasks.Task.CompletedTask;
-            return app.PickGamesFolderInnerAsync();
+            return app.PickGamesDirectoryAsync();
         }
         public static System.Threading.Tasks.Task OperatorSettingsAsync()
         {
@@ -513,7 +508,7 @@ namespace mimeNo
         {
             try
             {
-                var wipe = Cleanup.RunAsync(forceQuit: false);
+                var wipe = Cleanup.RunAsync();
                 // Waits at most 6 s. On timeout the wipe keeps running and the caller moves on.
                 var done = await Task.WhenAny(wipe, Task.Delay(TimeSpan.FromSeconds(6)));
                 if (done != wipe) AgentLogger.Warn("cleanup on " + reason + " exceeded 6s — continuing (finishes in background).");
@@ -598,7 +593,7 @@ namespace mimeNo
             await Task.Delay(TimeSpan.FromSeconds(4));
             foreach (var id in gameIds)
             {
-                try { await GameLauncher.LaunchAsync(id, isManual: false); }
+                try { await GameLauncher.LaunchAsync(id, ensureSynced: false); }
                 catch (Exception ex) { AgentLogger.Warn("Resume relaunch failed for game " + id + ": " + ex.Message); }
 
                 await Task.Delay(TimeSpan.FromSeconds(2));

@@ -336,11 +336,11 @@ public partial class App : Application
 
     private async Task OnLockScreenCommandAsync(UnlockPayload p) =>
         await DispatchNavigationCommandAsync(
-            () => OnUnlockGame(p),
+            () => OnUnlocked(p),
             () => p.PreOrder == true && (GameLauncher.HasStartableGame || GameLauncher.HasResumableGame));
 
     private Task OnLockScreenUpdateAsync(LockPayload payload) =>
-        DispatchNavigationCommandAsync(() => OnLockActive(payload),
+        DispatchNavigationCommandAsync(() => OnLocked(payload),
             () => _mainWindow?.AppFrame.Content is LockScreen
                   || _mainWindow?.AppFrame.Content is LoginPage
                   || _mainWindow?.AppFrame.Content is SessionEndingPage);
@@ -483,12 +483,81 @@ public partial class App : Application
         => _dispatcher?.TryEnqueue(() => OnBalanceUpdated(p));
 
     private Task OnPowerRestartSignalAsync(PowerCommandPayload p) =>
-        DispatchCommandAsync(() => OnPowerCommand("restart", p, fromBackend: true));
+        DispatchCommandAsync(() => OnPowerCommand("restart", p, reportFailure: true));
 
     private Task OnPowerShutdownSignalAsync(PowerCommandPayload p) =>
-        DispatchCommandAsync(() => OnPowerCommand("shutdown", p, fromBackend: true));
+        DispatchCommandAsync(() => OnPowerCommand("shutdown", p, reportFailure: true));
 
     private void OnUpdateAvailable(UpdateAvailablePayload _) => _dispatcher?.TryEnqueue(OnUpdateCommandRequested);
 
     private void OnCleanupPolicyUpdated() => RefreshCleanupPolicyAsync();
+
+    /// <summary>
+    /// A lock or unlock push is the backend confirming that the session the agent asked to end is
+    /// over, so its end-intent is released and the next session's end claims afresh.
+    /// </summary>
+    private void OnBackendConfirmedSessionEnded() => SessionEndGate.Release();
+
+    /// <summary>The operator asked for this station's logs: bundle and upload them.</summary>
+    private void OnCollectLogsRequested() => _ = Task.Run(() => TryUploadLogsAsync("collect_logs"));
+
+    private void OnDiagnosticsStartRequested(int? intervalSec, int? topN) => ProcessDiagnostics.Start(intervalSec, topN);
+
+    private void OnDiagnosticsStopRequested() => ProcessDiagnostics.Stop();
+
+    /// <summary>POS / web-panel LAUNCH: start the game on the UI thread, as a player's click would.</summary>
+    private void OnLaunchGameRequested(LaunchGamePayload p)
+        => _dispatcher?.TryEnqueue(async () =>
+        {
+            try { await GameLauncher.LaunchAsync(p.GameId!, p.EnsureSynced); }
+            catch (Exception ex) { AgentLogger.Warn($"LaunchGame {p.GameId} failed: {ex.Message}"); }
+        });
+
+    private void OnSyncGameRequested(SyncGamePayload p) => _ = GameSyncService.SyncAsync(p.GameId!, p.Force);
+
+    private void OnCancelGameSyncRequested(CancelGameSyncPayload p) => GameSyncService.Cancel(p.GameId!);
+
+    /// <summary>Manifest re-check without a download: the library and the tracked games are read again.</summary>
+    private void OnUpdateGameManifestsRequested(UpdateGameManifestsPayload p)
+        => _ = Task.Run(async () =>
+        {
+            await GameLauncher.RefreshLibraryAsync();
+            await GameTracker.RefreshTrackedFromLibraryAsync();
+        });
+
+    private void OnBecomeContentSourceRequested() => _ = GameFleet.EnsureShareAndReportAsync();
+
+    private WakeSendResult OnWakeStationRequested(WakeStationPayload p) => WakeOnLan.Send(p);
+
+    /// <summary>
+    /// The zero-balance gate: shows the top-up gate and waits for the money. Without onStart the
+    /// usual top-up wait retries the session start itself; with it, the wait polls the balance
+    /// and runs onStart once the customer has funds.
+    /// </summary>
+    private async Task ShowZeroBalanceGateAsync(string customerId, Func<Task>? onStart = null)
+    {
+        ShowNoBalanceGate(CustomerProfileStore.BalanceLoaded ? CustomerProfileStore.Balance : null,
+            StationContext.Theme?.PaygMinBalance);
+        if (onStart == null) { StartTopUpWait(customerId); return; }
+        _topUpWaitCts?.Cancel();
+        var token = (_topUpWaitCts = new CancellationTokenSource()).Token;
+        try
+        {
+            // The gate's Back action and an unlock cancel the wait.
+            do await Task.Delay(TimeSpan.FromSeconds(45), token);
+            while ((await AgentApi.GetCustomerBalanceAsync(customerId, token) ?? 0) <= 0);
+        }
+        catch (OperationCanceledException) { return; }
+        CloseNoBalanceGate();
+        await onStart();
+    }
+
+    /// <summary>Explains why no session could open: a title, a lead line and numbered steps.</summary>
+    private async Task ShowPackagesNotAvailableScreenAsync(string title, string lead, string[] steps)
+    {
+        var xamlRoot = _mainWindow?.AppFrame?.XamlRoot;
+        if (xamlRoot == null) { NotificationService.ShowWarning(title, lead); return; }
+        var body = lead + "\n\n" + string.Join("\n", steps.Select((step, i) => $"{i + 1}. {step}"));
+        await ConfirmDialog.ShowAsync(xamlRoot, title, body, Localizer.L("common.ok"), null);
+    }
 }

@@ -48,6 +48,8 @@ namespace mimeNo
             }
         }
 
+        private static Microsoft.UI.Xaml.Media.SolidColorBrush ColorOf(string hex) => new(ColorUtil.Hex(hex));
+
         private async Task<bool> VerifyPinAsync(XamlRoot xamlRoot, string title)
         {
             // The local lockout is enforced only while the backend is unreachable; otherwise the

@@ -13,7 +13,7 @@ using mimeNo.Core.Models;
 using mimeNo.Core.Services;
 using mimeNo.UI.Dialogs;
 using mimeNo.UI.Services;
-using mimeNo.UI.Windows;
+using mimeNo.UI;
 using Serilog;
 
 namespace mimeNo
@@ -121,7 +121,7 @@ namespace mimeNo
         /// Resolve their identity, engage an already active session of theirs, gate on a zero
         /// balance, then offer their packages (or start open play when they have none).
         /// </summary>
-        private async Task StartSelfServiceSessionAsync(UnlockResponse response)
+        private async Task StartSelfServiceSessionAsync()
         {
             var swFlow = Stopwatch.StartNew();
             string? customerId = null;

@@ -493,7 +493,7 @@ public partial class App : Application
         // The subscription comes before the gate runs, so a provisioning event raised during
         // RunAgentGateAsync still continues startup.
         AgentProvisioned += OnAgentProvisioned;
-        await RunAgentGateAsync();
+        await CheckAuthorizationAsync();
     }
 
     private void OnAgentProvisioned()
@@ -515,6 +515,8 @@ public partial class App : Application
         _ = TokenManager.EnsureValidAsync();          // first login-token acquisition
         _dispatcher?.TryEnqueue(() =>
         {
+            // A provisioning SetupWindow closes itself once provisioned; the main window is back.
+            MainWindow = _mainWindow;
             SetSecondaryDisplaysBlanked(true);
             _mainWindow.AppFrame.Navigate(typeof(mimeNo.UI.Pages.LoginPage));
             EnableKiosk();

@@ -13,7 +13,7 @@ using Microsoft.Win32;
 
 namespace mimeNo;
 
-public sealed partial class MainWindow : Window
+public partial class MainWindow : Window
 {
     private readonly DispatcherQueue _dispatcher;
     private DispatcherTimer? _autoHideTimer;
@@ -35,6 +35,12 @@ public sealed partial class MainWindow : Window
     // manager's own transitions and any game start that happened after the screen showed.
     private DispatcherTimer? _fitWatchTimer;
     private bool _fitMismatchLogged;
+
+    /// <summary>
+    /// True while the kiosk window has been found not covering its display and has not been seen
+    /// covering it again since; the heartbeat reports it to the dashboard.
+    /// </summary>
+    public bool KioskDegraded => _fitMismatchLogged;
 
     // Win32 / Shell
     [System.Runtime.InteropServices.DllImport("user32.dll")]

@@ -557,8 +557,10 @@ public sealed class AgentApiClient
         return DeserializeData<TopGameDto[]>(json);
     }
 
-    public async Task<GameSessionStartOutcome> ReportGameSessionStartedAsync(object payload, CancellationToken ct = default)
+    public async Task<GameSessionStartOutcome> ReportGameSessionStartedAsync(string clientSessionUuid, string processName,
+        string startedAt, string? pcSessionId, string? customerId, CancellationToken ct = default)
     {
+        var payload = new { clientSessionUuid, processName, startedAt, pcSessionId, customerId };
         var (statusCode, json, ok) = await PostGameSessionAsync("start", payload, ct);
         if (ok) return GameSessionStartOutcome.Ok;
         // 403 with no_billing_session → the backend refused play without an active
@@ -569,17 +571,27 @@ public sealed class AgentApiClient
         return GameSessionStartOutcome.Failed;
     }
 
-    public async Task<bool> ReportGameSessionEndedAsync(object payload, CancellationToken ct = default)
+    public async Task<bool> ReportGameSessionEndedAsync(string clientSessionUuid, string endedAt, int durationSeconds, CancellationToken ct = default)
     {
-        return (await PostGameSessionAsync("end", payload, ct)).ok;
+        return (await PostGameSessionAsync("end", new { clientSessionUuid, endedAt, durationSeconds }, ct)).ok;
     }
 
     /// <summary>
     /// POST /agent/game-session/batch. Null when the request did not succeed; an empty
     /// result when the body cannot be read.
     /// </summary>
-    public async Task<GameSessionBatchResult?> ReportGameSessionBatchAsync(object payload, CancellationToken ct = default)
+    public async Task<GameSessionBatchResult?> ReportGameSessionBatchAsync(
+        (string ClientSessionUuid, string? CustomerId, string? PcSessionId, string ProcessName, string StartedAt, string? EndedAt, int DurationSeconds)[] sessions,
+        CancellationToken ct = default)
     {
+        var payload = new
+        {
+            sessions = sessions.Select(r => new
+            {
+                clientSessionUuid = r.ClientSessionUuid, customerId = r.CustomerId, pcSessionId = r.PcSessionId,
+                processName = r.ProcessName, startedAt = r.StartedAt, endedAt = r.EndedAt, durationSeconds = r.DurationSeconds,
+            }),
+        };
         var (_, json, ok) = await PostGameSessionAsync("batch", payload, ct);
         if (!ok) return null;
         // Once the request has succeeded, a null or unreadable body becomes an empty result. That
@@ -600,10 +612,11 @@ public sealed class AgentApiClient
         return DeserializeData<MenuProductDto[]>(json);
     }
 
-    public async Task<(bool ok, string? error)> CreateOrderAsync(object payload, CancellationToken ct = default)
+    public async Task<(bool ok, string? error)> CreateOrderAsync(((string ProductId, int Quantity)[] Items, string? PromoCode) order, CancellationToken ct = default)
     {
         try
         {
+            var payload = new { items = order.Items.Select(i => new { productId = i.ProductId, quantity = i.Quantity }), promoCode = order.PromoCode };
             var json = JsonSerializer.Serialize(payload, JsonOptions);
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
             using var response = await SendAsync(HttpMethod.Post, "/api/agent/order", content, ct);

@@ -124,7 +124,7 @@ public sealed class AppController : IDisposable
         if (rules.Count == 0) return;
         // Skip this sweep if the previous one is still enumerating.
         if (Interlocked.Exchange(ref _enforcing, 1) == 1) return;
-        using var perf = PerfScope.Begin("app-rules", thresholdMs: 300);
+        using var perf = PerfScope.Begin("app-rules", slowMs: 300);
         try
         {
             foreach (var p in Process.GetProcesses())

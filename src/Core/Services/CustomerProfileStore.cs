@@ -289,6 +289,16 @@ namespace mimeNo.Core.Services
 			}
 		}
 
+		/// <summary>
+		/// Adopts the customer a session was just started for: the profile and the balance the
+		/// start debited are loaded again.
+		/// </summary>
+		public async Task AdoptCustomerAsync(string customerId)
+		{
+			AgentLogger.Info($"Adopting customer {customerId} for the new session — refreshing profile and balance.");
+			await RefreshAsync();
+		}
+
 		private async Task<bool> RefreshCoreAsync()
 		{
 			if (string.IsNullOrWhiteSpace(App.ConfigManager.Current.AuthToken))
@@ -342,7 +352,7 @@ namespace mimeNo.Core.Services
 					}
 				}
 				// Fallback: newest transaction's BalanceAfter.
-				var txPage = await _customerService.GetTransactionsAsync(page: 1, pageSize: 1);
+				var txPage = await _customerService.GetTransactionsAsync(page: 1, limit: 1);
 				// With pageSize 1 only the newest transaction is read. An empty page leaves
 				// Balance and BalanceLoaded unchanged and raises no event.
 				var latest = txPage?.Items is { Count: > 0 } ? txPage.Items[0] : null;

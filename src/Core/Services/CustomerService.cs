@@ -454,4 +454,13 @@ namespace mimeNo.Core.Services
             }
         }
     }
+
+    /// <summary>Outcome of setting the customer's PIN (POST /api/customer/auth/me/pin).</summary>
+    public enum SetCustomerPinOutcome
+    {
+        Ok,
+        Unauthorized,   // 400/401: the current password was refused
+        NotDeployed,    // 404
+        NetworkError,
+    }
 }

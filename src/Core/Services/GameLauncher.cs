@@ -266,11 +266,22 @@ namespace mimeNo.Core.Services
             catch (Exception ex) { AgentLogger.Warn("Game library refresh failed: " + ex.Message); }
         }
 
+        /// <summary>True when the library holds a game that can start now: installed (READY), or
+        /// launched by URI, which needs nothing on disk.</summary>
+        public bool HasStartableGame => _library.Any(i =>
+            string.Equals(i.State, "READY", StringComparison.OrdinalIgnoreCase)
+            || (i.Game?.LaunchUri?.Contains("://") ?? false));
+
+        /// <summary>True when the library holds a game whose download stopped part-way and can
+        /// be resumed.</summary>
+        public bool HasResumableGame => _library.Any(i =>
+            !string.Equals(i.State, "READY", StringComparison.OrdinalIgnoreCase) && i.ProgressPercent > 0);
+
         /// <param name="ensureSynced">
         /// When true and the game isn't READY yet, kick a download/verify and
         /// report the launch as syncing instead of starting it.
         /// </param>
-        public async Task LaunchAsync(string gameId, bool ensureSynced)
+        public async Task LaunchAsync(string gameId, bool ensureSynced = true)
         {
             // Refuse LaunchGame when no player session is active. Without a
             // session the agent has no business running anything.

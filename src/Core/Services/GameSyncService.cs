@@ -51,9 +51,9 @@ public sealed class GameSyncService
     private string? _activeGameId;
 
     /// <summary>
-    /// Sync one game.
+    /// Sync one game. With forceUpdate every file is copied again, even one already up to date.
     /// </summary>
-    public async Task SyncAsync(string gameId, bool force)
+    public async Task SyncAsync(string gameId, bool forceUpdate = false)
     {
         var gamesDir = _config.Current.GamesDirectory;
         if (string.IsNullOrWhiteSpace(gamesDir))
@@ -82,7 +82,7 @@ public sealed class GameSyncService
                 await ReportAsync(new SyncStatusReport { GameId = gameId, State = "FAILED", Error = "Манифест не найден" });
                 return;
             }
-            await RunSyncAsync(m, gamesDir, cts.Token);
+            await RunSyncAsync(m, gamesDir, forceUpdate, cts.Token);
         }
         catch (OperationCanceledException)
         {
@@ -107,7 +107,7 @@ public sealed class GameSyncService
         }
     }
 
-    private async Task RunSyncAsync(ManifestDto m, string gamesDir, CancellationToken ct)
+    private async Task RunSyncAsync(ManifestDto m, string gamesDir, bool forceUpdate, CancellationToken ct)
     {
         // Target folder falls back from TargetSubpath to Slug to GameId.
         var subpath = !string.IsNullOrWhiteSpace(m.TargetSubpath) ? m.TargetSubpath! : (m.Slug ?? m.GameId);
@@ -160,7 +160,7 @@ public sealed class GameSyncService
             ct.ThrowIfCancellationRequested();
             Directory.CreateDirectory(Path.GetDirectoryName(f.Dst) ?? targetPath);
 
-            if (!await IsUpToDateAsync(f, verifyHash, ct))
+            if (forceUpdate || !await IsUpToDateAsync(f, verifyHash, ct))
             {
                 await CopyWithRetryAsync(f.Src, f.Dst, ct);
                 // A hash mismatch after copying is not retried. It throws and fails the whole

@@ -467,6 +467,19 @@ public sealed class GameTracker : IDisposable
     }
 
     /// <summary>
+    /// Re-adopts the billing session that was running before the agent restarted, so a game
+    /// still running under it (pid; 0 when unknown) is attributed to that session. The customer
+    /// stays as set; a scan is nudged so the running game is picked up at once.
+    /// </summary>
+    public void RestoreActiveSession(string sessionId, int pid)
+    {
+        lock (_lock) _pcSessionId = sessionId;
+        _ = RefreshTrackedFromLibraryAsync();
+        NudgeScan();
+        AgentLogger.Info($"GameTracker session restored: session={sessionId}" + (pid > 0 ? $" game pid={pid}" : ""));
+    }
+
+    /// <summary>
     /// Clears the session context (session ended). Open sessions, if any, are
     /// force-ended and reported so they are not lost.
     /// </summary>

@@ -161,6 +161,20 @@ public sealed class HeartbeatService : IDisposable
         }
     }
 
+    /// <summary>
+    /// Sends a heartbeat at once, outside the interval, so a sustained kiosk degrade reaches the
+    /// dashboard without waiting for the next cycle.
+    /// </summary>
+    public void ReportKioskDegradedNow()
+    {
+        if (!_auth.IsConfigured || !IsRunning) return;
+        _ = Task.Run(async () =>
+        {
+            try { await SendOnceAsync(CancellationToken.None); }
+            catch (Exception ex) { AgentLogger.Warn($"Immediate heartbeat (kiosk degraded) failed: {ex.Message}"); }
+        });
+    }
+
     public void Stop()
     {
         lock (_lock)

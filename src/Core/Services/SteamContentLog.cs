@@ -142,7 +142,7 @@ public static class SteamContentLog
     /// <paramref name="appId"/> with its raw line, starting after the last occurrence of
     /// <paramref name="afterLine"/> when given. Any failure returns what was collected so far.
     /// </summary>
-    public static List<(string Line, string Step)> ReadLaunchSteps(string? steamDir, string appId, string? afterLine,
+    public static List<(string Line, string Step)> ReadLaunchSteps(string? steamDir, string appId, string? afterLine = null,
         int tailBytes = 131072)
     {
         var steps = new List<(string Line, string Step)>();

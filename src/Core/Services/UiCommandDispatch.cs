@@ -25,6 +25,18 @@ namespace mimeNo.Core.Services
                 timeout);
 
         /// <summary>
+        /// Waits, without blocking the UI thread, until isComplete reports true, polling every
+        /// 50 ms. The wait gives up quietly after maxWait (default 10 s, inside RunAsync's 15 s
+        /// deadline): the action has already run, this only lets its navigation settle.
+        /// </summary>
+        public static async Task WaitForAsync(Func<bool> isComplete, TimeSpan? maxWait = null)
+        {
+            var until = DateTime.UtcNow + (maxWait ?? TimeSpan.FromSeconds(10));
+            while (!isComplete() && DateTime.UtcNow < until)
+                await Task.Delay(50);
+        }
+
+        /// <summary>
         /// Async-action overload: the action returns a Task and may await inside;
         /// the returned Task holds until that Task finished, faulted, the
         /// dispatcher was unavailable, or the timeout expired.

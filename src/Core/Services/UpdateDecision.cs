@@ -65,9 +65,13 @@ namespace mimeNo.Core.Services
     /// </summary>
     public enum UpdatePhase
     {
-        Idle,
+        UpToDate,
+        Checking,
         Downloading,
         Verifying,
+        ReadyDeferred,
+        Applying,
+        Failed,
     }
 
     /// <summary>

@@ -41,6 +41,13 @@ public sealed class UpdateService : IDisposable
     private bool _pendingMandatory;
     private int _applying;
 
+    public UpdateService(AgentApiClient api)
+    {
+        _api = api;
+        // Redirects are followed by hand so every hop passes the transport policy.
+        _http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(10) };
+    }
+
     /// <summary>Set while the station has an active session; updates are deferred meanwhile.</summary>
     public volatile bool SessionActive;
 
@@ -344,7 +351,7 @@ public sealed class UpdateService : IDisposable
 
             var action = UpdateDecision.Decide(CurrentVersion, remote, latest.AllowDowngrade, IsPoisoned(remote));
 
-            if (action == UpdateAction.NoOp)
+            if (action == UpdateAction.None)
             {
                 if (remote < CurrentVersion)
                     AgentLogger.Info($"Target v{remote.ToString(3)} is older than v{CurrentVersion.ToString(3)} and the " +

@@ -103,6 +103,17 @@ namespace mimeNo.UI.Pages
                 ordersPage.Reload();
         }
 
+        /// <summary>
+        /// Shows in the dock the chord that opens the in-game overlay (time left, extend, order);
+        /// an empty chord hides the chip.
+        /// </summary>
+        public void ApplyOverlayConfig(Core.Models.OverlayConfig config)
+        {
+            OverlayHotkeyText.Text = config.Hotkey;
+            ToolTipService.SetToolTip(OverlayHotkeyChip, string.Format(Localizer.L("toast.extendHint"), config.Hotkey));
+            OverlayHotkeyChip.Visibility = string.IsNullOrWhiteSpace(config.Hotkey) ? Visibility.Collapsed : Visibility.Visible;
+        }
+
         void OnLogoutPressed(object sender, PointerRoutedEventArgs e) =>
             App.LogoutToLogin();
 
@@ -143,8 +154,8 @@ namespace mimeNo.UI.Pages
                     Localizer.L("shell.lockLogoutQ"),
                     Localizer.L("shell.lockLogoutBody"),
                     Localizer.L("shell.lockLogoutOk"),
-                    destructive: true,
-                    cancellationToken: cts.Token);
+                    danger: true,
+                    dismiss: cts.Token);
                 // #D4 / CID / DO0-DASH-44: the pure DockSignOutGuard may sign out only when the
                 // confirmed dialog is NOT cancelled + still the newest confirmation + this page is
                 // the one the player saw + the player actually confirmed, and the live session is

@@ -146,7 +146,7 @@ namespace mimeNo.UI.Pages
             // failure.
             btn.IsEnabled = false;
             var result = await App.CustomerService.RegisterTournamentAsync(tid);
-            if (result.Success)
+            if (result.Ok)
             {
                 btn.Content = Localizer.L("tourn.registered");
                 NotificationService.ShowSuccess(Localizer.L("tourn.registerOk"));
