@@ -239,6 +239,8 @@ namespace mimeNo
                     // Applied only if the shell page is showing; other pages ignore overlay
                     // settings.
                     if (_mainWindow?.AppFrame.Content is ShellPage sp) sp.ApplyOverlayConfig(_overlayConfig);
+                    // The configured chord toggles the in-game HUD from anywhere, a running game included.
+                    OverlayHotkey.Register(_overlayConfig.Hotkey, () => _dispatcher?.TryEnqueue(ToggleHud));
                 });
             }
             catch (Exception ex)

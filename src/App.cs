@@ -76,7 +76,12 @@ namespace mimeNo
             // ContinueAfterAgentGateAsync.
             if (rejectReason != null)
             {
-                _dispatcher?.TryEnqueue(() => new MessageDialog(rejectReason, Localizer.L("app.notAuthorized")).ShowAsync().Forget());
+                _dispatcher?.TryEnqueue(() =>
+                {
+                    // The unauthorized face offers a retry and a way back to provisioning.
+                    _mainWindow?.AppFrame.Navigate(typeof(mimeNo.UI.Pages.StationUnauthorizedPage), rejectReason);
+                    new MessageDialog(rejectReason, Localizer.L("app.notAuthorized")).ShowAsync().Forget();
+                });
                 return;
             }
 
