@@ -1,5 +1,4 @@
 using mimeNo.Core.Helpers;
-using mimeNo.Core.Models;
 
 namespace mimeNo.Core.Services;
 
