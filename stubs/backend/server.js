@@ -7,7 +7,7 @@
 //
 // The station reaches it through its ServerUrl setting (http://127.0.0.1:<port>).
 // Operator console (plays the club operator; the only way to make stations, agent keys and balances):
-//   POST /stub/stations {label?, number?}            → {stationId, agentKey, label, number}
+//   POST /stub/stations {label?, number?, iBronLocationId?} → {stationId, agentKey, label, number}
 //   GET  /stub/stations                              → stations with heartbeat, assists, log uploads, ...
 //   POST /stub/enroll-tokens                         → {enrollToken}
 //   GET  /stub/enrollments
@@ -171,6 +171,7 @@ const pickEnrollment = (body) => {
 
 route('POST', '/stub/stations', null, ({ body }) => {
   const st = createStation(body.label, body.number);
+  st.iBronLocationId = body.iBronLocationId ?? null;
   return [201, { stationId: st.id, agentKey: st.agentKey, label: st.label, number: st.number }];
 });
 route('GET', '/stub/stations', null, () => [200, state.stations.map(stationView)]);

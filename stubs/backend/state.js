@@ -199,7 +199,7 @@ function stationDto(st) {
     status: activeSession(st.id) ? 'ACTIVE' : 'IDLE',
     logRetentionEnabled: state.stationDefaults.logRetentionEnabled,
     logRetentionDays: state.stationDefaults.logRetentionDays,
-    iBronLocationId: null,
+    iBronLocationId: st.iBronLocationId ?? null,
     theme: { ...state.theme, loginStats: st.loginStats },
     reservation: r ? {
       bookingId: r.bookingId, startTime: iso(r.startTime), endTime: iso(r.endTime),

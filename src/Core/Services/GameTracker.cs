@@ -1150,8 +1150,9 @@ public sealed class GameTracker : IDisposable
             lock (_lock)
             {
                 // Open sessions are not reported on shutdown; each gets an end time and goes
-                // straight to the buffer for the next reconnect flush.
-                foreach (var s in _open.Values)
+                // straight to the buffer for the next reconnect flush, except unbilled play,
+                // which is dropped as at any other close.
+                foreach (var s in _open.Values.Where(s => !s.NoBillingSession))
                 {
                     s.Record.EndedAt = DateTime.UtcNow;
                     ended.Add(s.Record);
