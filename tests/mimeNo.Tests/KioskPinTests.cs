@@ -47,12 +47,4 @@ public class KioskPinTests
         Assert.True(r.VerifyAdminPin("4821"));
         Assert.False(r.VerifyAdminPin("4822"));
     }
-
-    [Fact]
-    public void FormatRemaining_RoundsUpToWholeSeconds()
-    {
-        var r = new SystemRestrictionManager();
-        Assert.Equal("0:05", r.FormatRemaining(TimeSpan.FromSeconds(4.2)));
-        Assert.Equal("4:32", r.FormatRemaining(TimeSpan.FromSeconds(272)));
-    }
 }

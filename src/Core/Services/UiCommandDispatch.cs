@@ -26,12 +26,12 @@ namespace mimeNo.Core.Services
 
         /// <summary>
         /// Waits, without blocking the UI thread, until isComplete reports true, polling every
-        /// 50 ms. The wait gives up quietly after maxWait (default 10 s, inside RunAsync's 15 s
+        /// 50 ms. The wait gives up quietly after maxWait (default 5 s, inside RunAsync's 15 s
         /// deadline): the action has already run, this only lets its navigation settle.
         /// </summary>
         public static async Task WaitForAsync(Func<bool> isComplete, TimeSpan? maxWait = null)
         {
-            var until = DateTime.UtcNow + (maxWait ?? TimeSpan.FromSeconds(10));
+            var until = DateTime.UtcNow + (maxWait ?? TimeSpan.FromSeconds(5));
             while (!isComplete() && DateTime.UtcNow < until)
                 await Task.Delay(50);
         }
