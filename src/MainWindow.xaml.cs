@@ -80,6 +80,7 @@ public partial class MainWindow : Window
         Closed += (_, _) =>
         {
             try { SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged; } catch { }
+            App.ReservationConnector.ConnectivityChanged -= OnReservationConnectivityChanged;
         };
 
         StartKioskFitWatch();

@@ -66,8 +66,11 @@ namespace mimeNo.UI
             _sessionId = billing.SessionId;
             _hasSession = true;
             _paused = string.Equals(billing.Status, "PAUSED", StringComparison.OrdinalIgnoreCase);
-            // Without an end time (open play) the last known deadline is kept, e.g. one from SetRemaining.
+            // Without an end time (open play) the last known deadline is kept, e.g. one from
+            // SetRemaining, unless it has passed while the session goes on (a package ended and play
+            // continues from the balance).
             if (billing.EndTime is { } end && end != default) _endsAtUtc = UtcTime.AsUtc(end);
+            else if (_endsAtUtc <= ServerClock.UtcNow) _endsAtUtc = null;
             Render();
         }
 

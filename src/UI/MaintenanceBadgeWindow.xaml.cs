@@ -5,8 +5,8 @@ namespace mimeNo.UI
 {
     /// <summary>
     /// The "no connection / technical works" badge: a small always-on-top pill at the bottom centre
-    /// of the primary display (the top is the over-game toasts' place), shown while the backend is unreachable, over games as well. It
-    /// never takes focus.
+    /// of the primary display (the top is the over-game toasts' place), shown while the backend is
+    /// unreachable, over games as well. It never takes focus.
     /// </summary>
     public sealed partial class MaintenanceBadgeWindow : Window
     {

@@ -108,7 +108,7 @@ module.exports = function register(route, tokens) {
   route('GET', '/api/agent/library', 'agent', ({ station }) => ok(state.library.map((g) => {
     const local = station.library[g.gameId] || {};
     return { gameId: g.gameId, state: local.state || 'NOT_SYNCED', progressPercent: local.progressPercent ?? null,
-      targetPath: local.targetPath ?? g.targetPath ?? null, game: g.game };
+      targetPath: local.targetPath ?? null, game: g.game };
   })));
   route('GET', '/api/agent/apps', 'agent', () => ok(state.apps));
   route('GET', '/api/agent/tournaments', 'agent', ({ query }) => {

@@ -10,7 +10,6 @@
 //   POST /stub/stations {label?, number?, iBronLocationId?} → {stationId, agentKey, label, number}
 //   GET  /stub/stations                              → stations with heartbeat, assists, log uploads, ...
 //   POST /stub/enroll-tokens                         → {enrollToken}
-//   GET  /stub/enrollments
 //   POST /stub/enrollments/approve {id?|machineId?}  → {enrollmentId, stationId, agentKey} (oldest PENDING when none named)
 //   POST /stub/enrollments/reject  {id?|machineId?}
 //   POST /stub/topup {customer (id, login or phone), amount} → {customerId, balance}
@@ -180,7 +179,6 @@ route('POST', '/stub/enroll-tokens', null, () => {
   state.enrollTokens.set(t.token, t);
   return [201, { enrollToken: t.token }];
 });
-route('GET', '/stub/enrollments', null, () => [200, state.enrollments]);
 route('POST', '/stub/enrollments/approve', null, ({ body }) => {
   const e = pickEnrollment(body);
   const st = createStation(body.label || e.hostname, body.number);

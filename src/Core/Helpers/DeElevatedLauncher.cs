@@ -38,8 +38,8 @@ public static class DeElevatedLauncher
         if (shellPid == 0)
             throw new InvalidOperationException("no desktop shell process to take an unelevated token from");
 
-        // SeIncreaseQuotaPrivilege is needed when the new process gets a token other than ours.
-        EnablePrivilege("SeIncreaseQuotaPrivilege");
+        // CreateProcessWithTokenW needs SeImpersonatePrivilege.
+        EnablePrivilege("SeImpersonatePrivilege");
 
         IntPtr hShell = IntPtr.Zero, hShellToken = IntPtr.Zero, hPrimary = IntPtr.Zero;
         try

@@ -31,6 +31,11 @@ public static class SingleInstance
             _mutex = mutex;
             return true;
         }
+        catch (UnauthorizedAccessException)
+        {
+            // The mutex exists but an elevated instance owns it: that instance is the running agent.
+            return false;
+        }
         catch (Exception ex)
         {
             // Without a mutex there is no way to tell; starting beats refusing to start.
@@ -62,8 +67,7 @@ public static class SingleInstance
             {
                 try
                 {
-                    // CurrentUserOnly: the same account may connect whether or not either side
-                    // is elevated.
+                    // CurrentUserOnly: only this account's launches may connect.
                     using var server = new NamedPipeServerStream(PipeName, PipeDirection.Out, 1,
                         PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
                     await server.WaitForConnectionAsync().ConfigureAwait(false);

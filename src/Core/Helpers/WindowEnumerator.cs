@@ -21,7 +21,6 @@ public static class WindowEnumerator
     private const long WS_EX_NOACTIVATE = 0x08000000L;
     private const uint GW_OWNER = 4;
     private const int DWMWA_CLOAKED = 14;
-    private const int SW_RESTORE = 9;
     private const int SW_MINIMIZE = 6;
 
     /// <summary>Shell surfaces that are visible top-level windows but never switch targets.</summary>
@@ -61,9 +60,6 @@ public static class WindowEnumerator
 
     [DllImport("user32.dll")]
     private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
-
-    [DllImport("user32.dll")]
-    private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
     [DllImport("user32.dll")]
     private static extern bool ShowWindowAsync(IntPtr hWnd, int nCmdShow);
@@ -130,7 +126,7 @@ public static class WindowEnumerator
                 if (fallback != IntPtr.Zero && IsWindow(fallback)) WinApiHelper.ForceForeground(fallback);
                 return;
             }
-            if (IsIconic(target)) ShowWindow(target, SW_RESTORE);
+            // ForceForeground restores a minimised target first.
             if (WinApiHelper.ForceForeground(target)) return;
             AgentLogger.Debug("Switcher: foreground switch refused by Windows.");
             if (fallback != IntPtr.Zero && fallback != target && IsWindow(fallback))

@@ -116,7 +116,6 @@ public enum PackageChoiceKind
     /// <summary>The same value as <see cref="Package"/>.</summary>
     Buy = Package,
     PayAsYouGo,
-    TopUp,
     Logout,
     Cancelled,
 }

@@ -15,7 +15,7 @@ namespace mimeNo.Core.Services;
 public sealed class WakeOnLanService
 {
     /// <summary>The UDP port magic packets go to (the "discard" port most NICs listen on).</summary>
-    public const int DefaultPort = 9;
+    private const int DefaultPort = 9;
 
     /// <summary>
     /// The network the station is reached on: the operational, non-loopback, non-tunnel
@@ -107,7 +107,7 @@ public sealed class WakeOnLanService
     }
 
     /// <summary>Sends the magic packet for the MAC as one UDP datagram to the address and port.</summary>
-    public static void SendMagicPacket(byte[] mac, IPAddress broadcast, int port)
+    private static void SendMagicPacket(byte[] mac, IPAddress broadcast, int port)
     {
         var packet = BuildMagicPacket(mac);
         using var udp = new UdpClient(broadcast.AddressFamily) { EnableBroadcast = true };

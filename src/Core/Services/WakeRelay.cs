@@ -11,7 +11,7 @@ namespace mimeNo.Core.Services;
 public static class WakeRelay
 {
     /// <summary>The event the outcome is emitted on.</summary>
-    public const string ResultEvent = "wake_station:result";
+    private const string ResultEvent = "wake_station:result";
 
     public static async Task HandleAsync(
         WakeStationPayload? payload,

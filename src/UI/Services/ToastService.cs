@@ -8,9 +8,3 @@ public enum ToastKind
     Warning,
     Error,
 }
-
-/// <summary>One-line toasts with no detail text, drawn by <see cref="NotificationService"/>.</summary>
-public static class ToastService
-{
-    public static void ShowInfo(string message) => NotificationService.ShowInfo(message);
-}
