@@ -30,8 +30,14 @@ public sealed class ConfigManager
     private string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "daldaRel", "config.json");
 
-    /// <summary>The settings in force. Defaults until <see cref="Load"/> has run.</summary>
-    public AgentConfig Current { get; private set; } = new();
+    private AgentConfig? _current;
+
+    /// <summary>The settings in force; the first read loads the saved settings (<see cref="Load"/>).</summary>
+    public AgentConfig Current
+    {
+        get { if (_current == null) Load(); return _current!; }
+        private set => _current = value;
+    }
 
     /// <summary>
     /// While true (a walk-in session's backend-minted customer token), <see cref="Save"/> writes

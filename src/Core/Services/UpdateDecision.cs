@@ -65,6 +65,7 @@ namespace mimeNo.Core.Services
     /// </summary>
     public enum UpdatePhase
     {
+        Idle,
         UpToDate,
         Checking,
         Downloading,
