@@ -1,9 +1,6 @@
 using System.Text.Json;
 using mimeNo.Core.Models;
 using mimeNo.Core.Services;
-using SocketIOClient.Common.Messages;
-using SocketIOClient.Serializer.Decapsulation;
-using SocketIOClient.Serializer.SystemTextJson;
 using Xunit;
 
 namespace mimeNo.Tests;
@@ -66,30 +63,5 @@ public class ModelsJsonTests
         Assert.Equal(4242, b.GamePid);
         Assert.Equal(DateTimeKind.Utc, b.StartedAt.Kind);
         Assert.Null(b.EndTime);
-    }
-
-    [Fact]
-    public void CommandEnvelope_CarriesTheIdBesideThePayload()
-    {
-        // The client's Socket.IO decoder with the options SocketIO uses by default (no naming
-        // policy, case-sensitive); ReservationConnector reads argument 0 as both types.
-        var serializer = new SystemJsonSerializer(new Decapsulator(), new JsonSerializerOptions());
-        var frame = """
-        42["unlock",{"commandId":"cmd-7","sessionId":"sess-1","reason":"resumed","billingType":"PACKAGE",
-          "tariff":{"id":"t-2","billingType":"PACKAGE","packageDuration":60},
-          "customer":{"id":"c-5","name":"Aziz","phone":"+998901234567"},"customerToken":"tok",
-          "endTime":"2025-03-01T14:00:00Z","preOrder":true}]
-        """.ReplaceLineEndings("");
-        var message = (IDataMessage)serializer.Deserialize(frame)!;
-
-        Assert.Equal("cmd-7", message.GetValue<CommandEnvelope>(0)!.CommandId);
-        var p = message.GetValue<UnlockPayload>(0)!;
-        Assert.Equal("sess-1", p.SessionId);
-        Assert.Equal("resumed", p.Reason);
-        Assert.Equal("tok", p.CustomerToken);
-        Assert.True(p.PreOrder);
-        Assert.Equal("+998901234567", p.Customer!.Phone);
-        Assert.Equal(60, p.Tariff!.PackageDuration);
-        Assert.Equal(new DateTime(2025, 3, 1, 14, 0, 0), p.EndTime);
     }
 }

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using mimeNo.Core.Helpers;
 using mimeNo.Core.Models;
 using mimeNo.Core.Services;
 using Xunit;
@@ -182,14 +183,26 @@ public class ReservationConnectorTests : IClassFixture<BackendFixture>
     [Fact]
     public async Task UnknownAgentKeyIsNotConnected()
     {
-        var st = Build("not-a-key-the-operator-made");
+        // A well-formed key that the operator never made: the backend refuses it at agent/auth and
+        // the connector reports that refusal as a failed attempt, without connecting.
+        var st = Build(Guid.NewGuid().ToString());
         await using var link = st.Connector;
         var changes = new List<bool>();
         st.Connector.ConnectivityChanged += changes.Add;
-        await st.Connector.StartAsync();
+        var refused = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        void OnLog(string line)
+        {
+            if (line.Contains("ReservationConnector connect failed") && line.Contains("Agent key yaroqsiz"))
+                refused.TrySetResult(line);
+        }
+        AgentLogger.LogEntry += OnLog;
+        try
+        {
+            await st.Connector.StartAsync();
+            Assert.StartsWith("[WRN]", await refused.Task.WaitAsync(Wait));
+        }
+        finally { AgentLogger.LogEntry -= OnLog; }
 
-        // The first attempt is made at once; its refusal is followed by a backoff of seconds.
-        await Task.Delay(TimeSpan.FromSeconds(2));
         Assert.False(st.Connector.IsConnected);
         Assert.Empty(changes);
         Assert.Null(st.Auth.CurrentToken);

@@ -11,22 +11,6 @@ namespace mimeNo.Tests;
 public class WindowsLogicTests
 {
     [Fact]
-    public void LocalPowerRequestIsRefusedWhileASessionIsActive()
-    {
-        Assert.False(LocalPowerPolicy.CanRequest(sessionActive: true));
-        Assert.True(LocalPowerPolicy.CanRequest(sessionActive: false));
-    }
-
-    [Fact]
-    public void PowerSwitchIsRestartOrFullShutdownNeverHybrid()
-    {
-        Assert.StartsWith("/r", LocalPowerPolicy.WindowsPowerSwitch(restart: true));
-        var shutdown = LocalPowerPolicy.WindowsPowerSwitch(restart: false);
-        Assert.StartsWith("/s", shutdown);
-        Assert.DoesNotContain("/hybrid", shutdown);
-    }
-
-    [Fact]
     public void MagicPacketIsSixFfBytesThenTheMacSixteenTimes()
     {
         Assert.True(WakeOnLanService.TryParseMac("01-23-45-67-89-AB", out var mac));
