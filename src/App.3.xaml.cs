@@ -592,6 +592,7 @@ public partial class App : Application, IXamlMetadataProvider
         Updater.SessionActive = true;
         _ = Cleanup.PrepareForPlayerAsync("player session starting");
         GameTracker.SetContext(payload.SessionId, payload.Customer?.Id);
+        BillingPoller.Start();                   // billing of the pushed session, as after a self-service start
         TryResumeGamesOnce(payload.SessionId);   // resume any queued pick for this customer
 
         // A paused session resumes with the SAME customer token — don't re-run the

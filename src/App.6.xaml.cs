@@ -536,16 +536,18 @@ public partial class App : Application
     /// </summary>
     private async Task ShowZeroBalanceGateAsync(string customerId, Func<Task>? onStart = null)
     {
-        ShowNoBalanceGate(CustomerProfileStore.BalanceLoaded ? CustomerProfileStore.Balance : null,
-            StationContext.Theme?.PaygMinBalance);
+        var minBalance = StationContext.Theme?.PaygMinBalance;
+        ShowNoBalanceGate(CustomerProfileStore.BalanceLoaded ? CustomerProfileStore.Balance : null, minBalance);
         if (onStart == null) { StartTopUpWait(customerId); return; }
         _topUpWaitCts?.Cancel();
         var token = (_topUpWaitCts = new CancellationTokenSource()).Token;
         try
         {
-            // The gate's Back action and an unlock cancel the wait.
+            // The gate's Back action and an unlock cancel the wait. It ends once the balance is
+            // above 0, or reaches the station's minimum when one is set.
             do await Task.Delay(TimeSpan.FromSeconds(45), token);
-            while ((await AgentApi.GetCustomerBalanceAsync(customerId, token) ?? 0) <= 0);
+            while ((await AgentApi.GetCustomerBalanceAsync(customerId, token) ?? 0) is var b
+                   && (minBalance is > 0 ? b < minBalance : b <= 0));
         }
         catch (OperationCanceledException) { return; }
         CloseNoBalanceGate();

@@ -2,6 +2,7 @@
 // station client calls, answered from the in-memory state in state.js.
 // route(method, path, auth, handler): auth is 'agent' (Bearer agent JWT), 'customer'
 // (Bearer customer JWT) or null; a handler returns [status, body] or throws HttpError.
+// Returns { startPayg, startPackage }, the session starts that the operator's route shares.
 'use strict';
 const crypto = require('crypto');
 const S = require('./state');
@@ -185,25 +186,27 @@ module.exports = function register(route, tokens) {
     const s = S.activeSession(station.id);
     return ok(s ? S.billingDto(s) : null);
   });
-  route('POST', '/api/agent/session/start', 'agent', ({ station, body }) => {
-    const c = customerOf(need(body.customerId, 'customerId kerak'));
+  function startPayg(station, c, origin) {
     guardStart(station, c);
     const t = S.paygTariff();
     if (!t) throw new HttpError(409, 'Daqiqali tarif yo\'q', { code: 'STATION_UNAVAILABLE' });
     const required = Math.max(state.theme.paygMinBalance ?? 0, S.perMinute(t));
     if (c.balance < required) throw short(c, required);
-    return ok(S.billingDto(S.startSession(station, c, t, 'PER_MINUTE', 0, null)), 201);
-  });
-  route('POST', '/api/agent/session/start-package', 'agent', ({ station, body }) => {
-    const c = customerOf(need(body.customerId, 'customerId kerak'));
-    const p = state.packages.find((x) => x.id === body.tariffId);
+    return S.startSession(station, c, t, 'PER_MINUTE', 0, null, origin);
+  }
+  function startPackage(station, c, packageId, origin) {
+    const p = state.packages.find((x) => x.id === packageId);
     if (!p) throw new HttpError(400, 'Paket topilmadi');
     guardStart(station, c);
     if (c.balance < p.packagePrice) throw short(c, p.packagePrice);
     S.addTransaction(c, 'PACKAGE', -p.packagePrice, p.name);
     const t = { ...p, effPackage: p.packagePrice };
-    return ok(S.billingDto(S.startSession(station, c, t, 'PACKAGE', p.packagePrice, Date.now() + p.packageDuration * 60000)), 201);
-  });
+    return S.startSession(station, c, t, 'PACKAGE', p.packagePrice, Date.now() + p.packageDuration * 60000, origin);
+  }
+  route('POST', '/api/agent/session/start', 'agent', ({ station, body }) =>
+    ok(S.billingDto(startPayg(station, customerOf(need(body.customerId, 'customerId kerak')))), 201));
+  route('POST', '/api/agent/session/start-package', 'agent', ({ station, body }) =>
+    ok(S.billingDto(startPackage(station, customerOf(need(body.customerId, 'customerId kerak')), body.tariffId)), 201));
   route('POST', '/api/agent/session/extend', 'agent', ({ station, body }) => {
     const minutes = parseInt(body.minutes, 10);
     if (!(minutes > 0)) throw new HttpError(400, "minutes noto'g'ri");
@@ -495,4 +498,6 @@ module.exports = function register(route, tokens) {
     if (!b || !b.bytes || query.get('sig') !== b.sig) throw new HttpError(404, 'Blob topilmadi');
     return [200, b.bytes];
   });
+
+  return { startPayg, startPackage };
 };

@@ -7,18 +7,27 @@
 //
 // The station reaches it through its ServerUrl setting (http://127.0.0.1:<port>).
 // Operator console (plays the club operator; the only way to make stations, agent keys and balances):
-//   POST /stub/stations {label?, number?, iBronLocationId?} → {stationId, agentKey, label, number}
+//   POST /stub/stations {label?, number?, iBronLocationId?} → {stationId, agentKey, label, number} (agentKey is a UUID)
 //   GET  /stub/stations                              → stations with heartbeat, assists, log uploads, ...
 //   POST /stub/enroll-tokens                         → {enrollToken}
-//   POST /stub/enrollments/approve {id?|machineId?}  → {enrollmentId, stationId, agentKey} (oldest PENDING when none named)
+//   POST /stub/enrollments/approve {id?|machineId?, label?, number?, iBronLocationId?}
+//                                                    → {enrollmentId, stationId, agentKey} (oldest PENDING when none named)
 //   POST /stub/enrollments/reject  {id?|machineId?}
 //   POST /stub/topup {customer (id, login or phone), amount} → {customerId, balance}
+//   POST /stub/sessions {customer, stationId?, packageId?} → the session's billing + the unlock push's commandId
+//                                                    (a walk-in the operator opens: per minute, or the package)
 //   POST /stub/emit {event, payload?, stationId?}    → {delivered, commandId?} (Socket.IO event to the station(s))
 //   GET  /stub/received[?event=&stationId=]          → what stations emitted over Socket.IO (incl. command:ack)
 //   POST /stub/operator-pin {pin}                    → sets the operator panel PIN
 //   GET  /stub/sms                                   → OTP codes "sent" by SMS
 //   POST /stub/reservations {customer, durationMin, stationId?} → {bookingId, code, ...}
 //   POST /stub/agent-version {version, url, sha256, ...} → publishes an agent release
+//
+// Pushes the station waits for: when a session starts (any start route) the station gets `unlock`
+// {sessionId, reason, billingType, tariff, customer, endTime, customerToken (operator starts only)};
+// when one ends (package over, balance used up, the agent's session/end) it gets `lock` {reason: 'ended'}.
+// A package that runs out goes on per minute (PER_MINUTE, endTime null) when the customer's balance
+// covers a minute of the pay-as-you-go tariff; otherwise it ends. Sessions are settled every second.
 'use strict';
 const crypto = require('crypto');
 const http = require('http');
@@ -145,7 +154,7 @@ async function handle(req, res) {
   }
 }
 
-require('./api')(route, tokens);
+const api = require('./api')(route, tokens);
 
 // ── Operator console (/stub/*) ───────────────────────────────────────────────
 const COMMANDS = new Set(['unlock', 'lock', 'restart', 'shutdown', 'message', 'balance:updated', 'refresh',
@@ -153,10 +162,10 @@ const COMMANDS = new Set(['unlock', 'lock', 'restart', 'shutdown', 'message', 'b
 const stationRoom = (id) => 'station:' + id;
 const connectedCount = (id) => io.sockets.adapter.rooms.get(stationRoom(id))?.size ?? 0;
 
-function createStation(label, number) {
+function createStation(label, number, iBronLocationId) {
   const n = Number.isInteger(number) ? number : state.stations.length + 1;
-  const st = { id: uuid(), label: label || `PC-${String(n).padStart(2, '0')}`, number: n,
-    agentKey: crypto.randomBytes(24).toString('base64url'), createdAt: iso(Date.now()), loginStats: [],
+  const st = { id: uuid(), label: label || `PC-${String(n).padStart(2, '0')}`, number: n, iBronLocationId: iBronLocationId ?? null,
+    agentKey: uuid(), createdAt: iso(Date.now()), loginStats: [],
     lastHeartbeat: null, assists: [], logUploads: [], contentSource: null, library: {}, reservation: null, qr: null };
   state.stations.push(st);
   return st;
@@ -169,8 +178,7 @@ const pickEnrollment = (body) => {
 };
 
 route('POST', '/stub/stations', null, ({ body }) => {
-  const st = createStation(body.label, body.number);
-  st.iBronLocationId = body.iBronLocationId ?? null;
+  const st = createStation(body.label, body.number, body.iBronLocationId);
   return [201, { stationId: st.id, agentKey: st.agentKey, label: st.label, number: st.number }];
 });
 route('GET', '/stub/stations', null, () => [200, state.stations.map(stationView)]);
@@ -181,7 +189,7 @@ route('POST', '/stub/enroll-tokens', null, () => {
 });
 route('POST', '/stub/enrollments/approve', null, ({ body }) => {
   const e = pickEnrollment(body);
-  const st = createStation(body.label || e.hostname, body.number);
+  const st = createStation(body.label || e.hostname, body.number, body.iBronLocationId);
   e.status = 'APPROVED';
   e.stationId = st.id;
   state.enrollTokens.get(e.enrollToken).machineId = e.machineId;
@@ -200,6 +208,14 @@ route('POST', '/stub/topup', null, ({ body }) => {
   S.addTransaction(c, 'TOPUP', amount, 'Kassa orqali to\'ldirildi');
   S.notify(c, "Balans to'ldirildi", `+${amount} ${state.theme.currency}`);
   return [200, { customerId: c.id, balance: c.balance }];
+});
+route('POST', '/stub/sessions', null, ({ body }) => {
+  const st = body.stationId ? state.stations.find((s) => s.id === body.stationId) : state.stations[0];
+  if (!st) throw new HttpError(404, 'Station not found');
+  const c = S.findCustomer(body.customer);
+  if (!c) throw new HttpError(404, 'Customer not found');
+  const s = body.packageId ? api.startPackage(st, c, body.packageId, 'operator') : api.startPayg(st, c, 'operator');
+  return [201, { ...S.billingDto(s), commandId: s.unlockCommandId }];
 });
 route('POST', '/stub/emit', null, ({ body }) => {
   if (!body.event) throw new HttpError(400, 'event required');
@@ -286,6 +302,22 @@ io.on('connection', (socket) => {
     if (ack) ack({ ok: true, manifests: manifestsFor(), error: null });
   });
 });
+
+// ── Session pushes: unlock when a session starts, lock when it ends ─────────
+function push(stationId, event, payload) {
+  const commandId = uuid();
+  io.to(stationRoom(stationId)).emit(event, { ...payload, commandId });
+  return commandId;
+}
+S.events.on('started', (s) => {
+  const b = S.billingDto(s);
+  const c = S.findCustomer(s.customerId);
+  s.unlockCommandId = push(s.stationId, 'unlock', { sessionId: s.id, reason: 'started', billingType: b.billingType,
+    tariff: b.tariff, customer: c && { id: c.id, name: c.name, phone: c.phone }, endTime: b.endTime,
+    customerToken: s.origin === 'operator' && c ? tokens.sign({ sub: c.id, typ: 'customer' }) : null });
+});
+S.events.on('ended', (s) => push(s.stationId, 'lock', { reason: 'ended' }));
+setInterval(() => S.settle(), 1000).unref();
 
 const port = process.env.PORT === undefined || process.env.PORT === '' ? 3000 : Number(process.env.PORT);
 server.listen(port, '127.0.0.1', () => {

@@ -1,8 +1,11 @@
 // Stand-in for the club's backend: in-memory state and the billing rules it keeps.
 // Seeded from seed.json on start; nothing is written to disk. Stations, agent keys and
 // balances only come from the operator routes under /stub/ (see server.js).
+// `events` tells server.js when a session starts ('started') or ends ('ended'), so it can push
+// unlock/lock to the station.
 'use strict';
 const crypto = require('crypto');
+const { EventEmitter } = require('events');
 const fs = require('fs');
 const path = require('path');
 
@@ -46,6 +49,8 @@ const state = {
   received: [],              // what stations emitted over Socket.IO
   operatorPin: null,
 };
+
+const events = new EventEmitter();
 
 class HttpError extends Error {
   constructor(status, message, extra) { super(message); this.status = status; this.extra = extra; }
@@ -92,18 +97,19 @@ const perMinute = (t) => t.effPerMinute ?? Math.ceil((t.effHourly ?? t.effPerHou
 const activeSession = (stationId) => state.sessions.find((s) => s.stationId === stationId && s.status === 'ACTIVE') || null;
 const customerSession = (customerId) => state.sessions.find((s) => s.customerId === customerId && s.status === 'ACTIVE') || null;
 
-// Pay-as-you-go sessions are charged per started minute when they end; packages are paid up front.
+// Pay-as-you-go sessions are charged per started minute (from meteredFrom) when they end; packages
+// are paid up front, and a package continued per minute keeps what was prepaid.
 function accrued(s, atMs) {
   if (s.billingType !== 'PER_MINUTE') return s.prepaid;
-  return Math.ceil(Math.max(0, atMs - s.startedAt) / 60000) * perMinute(s.tariff);
+  return s.prepaid + Math.ceil(Math.max(0, atMs - s.meteredFrom) / 60000) * perMinute(s.tariff);
 }
 
 function endSession(s, endMs, reason, requestId) {
   const customer = findCustomer(s.customerId);
   if (s.billingType === 'PER_MINUTE' && customer) {
-    const charge = Math.min(accrued(s, endMs), Math.max(0, customer.balance));
-    if (charge > 0) addTransaction(customer, 'SESSION', -charge, `${s.tariff.name}: ${Math.ceil((endMs - s.startedAt) / 60000)} min`);
-    s.totalAmount = charge;
+    const charge = Math.min(accrued(s, endMs) - s.prepaid, Math.max(0, customer.balance));
+    if (charge > 0) addTransaction(customer, 'SESSION', -charge, `${s.tariff.name}: ${Math.ceil((endMs - s.meteredFrom) / 60000)} min`);
+    s.totalAmount = s.prepaid + charge;
   } else {
     s.totalAmount = s.prepaid;
   }
@@ -111,31 +117,41 @@ function endSession(s, endMs, reason, requestId) {
   s.endedAt = endMs;
   s.endReason = reason;
   s.endRequestId = requestId || null;
+  events.emit('ended', s);
   return s;
 }
 
 // Ends what has run out by now: a package past its end time, or a pay-as-you-go session
-// whose customer's balance is used up.
+// whose customer's balance is used up. A package whose customer's balance covers per-minute play
+// goes on per minute instead (wallet continuation: PER_MINUTE, no end time).
 function settle(now = Date.now()) {
   for (const s of state.sessions) {
     if (s.status !== 'ACTIVE') continue;
-    if (s.endTime != null && now >= s.endTime) { endSession(s, s.endTime, 'package_expired'); continue; }
+    if (s.endTime != null && now >= s.endTime) {
+      const customer = findCustomer(s.customerId);
+      const t = paygTariff();
+      if (!t || !customer || customer.balance < perMinute(t)) { endSession(s, s.endTime, 'package_expired'); continue; }
+      Object.assign(s, { tariff: t, billingType: 'PER_MINUTE', meteredFrom: s.endTime, endTime: null, endTimeSource: null });
+    }
     if (s.billingType === 'PER_MINUTE') {
       const customer = findCustomer(s.customerId);
       const affordable = Math.floor(Math.max(0, customer ? customer.balance : 0) / perMinute(s.tariff));
-      const until = s.startedAt + affordable * 60000;
+      const until = s.meteredFrom + affordable * 60000;
       if (now > until) endSession(s, until, 'balance_exhausted');
     }
   }
 }
 
-function startSession(station, customer, tariff, billingType, prepaid, endTime) {
+// origin: 'station' (the agent's own start) or 'operator' (a walk-in the operator opened).
+function startSession(station, customer, tariff, billingType, prepaid, endTime, origin = 'station') {
+  const now = Date.now();
   const s = {
     id: uuid(), stationId: station.id, customerId: customer.id, tariff, billingType,
-    startedAt: Date.now(), endTime, endTimeSource: endTime != null ? 'PACKAGE' : null,
-    prepaid, status: 'ACTIVE', endedAt: null, endReason: null, totalAmount: 0,
+    startedAt: now, meteredFrom: now, endTime, endTimeSource: endTime != null ? 'PACKAGE' : null,
+    prepaid, status: 'ACTIVE', endedAt: null, endReason: null, totalAmount: 0, origin,
   };
   state.sessions.push(s);
+  events.emit('started', s);
   return s;
 }
 
@@ -250,7 +266,7 @@ const hashPin = (pin, salt = crypto.randomBytes(8).toString('hex')) =>
 const pinMatches = (stored, pin) => stored != null && hashPin(pin, stored.split(':')[0]) === stored;
 
 module.exports = {
-  state, HttpError, uuid, iso, digits, findCustomer, addTransaction, notify, paygTariff, perMinute,
+  state, events, HttpError, uuid, iso, digits, findCustomer, addTransaction, notify, paygTariff, perMinute,
   activeSession, customerSession, accrued, endSession, settle, startSession, billingDto, totalSpent,
   playSeconds, profileDto, stationDto, paginate, newOtp, takeOtp, throttled, noteFailure, noteSuccess,
   hashPin, pinMatches,

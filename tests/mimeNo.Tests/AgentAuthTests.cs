@@ -40,7 +40,9 @@ public class AgentAuthTests : IClassFixture<BackendFixture>, IDisposable
     public async Task OperatorKeyGetsATokenForItsStation()
     {
         var config = Config();
-        Assert.True(config.SetAgentKey(await _backend.CreateStationAsync("PC-auth")));
+        var key = await _backend.CreateStationAsync("PC-auth");
+        Assert.True(Guid.TryParse(key, out _)); // the form the provisioning page accepts
+        Assert.True(config.SetAgentKey(key));
         var auth = new AgentAuthService(config);
 
         Assert.False(string.IsNullOrEmpty(await auth.EnsureValidAsync()));
@@ -55,7 +57,7 @@ public class AgentAuthTests : IClassFixture<BackendFixture>, IDisposable
     public async Task UnknownKeyIsKeyUnknownButAnUnreachableServerIsNot()
     {
         var config = Config();
-        Assert.True(config.SetAgentKey("a-key-the-operator-never-made"));
+        Assert.True(config.SetAgentKey(Guid.NewGuid().ToString()));
         var auth = new AgentAuthService(config);
 
         var rejected = await Assert.ThrowsAsync<AgentAuthException>(() => auth.EnsureValidAsync());
@@ -89,6 +91,7 @@ public class AgentAuthTests : IClassFixture<BackendFixture>, IDisposable
         var reloaded = new ConfigManager();
         reloaded.Load();
         Assert.Equal(approved.GetProperty("agentKey").GetString(), reloaded.Current.AgentKey);
+        Assert.True(Guid.TryParse(reloaded.Current.AgentKey, out _));
         reloaded.Current.ServerUrl = _backend.BaseUrl;
         var auth = new AgentAuthService(reloaded);
         await auth.EnsureValidAsync();

@@ -92,6 +92,11 @@ public sealed class BackendFixture : IDisposable
     public Task<JsonElement> ApproveEnrollmentAsync(string? machineId = null)
         => PostAsync("/stub/enrollments/approve", new { machineId });
 
+    /// <summary>The operator opens a per-minute session for a customer on a station (the backend pushes
+    /// unlock to it). Returns the session's billing and the push's commandId.</summary>
+    public Task<JsonElement> OpenSessionAsync(string customer, string stationId)
+        => PostAsync("/stub/sessions", new { customer, stationId });
+
     /// <summary>Tops up a customer (id, login or phone); returns the new balance.</summary>
     public async Task<long> TopUpAsync(string customer, long amount)
         => (await PostAsync("/stub/topup", new { customer, amount })).GetProperty("balance").GetInt64();

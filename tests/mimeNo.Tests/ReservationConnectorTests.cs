@@ -9,8 +9,8 @@ namespace mimeNo.Tests;
 
 /// <summary>
 /// The station's Socket.IO link (ReservationConnector, joined as App joins it) against the backend
-/// stand-in: operator commands reach their events and are acked, reservation events reach the
-/// store, and only a station the operator created gets connected.
+/// stand-in: operator commands and the backend's session pushes reach their events and are acked,
+/// reservation events reach the store, and only a station the operator created gets connected.
 /// </summary>
 [Collection("LocalAppData")]
 public class ReservationConnectorTests : IClassFixture<BackendFixture>
@@ -94,10 +94,14 @@ public class ReservationConnectorTests : IClassFixture<BackendFixture>
         Assert.Equal("maintenance", (await locked.Task.WaitAsync(Wait)).Reason);
         AssertAck(await AckAsync(lockId), "lock", true, "completed");
 
-        var unlockId = await EmitCommandAsync(st, "unlock", new { sessionId = "s-42", reason = "operator", billingType = "PREPAID" });
+        // The operator opens a walk-in session: the backend pushes unlock with it and a customer token.
+        await _backend.TopUpAsync("ali", 5000);
+        var opened = await _backend.OpenSessionAsync("ali", st.Auth.StationId!);
         var u = await unlocked.Task.WaitAsync(Wait);
-        Assert.Equal(("s-42", "PREPAID"), (u.SessionId, u.BillingType));
-        AssertAck(await AckAsync(unlockId), "unlock", true, "completed");
+        Assert.Equal((opened.GetProperty("sessionId").GetString(), "PER_MINUTE", opened.GetProperty("customer").GetProperty("id").GetString()),
+                     (u.SessionId, u.BillingType, u.Customer?.Id));
+        Assert.False(string.IsNullOrEmpty(u.CustomerToken));
+        AssertAck(await AckAsync(opened.GetProperty("commandId").GetString()!), "unlock", true, "completed");
 
         var messageId = await EmitCommandAsync(st, "message", new { type = "INFO", title = "Kassa", body = "Salom!" });
         var m = await message.Task.WaitAsync(Wait);
@@ -121,6 +125,12 @@ public class ReservationConnectorTests : IClassFixture<BackendFixture>
         restartFails = false;
         await _backend.EmitAsync("restart", new { commandId = restartId }, st.Auth.StationId);
         AssertAck(await AckAsync(restartId, 2), "restart", true, "accepted");
+
+        // The station ends the session: the backend pushes lock with reason "ended".
+        var ended = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        st.Connector.Locked += p => { if (p.Reason == "ended") ended.TrySetResult(); return Task.CompletedTask; };
+        Assert.True(await st.Api.EndCurrentSessionAsync("customer_logout"));
+        await ended.Task.WaitAsync(Wait);
     }
 
     [Fact]
