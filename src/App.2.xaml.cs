@@ -355,9 +355,10 @@ public partial class App : Application
         var isPackage = string.Equals(pkgBilling, "PACKAGE", StringComparison.OrdinalIgnoreCase);
         var hasBalance = CustomerProfileStore.Balance > 0;
         // A package with a positive balance will roll on, so the extend-hotkey hint is shown only
-        // otherwise.
+        // otherwise, and only when the backend has sent a chord.
         var toastDetail = (isPackage && hasBalance)
             ? Localizer.L("toast.packageContinues")
+            : string.IsNullOrWhiteSpace(_overlayConfig.Hotkey) ? ""
             : string.Format(Localizer.L("toast.extendHint"), _overlayConfig.Hotkey);
         (_gameToast ??= new UI.GameToastWindow()).Show("\uE823", toastHead, toastDetail, 6, ToastAccent(mins));
         AlertSound.Play();

@@ -387,6 +387,7 @@ public partial class App : Application
         AgentLogger.Diag($"OnAppFrameNavigated: settled on {e.Content?.GetType().Name ?? "null"}");
         // Every page except the ShellPage keeps the face above the taskbar.
         _mainWindow?.SetFaceTopmost(e.Content is not ShellPage);
+        ApplyOverlayToShell();
 
         if (e.Content is LoginPage login)
         {

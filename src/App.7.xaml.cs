@@ -234,19 +234,29 @@ namespace mimeNo
                 var cfg = await AgentApi.GetOverlayConfigAsync();
                 // A null reply keeps the previous config.
                 _overlayConfig = cfg ?? _overlayConfig;
-                _dispatcher?.TryEnqueue(DispatcherQueuePriority.Normal, () =>
-                {
-                    // Applied only if the shell page is showing; other pages ignore overlay
-                    // settings.
-                    if (_mainWindow?.AppFrame.Content is ShellPage sp) sp.ApplyOverlayConfig(_overlayConfig);
-                    // The configured chord toggles the in-game HUD from anywhere, a running game included.
-                    OverlayHotkey.Register(_overlayConfig.Hotkey, () => _dispatcher?.TryEnqueue(ToggleHud));
-                });
+                _dispatcher?.TryEnqueue(DispatcherQueuePriority.Normal, ApplyOverlayToShell);
             }
             catch (Exception ex)
             {
                 AgentLogger.Warn("overlay config apply failed: " + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Runs when the overlay config arrives and on every navigation of the main frame, so the
+        /// dock chip and the chord follow the session's shell.
+        /// </summary>
+        private void ApplyOverlayToShell()
+        {
+            // Applied only if the shell page is showing; other pages ignore overlay
+            // settings.
+            if (_mainWindow?.AppFrame.Content is ShellPage sp) sp.ApplyOverlayConfig(_overlayConfig);
+            // While the shell shows and the backend has sent a chord, it toggles the in-game HUD
+            // from anywhere, a running game included; leaving the shell (logout, session end,
+            // lock) releases it.
+            if (_mainWindow?.AppFrame.Content is ShellPage && !string.IsNullOrWhiteSpace(_overlayConfig.Hotkey))
+                OverlayHotkey.Register(_overlayConfig.Hotkey, () => _dispatcher?.TryEnqueue(ToggleHud));
+            else OverlayHotkey.Dispose();
         }
 
         private async Task RestoreGameTrackerFromBillingAsync()

@@ -17,6 +17,8 @@ namespace mimeNo.UI
             Closed += (_, _) => App.AgentProvisioned -= OnProvisioned;
             AppFrame.Navigate(typeof(ProvisioningRequiredPage), enrollMode);
             Activate();
+            // The main window is already pinned topmost on the splash: pin this one above it and take the focus.
+            SetFaceTopmost(true);
         }
 
         private void OnProvisioned() => DispatcherQueue.TryEnqueue(Close);
