@@ -253,10 +253,11 @@ namespace mimeNo
             if (_mainWindow?.AppFrame.Content is ShellPage sp) sp.ApplyOverlayConfig(_overlayConfig);
             // While the shell shows and the backend has sent a chord, it toggles the in-game HUD
             // from anywhere, a running game included; leaving the shell (logout, session end,
-            // lock) releases it.
+            // lock) releases it and hides a HUD left open.
             if (_mainWindow?.AppFrame.Content is ShellPage && !string.IsNullOrWhiteSpace(_overlayConfig.Hotkey))
                 OverlayHotkey.Register(_overlayConfig.Hotkey, () => _dispatcher?.TryEnqueue(ToggleHud));
             else OverlayHotkey.Dispose();
+            if (_mainWindow?.AppFrame.Content is not ShellPage) _hud?.HideHud();
         }
 
         private async Task RestoreGameTrackerFromBillingAsync()
