@@ -28,7 +28,8 @@ public sealed class GlobalHotkeyService : IDisposable
 
     private nint _hwnd;
     /// <summary>
-    /// Rooted here for as long as the window exists; a collected delegate would leave the window
+    /// Created once and rooted here for the life of the service: the window class registered with
+    /// it keeps pointing at it for every later window, and a collected delegate would leave that
     /// class pointing at freed code.
     /// </summary>
     private WndProc? _wndProc;
@@ -91,7 +92,7 @@ public sealed class GlobalHotkeyService : IDisposable
     private void EnsureWindow()
     {
         if (_hwnd != IntPtr.Zero) return;
-        _wndProc = HandleMessage; // keep the delegate alive
+        _wndProc ??= HandleMessage; // keep the delegate the class was registered with
         var wc = new WNDCLASS
         {
             lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_wndProc),
