@@ -346,7 +346,8 @@ public partial class App : Application
         }
         // mins ≤ 1, which includes 0 or less, uses the "ending" wording instead of a minute count.
         var head = mins <= 1 ? Localizer.L("app.sessionEnding") : string.Format(Localizer.L("app.minutesLeft"), mins);
-        var detail = string.Format(Localizer.L("app.sessionEndsAt"), w.EndTime.ToLocalTime().ToString("HH:mm"));
+        var endAt = SessionEndsAt is DateTime knownEnd ? knownEnd : w.EndTime;
+        var detail = string.Format(Localizer.L("app.sessionEndsAt"), endAt.ToLocalTime().ToString("HH:mm"));
         NotificationService.ShowWarning(head, detail);
         EnsureHud().SetRemaining(mins);
         var toastHead = mins <= 1 ? Localizer.L("toast.sessionEnding") : string.Format(Localizer.L("toast.minutesLeft"), mins);
