@@ -552,7 +552,7 @@ public partial class App : Application, IXamlMetadataProvider
         {
             // legacy PACKAGE without endTime → client fallback
             if (payload.Tariff?.PackageDuration is > 0 and var d)
-                SessionEndsAt = DateTime.UtcNow.AddMinutes(d);
+                SessionEndsAt = ServerClock.UtcNow.AddMinutes(d);
         }
         // Only unlocks that carry a session are refused in safe mode. An empty session id falls
         // through to the idle branch below.
