@@ -205,11 +205,14 @@ public static class StartupManager
                 RedirectStandardError  = true,
             });
             if (sc is null) return (false, "could not start schtasks.exe");
-            var output = sc.StandardOutput.ReadToEnd();
-            var err    = sc.StandardError.ReadToEnd();
+            var outTask = sc.StandardOutput.ReadToEndAsync();
+            var errTask = sc.StandardError.ReadToEndAsync();
             // On timeout the child is killed and any kill error is ignored, because the process
             // may already have exited by then.
             if (!sc.WaitForExit(10000)) { try { sc.Kill(); } catch { } return (false, "schtasks timed out"); }
+            if (!Task.WaitAll(new Task[] { outTask, errTask }, 10000)) return (false, "schtasks timed out");
+            var output = outTask.Result;
+            var err    = errTask.Result;
             // Stderr is preferred when it has text; otherwise stdout is used. Line breaks are
             // flattened so the detail fits on one log line.
             var detail = (err.Trim().Length > 0 ? err : output).Trim().Replace("\r\n", " ");
