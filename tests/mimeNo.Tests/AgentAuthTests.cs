@@ -82,11 +82,15 @@ public class AgentAuthTests : IClassFixture<BackendFixture>, IDisposable
         config.ClearAgentKey();
         config.Current.EnrollToken = await _backend.CreateEnrollTokenAsync();
         var enroll = new EnrollService(config);
+        var api = new AgentApiClient(config, new AgentAuthService(config));
 
         Assert.Equal(EnrollOutcome.Cancelled, await PollUntilPendingAsync(enroll));
         Assert.Equal("", config.Current.AgentKey);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => api.GetLibraryAsync());
         var approved = await _backend.ApproveEnrollmentAsync(config.Current.MachineId);
         Assert.Equal(EnrollOutcome.Approved, await PollAsync(enroll));
+        // The library refused before the key is fetched again once the key is there.
+        Assert.NotEmpty(await api.GetLibraryAsync() ?? []);
 
         var reloaded = new ConfigManager();
         reloaded.Load();

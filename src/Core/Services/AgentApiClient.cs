@@ -409,7 +409,10 @@ public sealed class AgentApiClient
             // ??= runs under the lock, so at most one shared fetch exists at a time. Every
             // uncancellable caller that arrives while it runs gets the same Task, including its
             // result, its null or its exception.
-            return _libraryInflight ??= FetchLibrarySharedAsync();
+            var task = _libraryInflight ??= FetchLibrarySharedAsync();
+            // A fetch that finished synchronously ran its finally before being stored here.
+            if (task.IsCompleted) _libraryInflight = null;
+            return task;
         }
     }
 
