@@ -360,7 +360,7 @@ public sealed class EnrollService
             // to parsing the whole body as the result.
             return env?.Data ?? JsonSerializer.Deserialize<EnrollResult>(raw);
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             AgentLogger.Debug($"Enroll poll: {ex.Message}");
