@@ -76,6 +76,9 @@ public class GameSessionTests : IClassFixture<BackendFixture>
         using var tracker = st.Tracker;
         var unbilled = new TaskCompletionSource<SessionlessPlay>(TaskCreationOptions.RunContinuationsAsynchronously);
         tracker.SessionlessPlayDetected += p => unbilled.TrySetResult(p);
+        var (playing, idle) = (new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously),
+                               new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously));
+        tracker.GameActivityChanged += on => (on ? playing : idle).TrySetResult();
         tracker.SetLoggedInCustomer(Ali);
         await tracker.RefreshTrackedFromLibraryAsync();
         tracker.Start(5);
@@ -84,6 +87,10 @@ public class GameSessionTests : IClassFixture<BackendFixture>
         using var game = FakeGame.Start("cs2");
         var play = await unbilled.Task.WaitAsync(Wait);
         Assert.Equal(new SessionlessPlay("cs2.exe", Ali, game.Id), play);
+        // Logging off with the game still running clears the "game running" state.
+        await playing.Task.WaitAsync(Wait);
+        tracker.SetLoggedInCustomer(null);
+        await idle.Task.WaitAsync(Wait);
         // Nobody is billed for it, so shutting down with the game still running buffers nothing for it.
         tracker.Dispose();
         Assert.DoesNotContain(App.GameSessionBuffer.Peek(100), r => r.ProcessName == "cs2.exe" && r.PcSessionId == null);

@@ -529,7 +529,14 @@ public sealed class GameTracker : IDisposable
         }
 
         if (clearing)
+        {
             ForceEndOpen();
+            if (_anyGameRunning)
+            {
+                _anyGameRunning = false;
+                try { GameActivityChanged?.Invoke(false); } catch { /* handler must not break the caller */ }
+            }
+        }
         else
             _ = RefreshTrackedFromLibraryAsync();
 
