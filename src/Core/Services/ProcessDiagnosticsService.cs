@@ -149,18 +149,20 @@ namespace mimeNo.Core.Services {
                     }
 
                     double cpuPct = 0;
-                    if (_prevCpu.TryGetValue(pid, out var prev)) {
-                        var deltaWallMs = (now - prev.ts).TotalMilliseconds;
-                        if (deltaWallMs > 0) {
-                            double deltaCpuMs = (cpuTime - prev.cpu).TotalMilliseconds;
-                            // The CPU share is spread over all cores. For example, 600 ms of CPU
-                            // over 2000 ms on 4 cores gives 600 / 8000 * 100 = 7.5. A reused PID
-                            // can yield a negative delta, which is clamped to 0.
-                            cpuPct = Math.Clamp(deltaCpuMs / (deltaWallMs * cores) * 100.0, 0, 100);
+                    lock (_lock) {
+                        if (_prevCpu.TryGetValue(pid, out var prev)) {
+                            var deltaWallMs = (now - prev.ts).TotalMilliseconds;
+                            if (deltaWallMs > 0) {
+                                double deltaCpuMs = (cpuTime - prev.cpu).TotalMilliseconds;
+                                // The CPU share is spread over all cores. For example, 600 ms of CPU
+                                // over 2000 ms on 4 cores gives 600 / 8000 * 100 = 7.5. A reused PID
+                                // can yield a negative delta, which is clamped to 0.
+                                cpuPct = Math.Clamp(deltaCpuMs / (deltaWallMs * cores) * 100.0, 0, 100);
+                            }
                         }
+                        // The sample is stored even on first sight, so the next tick has a baseline.
+                        _prevCpu[pid] = (cpuTime, now);
                     }
-                    // The sample is stored even on first sight, so the next tick has a baseline.
-                    _prevCpu[pid] = (cpuTime, now);
 
                     // Working set is truncated to whole MiB, so 1.9 MiB reports as 1.
                     raw.Add((pid, p.ProcessName, Math.Round(cpuPct, 1), (int)(ws / (1024 * 1024))));
@@ -170,8 +172,10 @@ namespace mimeNo.Core.Services {
             }
 
             // Forget dead PIDs so the dictionary doesn't grow forever.
-            foreach (var stalePid in _prevCpu.Keys.Where(k => !seen.Contains(k)).ToList())
-                _prevCpu.Remove(stalePid);
+            lock (_lock) {
+                foreach (var stalePid in _prevCpu.Keys.Where(k => !seen.Contains(k)).ToList())
+                    _prevCpu.Remove(stalePid);
+            }
 
             // Top N by CPU then RAM as tiebreaker.
             var processes = raw
