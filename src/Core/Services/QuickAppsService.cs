@@ -123,8 +123,11 @@ namespace mimeNo.Core.Services {
                 // Callers arriving while a resolve is running get that same task. A forced refresh
                 // that joins a non-forced resolve already in flight raises no AppsChanged, because
                 // notify is fixed when the task is created.
-                _inflight ??= ResolveAndCacheAsync(notify: forceRefresh);
-                return _inflight;
+                if (_inflight != null) return _inflight;
+                var task = ResolveAndCacheAsync(notify: forceRefresh);
+                // A resolve that already finished on this thread has run its cleanup, so it is not kept.
+                if (!task.IsCompleted) _inflight = task;
+                return task;
             }
         }
 
