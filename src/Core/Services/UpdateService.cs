@@ -253,7 +253,7 @@ public sealed class UpdateService : IDisposable
             }
             var current = CurrentVersion.ToString(3);
 
-            if (previousRaw != null && Version.TryParse(previousRaw, out var previous) && previous < CurrentVersion)
+            if (previousRaw != null && Version.TryParse(previousRaw, out var previous) && previous < Version.Parse(current))
             {
                 // An actual update: the previous run was a strictly older build.
                 UpdatedFromVersion = previous;
@@ -1059,14 +1059,15 @@ public sealed class UpdateService : IDisposable
     // ============================================================
 
     /// <summary>
-    /// Remove the backup, staged builds that are unparseable, of the running version
+    /// Remove the backup (once no applier is still running), staged builds that are unparseable, of the running version
     /// or older than a week, and any downloads.
     /// </summary>
     private static void CleanupOldArtifacts()
     {
         try
         {
-            TryDeleteDir(BackupDir);
+            if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ExeName)).Length <= 1)
+                TryDeleteDir(BackupDir);
             if (Directory.Exists(StagedRoot))
             {
                 foreach (var dir in Directory.GetDirectories(StagedRoot))
