@@ -143,7 +143,9 @@ public sealed partial class GameControlPage : Page
         // "D:\Games" and target "D:\Games\Foo\Bin" give "Foo\Bin". Otherwise it is the last
         // segment of TargetPath, or of Name when TargetPath is null.
         string rel = (!string.IsNullOrWhiteSpace(root) && !string.IsNullOrWhiteSpace(item.TargetPath)
-                      && item.TargetPath.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                      && (item.TargetPath + Path.DirectorySeparatorChar).StartsWith(
+                          root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar,
+                          StringComparison.OrdinalIgnoreCase))
             ? Path.GetRelativePath(root, item.TargetPath)
             : Path.GetFileName(item.TargetPath ?? item.Name);
 
