@@ -78,7 +78,10 @@ namespace mimeNo.UI.Pages
         private async Task LoadAsync()
         {
             // Always asks for at most 50 rows over the "WEEK" period.
-            var b = await App.AgentApi.GetLeaderboardAsync(_metric, 50, "WEEK");
+            var metric = _metric;
+            var b = await App.AgentApi.GetLeaderboardAsync(metric, 50, "WEEK");
+            // Another tab was selected while this request ran; that tab's own load fills the list.
+            if (metric != _metric) return;
             // Rows and the own-position row are cleared before the empty check, so an empty result
             // never leaves the previous metric's rows on screen.
             RowsList.Children.Clear();
