@@ -41,6 +41,7 @@ public sealed partial class ShopContentPage : Page
     }
 
     private readonly List<CartVm> _cart = new();
+    private bool _checkingOut;
     /// <summary>
     /// "*" means all categories and is also the Tag of the first filter button, so the two must
     /// stay equal.
@@ -208,28 +209,36 @@ public sealed partial class ShopContentPage : Page
 
     private async void OnCheckout(object sender, RoutedEventArgs e)
     {
-        if (_cart.Count == 0) return;
+        if (_cart.Count == 0 || _checkingOut) return;
         var items = _cart
             .Where(c => !string.IsNullOrEmpty(c.ProductId))
             .Select(c => (c.ProductId, c.Quantity))
             .ToArray();
         if (items.Length == 0) return;
-        var promo = PromoInput?.Text?.Trim();
-        // A blank promo is sent as null. On failure, a non-empty second value is shown as the
-        // error text.
-        var (ok, orderId) = await App.AgentApi.CreateOrderAsync((items, string.IsNullOrEmpty(promo) ? null : promo));
-        if (ok)
+        _checkingOut = true;
+        try
         {
-            NotificationService.ShowInfo(Localizer.L("shop.orderAccepted"), Localizer.L("shop.orderAcceptedBody"));
-            // The cart and promo are cleared only on success, so a failed order can be retried as
-            // is.
-            _cart.Clear();
-            if (PromoInput != null) PromoInput.Text = "";
-            RefreshCart();
+            var promo = PromoInput?.Text?.Trim();
+            // A blank promo is sent as null. On failure, a non-empty second value is shown as the
+            // error text.
+            var (ok, orderId) = await App.AgentApi.CreateOrderAsync((items, string.IsNullOrEmpty(promo) ? null : promo));
+            if (ok)
+            {
+                NotificationService.ShowInfo(Localizer.L("shop.orderAccepted"), Localizer.L("shop.orderAcceptedBody"));
+                // The cart and promo are cleared only on success, so a failed order can be retried as
+                // is.
+                _cart.Clear();
+                if (PromoInput != null) PromoInput.Text = "";
+                RefreshCart();
+            }
+            else
+                NotificationService.ShowError(Localizer.L("common.error"),
+                    string.IsNullOrEmpty(orderId) ? Localizer.L("shop.orderFailedBody") : orderId!);
         }
-        else
-            NotificationService.ShowError(Localizer.L("common.error"),
-                string.IsNullOrEmpty(orderId) ? Localizer.L("shop.orderFailedBody") : orderId!);
+        finally
+        {
+            _checkingOut = false;
+        }
     }
 
     private void RefreshCart()
