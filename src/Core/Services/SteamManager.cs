@@ -543,8 +543,9 @@ public sealed class SteamManager
 
     internal static bool IsUnderRoot(string path, string root)
     {
-        // This is a plain case-insensitive prefix test. An empty or null root never matches.
-        return !string.IsNullOrEmpty(root) && path.StartsWith(root, StringComparison.OrdinalIgnoreCase);
+        // A case-insensitive prefix test on whole folders, so "C:\Users\Bob2" is not under
+        // "C:\Users\Bob". An empty or null root never matches.
+        return !string.IsNullOrEmpty(root) && (path.TrimEnd('\\') + '\\').StartsWith(root.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Steam main folder: the HKCU SteamPath, else the two conventional locations.</summary>
