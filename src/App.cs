@@ -63,7 +63,7 @@ namespace mimeNo
                     _dispatcher?.TryEnqueue(() => MainWindow = new SetupWindow());
                     return;
                 }
-                // RL-051-10: AgentKey is the killswitch — reject instead of running unverified.
+                // AgentKey is the killswitch — reject instead of running unverified.
                 rejectReason = Localizer.L("app.unauthorized");
             }
             catch (Exception ex)
@@ -122,7 +122,7 @@ namespace mimeNo
         }
 
         /// <summary>
-        /// RL-067 self-service: the customer authenticated locally on the launcher.
+        /// The customer authenticated locally on the launcher.
         /// Resolve their identity, engage an already active session of theirs, gate on a zero
         /// balance, then offer their packages (or start open play when they have none).
         /// </summary>
@@ -133,7 +133,7 @@ namespace mimeNo
             try
             {
                 // Identity first, off the UI thread. Runs on the login generation + cancel
-                // fence (RL-220): a logout or a newer login aborts this flow.
+                // fence: a logout or a newer login aborts this flow.
                 var (gen, ct) = CustomerProfileStore.BeginLogin();
                 var (identity, profile) = await CustomerProfileStore.RefreshIdentityAsync(gen, ct);
                 customerId = profile?.Id;
@@ -148,7 +148,7 @@ namespace mimeNo
                 // Full identity loads in the background, generation-gated.
                 CustomerProfileStore.RefreshFullInBackgroundAsync(gen, customerId, ct);
 
-                // RL-223: billing status BEFORE packages. A transient error gets up to two
+                // Billing status BEFORE packages. A transient error gets up to two
                 // more reads (1 s, then 2 s apart).
                 var billingSw = Stopwatch.StartNew();
                 var bres = await AgentApi.GetCurrentBillingResultAsync();

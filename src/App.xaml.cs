@@ -274,7 +274,7 @@ public partial class App : Application
         Hotkeys.PickGamesFolder += () => _dispatcher?.TryEnqueue(async () => await OpenGamesFolderPickerAsync());
         Hotkeys.ForceLock    += () => _dispatcher?.TryEnqueue(() => ShowLockScreen(Localizer.L("app.lockedHotkey")));
         Hotkeys.ToggleOverlay += () =>
-            AgentLogger.Debug("Ctrl+Shift+I: in-game overlay is not implemented (see docs/InGameOverlay-Backend-Task.md).");
+            AgentLogger.Debug("Ctrl+Shift+I: in-game overlay is not implemented.");
         // Always prompt; the modal needs a confirm click.
         Hotkeys.StopAgent += () => _dispatcher?.TryEnqueue(async () =>
             await ShowStopAgentDialogAsync());

@@ -9,7 +9,7 @@ namespace mimeNo.Core.Services
 {
     /// <summary>
     /// Local queue of game sessions awaiting server delivery —
-    /// the agent-push ingest path (GAME-SESSION-INGEST.md). Keyed by the
+    /// the agent-push ingest path. Keyed by the
     /// agent-minted clientSessionUuid, so enqueue is an upsert and a
     /// replayed record can never duplicate. Past the row cap the oldest
     /// rows are dropped.

@@ -6,7 +6,7 @@ using mimeNo.Core.Models;
 namespace mimeNo.Core.Services;
 
 /// <summary>
-/// Stage B — mirror a game from the staff PC's network share onto this PC so the
+/// Mirror a game from the staff PC's network share onto this PC so the
 /// game engine does LOCAL reads (no network during play). Copies the files the
 /// manifest lists (or the whole source when it lists none) and reports READY once
 /// the target is a faithful local mirror.

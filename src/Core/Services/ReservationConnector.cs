@@ -85,11 +85,11 @@ public sealed class ReservationConnector : IAsyncDisposable
     /// <summary>Socket connectivity changed — drives the NO SIGNAL offline UI.</summary>
     public event Action<bool>?                     ConnectivityChanged;
     /// <summary>
-    /// Phase 2A launch — POS tapped LAUNCH. The app layer drives the launch flow.
+    /// Launch — POS tapped LAUNCH. The app layer drives the launch flow.
     /// </summary>
     public event Action<LaunchGamePayload>?        LaunchGameRequested;
 
-    // G4 (Tier 4) — library + install operations, all initiated by the web-panel
+    // Library + install operations, all initiated by the web-panel
     // or POS through the backend.
     public event Action<SyncGamePayload>?          SyncGameRequested;
     public event Action<CancelGameSyncPayload>?    CancelGameSyncRequested;
@@ -648,7 +648,7 @@ public sealed class ReservationConnector : IAsyncDisposable
             await Task.CompletedTask;
         });
 
-        // Phase 2A launch — the handler only validates the payload and delegates
+        // Launch — the handler only validates the payload and delegates
         // to the app layer.
         socket.On("LaunchGame", async (response) =>
         {
@@ -669,7 +669,7 @@ public sealed class ReservationConnector : IAsyncDisposable
             await Task.CompletedTask;
         });
 
-        // G4 Tier 4 — library + install controls.
+        // Library + install controls.
 
         // The cashier's Sync Now / Sync Full Reinstall button (or the web
         // console's equivalent).

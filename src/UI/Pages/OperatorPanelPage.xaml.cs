@@ -154,7 +154,7 @@ namespace mimeNo.UI.Pages
         }
 
         /// <summary>
-        /// Wstrzykuje zapisane statystyki stanowiska (PR-12c) do siatki edycyjnej —
+        /// Wstrzykuje zapisane statystyki stanowiska do siatki edycyjnej —
         /// pusta siatka dla tenantów / pcs / lokalizacji bez skonfigurowanego widgetu.
         /// </summary>
         private void PopulateLoginStats()

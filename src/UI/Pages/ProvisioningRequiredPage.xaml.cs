@@ -14,7 +14,7 @@ namespace mimeNo.UI.Pages;
 
 /// <summary>
 /// Startup page shown when <c>AgentKey</c> is missing or invalid. HARD BLOCK: no Dashboard boot
-/// must proceed until GetAuthToken succeeds (SPEC 3.6 final).
+/// must proceed until GetAuthToken succeeds.
 /// </summary>
 public sealed partial class ProvisioningRequiredPage : Page
 {
@@ -25,7 +25,7 @@ public sealed partial class ProvisioningRequiredPage : Page
     private static readonly Regex GuidPattern = new(
         @"^[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}$");
 
-    // Initial-enrollment countdown (SPEC 3.6 final). Cancelled when the page
+    // Initial-enrollment countdown. Cancelled when the page
     // navigates away (OnNavigatedFrom).
     private CancellationTokenSource? _enrollCts;
 
@@ -66,7 +66,7 @@ public sealed partial class ProvisioningRequiredPage : Page
         base.OnNavigatedFrom(e);
     }
 
-    // SPEC 3.6 final — initial-enrollment block: the non-dismissible header +
+    // Initial-enrollment block: the non-dismissible header +
     // spinner with a status-text countdown.
     private void EnterEnrollMode()
     {

@@ -55,7 +55,7 @@ namespace mimeNo.UI.Pages
                 InitDockSystem();
                 AttachNavHover();
                 ApplyUserChip();
-                // DASH-RESPONSIVE-SWEEP 3A: dock segments respond to shell width.
+                // Dock segments respond to shell width.
                 SizeChanged -= OnShellSizeChanged;
                 SizeChanged += OnShellSizeChanged;
                 // The current width is applied once here because SizeChanged may not fire again
@@ -91,7 +91,7 @@ namespace mimeNo.UI.Pages
         public void NavigateScreen(string key) => SelectScreen(key);
 
         /// <summary>
-        /// Order state changed for the open session → if the WT-3 orders page is
+        /// Order state changed for the open session → if the orders page is
         /// the page currently hosted in the shell, make it refresh from the server
         /// (its multi-order model re-renders Active/Ready/History).
         /// </summary>
@@ -117,16 +117,16 @@ namespace mimeNo.UI.Pages
         void OnLogoutPressed(object sender, PointerRoutedEventArgs e) =>
             App.LogoutToLogin();
 
-        // LB §10: terminal sign-out from the dock quick action.
+        // Terminal sign-out from the dock quick action.
         void OnEndSession(object sender, RoutedEventArgs e) =>
             App.LogoutToLogin();
 
         bool _lockConfirmOpen;
-        // CID 9.5 (V): only the most recent dock-lock confirmation may proceed.
+        // Only the most recent dock-lock confirmation may proceed.
         CancellationTokenSource? _lockConfirmCts;
 
         /// <summary>
-        /// UNIX-APP-PM-PARITY P5: the dock Lock was a session-private page (no PIN, no policy —
+        /// The dock Lock was a session-private page (no PIN, no policy —
         /// any player could "lock" the station without ever ending billing). A lock must not be a
         /// convenient way to avoid sign-out: reuse the existing shell confirm dialog and, on
         /// confirm, sign out through the SAME LogoutToLogin path as every other sign-out.
@@ -137,7 +137,7 @@ namespace mimeNo.UI.Pages
             // a press when the page has no XamlRoot to host a dialog.
             if (_lockConfirmOpen || XamlRoot == null) return;
             _lockConfirmOpen = true;
-            // CID 9.5 (V): at most ONE confirmation is live (_lockConfirmOpen gate) and _lockConfirmCts always
+            // At most ONE confirmation is live (_lockConfirmOpen gate) and _lockConfirmCts always
             // points at that one while it runs; its `finally` clears the back-reference only if still pointing
             // at itself, so a stale callback can never clear the reference of a newer operation.
             var cts = new CancellationTokenSource();
@@ -145,7 +145,7 @@ namespace mimeNo.UI.Pages
             // _lockConfirmCts points at it while it runs. The Unloaded handler cancels it through
             // this reference.
             _lockConfirmCts = cts;
-            // #D4: bind the sign-out to the exact session visible when the dialog opens.
+            // Bind the sign-out to the exact session visible when the dialog opens.
             string? sessionAtOpen = App.LatestBilling?.SessionId;
             try
             {
@@ -156,7 +156,7 @@ namespace mimeNo.UI.Pages
                     Localizer.L("shell.lockLogoutOk"),
                     danger: true,
                     dismiss: cts.Token);
-                // #D4 / CID / DO0-DASH-44: the pure DockSignOutGuard may sign out only when the
+                // The pure DockSignOutGuard may sign out only when the
                 // confirmed dialog is NOT cancelled + still the newest confirmation + this page is
                 // the one the player saw + the player actually confirmed, and the live session is
                 // still the one visible at open — otherwise a dialog left open across a session
@@ -247,7 +247,7 @@ namespace mimeNo.UI.Pages
                 bool any = false;
                 int unread = 0;
 
-                // 1) LB-идентифицированные уведомления (CUS-14, JWT — billing.local)
+                // 1) LB-идентифицированные уведомления (JWT — billing.local)
                 try
                 {
                     var ln = await App.CustomerService.GetNotificationsAsync(unreadOnly: false, limit: 20);
@@ -367,7 +367,7 @@ namespace mimeNo.UI.Pages
             if (sender is UIElement u) u.Opacity = 1.0;
         }
 
-        // DASH-DOCK-GROUP-3 polish D: tray icons open the audio modals — no shutdown/power-off
+        // Tray icons open the audio modals — no shutdown/power-off
         // from the kiosk. Settings icon → operator panel (peek) instead of power controls.
         async void OnTrayHeadphones(object sender, PointerRoutedEventArgs e)
             => await ShowAudioModalAsync(false);
@@ -412,7 +412,7 @@ namespace mimeNo.UI.Pages
         }
 
         /// <summary>
-        /// P2-6 (DASH-DOCK-GROUP-3 D): a timeout/cancel may ABANDON the awaited task
+        /// A timeout/cancel may ABANDON the awaited task
         /// (e.g. the default-capture SetDefaultDevice) — it must never surface as an
         /// unobserved task exception at a GC finalizer. Handlers re-register later.
         /// </summary>
@@ -469,7 +469,7 @@ namespace mimeNo.UI.Pages
                 // read gets whatever remains after the dialog body is built. A read that misses
                 // the deadline falls back to its default.
                 var audioBudget = Task.Delay(TimeSpan.FromSeconds(3)); // one shared budget for all initial reads
-                // PW-DEVICE-LIST-REFRESH: START awaits — without them a slow
+                // START awaits — without them a slow
                 // WarmDeviceAsync stalls the whole modal behind the global
                 // COM gate and traffic/music never appear (load-control).
                 var devicesTask = isMic ? DockSystem.ListInputsAsync() : DockSystem.ListOutputsAsync();
@@ -535,7 +535,7 @@ namespace mimeNo.UI.Pages
                     if (isMic) { DockSystem.SetMicVolume(v); App.CustomerSettings.SaveMicVolume(v); }
                     else       { DockSystem.SetOutputVolume(v); App.CustomerSettings.SaveVolume(v); }
                 };
-                // DASH-DOCK-GROUP-3 A8: name the role explicitly — а bare speaker/mic
+                // Name the role explicitly — а bare speaker/mic
                 // glyph next to a bare percent read as ambiguous.
                 var ctlGrid = new WinGrid();
                 ctlGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -633,7 +633,7 @@ namespace mimeNo.UI.Pages
                     }
                 }
 
-                // close — DASH-DOCK-GROUP-3 C1 (A26): inside the panel, secondary token fill.
+                // close — inside the panel, secondary token fill.
                 var closeBtn = new Button
                 {
                     Content = Localizer.L("common.close"), Height = 46, CornerRadius = new CornerRadius(13),
@@ -653,7 +653,7 @@ namespace mimeNo.UI.Pages
             catch (Exception ex) { AgentLogger.Warn("Audio modal failed: " + ex.Message); }
         }
 
-        // PW-DEVICE-LIST-REFRESH: rebuilds the device list in place. Updates
+        // Rebuilds the device list in place. Updates
         // IsDefault on click (no close/reopen) and Bluetooth/AirPods devices
         // that appear later show up without reopening the modal.
         async Task BuildDeviceListAsync(StackPanel devList, bool isMic, Task<List<AudioDevice>>? prefetched = null, Task? audioBudget = null)
@@ -698,7 +698,7 @@ namespace mimeNo.UI.Pages
                 var devName = d.Name;
                 row.PointerPressed += async (_, _) =>
                 {
-                    // P2-6: bounded — a hung default switch must not freeze the modal.
+                    // Bounded — a hung default switch must not freeze the modal.
                     try { await DockSystem.SetDefaultDeviceAsync(id).WaitAsync(TimeSpan.FromSeconds(3)); }
                     catch (Exception rex) { AgentLogger.Debug("SetDefaultDevice timed out/failed: " + rex.Message); }
                     // Only output devices are saved, by name. Mic device choices are not stored.
@@ -891,7 +891,7 @@ namespace mimeNo.UI.Pages
         static readonly SolidColorBrush CloseIdleBrush  = new(Color.FromArgb(230, 232, 56, 74));   // #E8384A
         static readonly SolidColorBrush CloseHoverBrush = new(Color.FromArgb(255, 255, 77, 94));   // #FF4D5E
 
-        // DASH-DOCK-GROUP-3: running-app taskbar — clickable tiles (bring to front) with icon + close.
+        // Running-app taskbar — clickable tiles (bring to front) with icon + close.
         async Task<FrameworkElement> BuildAppTileAsync(RunningApp app)
         {
             var tile = new WinGrid { Width = 52, Height = 52 };
@@ -904,7 +904,7 @@ namespace mimeNo.UI.Pages
                 BorderBrush = TileBorderBrush, BorderThickness = new Thickness(1),
             };
             int pid = app.ProcessId;
-            // Tile click: RESTORE если свёрнуто (LB-P1) или синий flash если на виду —
+            // Tile click: RESTORE если свёрнуто или синий flash если на виду —
             // ActivateApp определяет сам. Runs off the UI thread.
             border.PointerPressed += (_, _) => _ = Task.Run(async () =>
             {
@@ -986,10 +986,10 @@ namespace mimeNo.UI.Pages
             int v = (int)e.NewValue;
             VolumeText.Text = $"{v}%";
             DockSystem.SetVolume(v);
-            App.CustomerSettings.SaveVolume(v);   // persist per-player (CUS-13 login → restore)
+            App.CustomerSettings.SaveVolume(v);   // persist per-player (login → restore)
         }
 
-        // PW-DEVICE-LIST-REFRESH #6: keep the dock slider in sync when
+        // Keep the dock slider in sync when
         // volume changes externally (taskbar, general volume control,
         // another app). Marshaled to the dispatcher.
         void OnSystemVolumeChanged(int vol, bool muted)
@@ -1024,7 +1024,7 @@ namespace mimeNo.UI.Pages
         bool _audioModalOpen;
         DispatcherTimer? _dockClock;
         DispatcherTimer? _appsTimer;
-        int _appsBusy; // P2-7: refresh gate, taken with Interlocked
+        int _appsBusy; // refresh gate, taken with Interlocked
         string? _appsSignature;
 
         void StartDockClock()
@@ -1063,7 +1063,7 @@ namespace mimeNo.UI.Pages
             ApplyDockDensity(e.NewSize.Width);
 
         /// <summary>
-        /// DASH-RESPONSIVE-SWEEP 3A: under a compressed (Snap Layout) width the right
+        /// Under a compressed (Snap Layout) width the right
         /// status segment drops its Volume/Screen controls — they stay reachable in the
         /// audio modal and the CC brightness sheet; restored when wide (restore-owner
         /// rule: the kiosk default density comes back the moment there is room).
@@ -1168,7 +1168,7 @@ namespace mimeNo.UI.Pages
                     // give index 1. Any other value gives Russian.
                     _lang = lang.ToLowerInvariant() switch { "uz" => 1, "en" => 2, _ => 0 };
                     ApplyLangPills();
-                    Localizer.SetLanguage(lang);   // UA-NAV-02: apply server-profile language at once
+                    Localizer.SetLanguage(lang);   // apply server-profile language at once
                     ApplyTitle();
                     _ = LoadAnnouncementsAsync();   // re-pull announcements in the new language
                 }
@@ -1204,7 +1204,7 @@ namespace mimeNo.UI.Pages
             }
             catch (Exception ex)
             {
-                _appsSignature = null;   // transient failure must not pin a stale signature (P0-6)
+                _appsSignature = null;   // transient failure must not pin a stale signature
                 AgentLogger.Warn("Dock apps refresh: " + ex.Message);
             }
             finally { Interlocked.Exchange(ref _appsBusy, 0); }
@@ -1219,8 +1219,8 @@ namespace mimeNo.UI.Pages
                 ApplyLangPills();
                 Localizer.SetLanguage(t);
                 ApplyTitle();
-                _ = LoadAnnouncementsAsync();   // UA-NAV-02: notifications follow the chosen language
-                App.CustomerSettings.SaveLanguage(t);   // persist per-player (CUS-13)
+                _ = LoadAnnouncementsAsync();   // notifications follow the chosen language
+                App.CustomerSettings.SaveLanguage(t);   // persist per-player
             }
         }
 
@@ -1240,7 +1240,7 @@ namespace mimeNo.UI.Pages
 
         // Nav hover: a faint fill; inactive items also lift their icon to white.
         static readonly SolidColorBrush NavHoverBg = new(Color.FromArgb(0x24, 0xFF, 0xFF, 0xFF));
-        static readonly SolidColorBrush NavClearBg = new(Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF)); // transparent — no chip (A26)
+        static readonly SolidColorBrush NavClearBg = new(Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF)); // transparent — no chip
         static readonly Windows.UI.Color HoverColor = Windows.UI.Color.FromArgb(0xFF, 0xFF, 0xFF, 0xFF);
 
         void OnNavEnter(object sender, PointerRoutedEventArgs e)
