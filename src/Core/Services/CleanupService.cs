@@ -182,8 +182,8 @@ public sealed class CleanupService
         // Whole megabytes, truncated. Under 1 MB logs as 0.
         if (leftovers > 0) AgentLogger.Info($"Session-end cleanup: reclaimed {leftovers / (1024 * 1024)} MB of GPU driver installer leftovers.");
 
-        int threshold;
-        try { threshold = App.ConfigManager.Current.LowDiskShaderCacheGb; } catch { threshold = 20; }
+        long threshold;
+        try { threshold = App.ConfigManager.Current.LowDiskShaderCacheGb; } catch { threshold = CacheCleanupPlan.DefaultLowDiskThresholdGb; }
         long free = -1;
         // Stays -1 when the drive cannot be queried. The "kept" message is then not logged.
         try { free = new DriveInfo(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? "C:\\").AvailableFreeSpace; }

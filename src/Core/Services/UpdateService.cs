@@ -366,21 +366,21 @@ public sealed class UpdateService : IDisposable
                 AgentLogger.Warn($"Release v{remote.ToString(3)} was already applied but the agent is still " +
                                  $"v{CurrentVersion.ToString(3)}. Skipping to avoid an update loop — re-publish a release " +
                                  "whose version matches its build, or clear this station's target.");
-                SetStatus(UpdatePhase.Failed, remote, "poisoned_release");
+                SetStatus(UpdatePhase.Failed, remote, UpdateFailureReason.PoisonedRelease);
                 return;
             }
 
             if (string.IsNullOrWhiteSpace(latest.Url))
             {
                 AgentLogger.Warn("Update has no download URL — skipping.");
-                SetStatus(UpdatePhase.Failed, remote, "download_failed");
+                SetStatus(UpdatePhase.Failed, remote, UpdateFailureReason.DownloadFailed);
                 return;
             }
             // Transport policy gate — runs BEFORE any byte is fetched.
             if (!IsBundleUrlAllowed(latest.Url, out var urlReason))
             {
                 AgentLogger.Error($"Update bundle URL rejected by transport policy ({urlReason}): {latest.Url}");
-                SetStatus(UpdatePhase.Failed, remote, "download_failed");
+                SetStatus(UpdatePhase.Failed, remote, UpdateFailureReason.DownloadFailed);
                 return;
             }
 
@@ -391,7 +391,7 @@ public sealed class UpdateService : IDisposable
             var (stagedDir, failure) = await EnsureStagedAsync(latest, remote, ct);
             if (stagedDir is null)
             {
-                SetStatus(UpdatePhase.Failed, remote, failure ?? "download_failed");
+                SetStatus(UpdatePhase.Failed, remote, failure ?? UpdateFailureReason.DownloadFailed);
                 return;
             }
 
@@ -405,7 +405,7 @@ public sealed class UpdateService : IDisposable
         catch (Exception ex)
         {
             AgentLogger.Debug("Update check failed: " + ex.Message);
-            SetStatus(UpdatePhase.Failed, detail: "download_failed");
+            SetStatus(UpdatePhase.Failed, detail: UpdateFailureReason.DownloadFailed);
             throw;
         }
         finally
@@ -549,7 +549,7 @@ public sealed class UpdateService : IDisposable
         if (string.IsNullOrWhiteSpace(ReleaseTrust.PublicKey) && !ReleaseTrust.LegacyUnsignedUpdates)
         {
             AgentLogger.Error("Release signing public key is missing — refusing update.");
-            return (null, "signature_invalid");
+            return (null, UpdateFailureReason.SignatureInvalid);
         }
 
         Directory.CreateDirectory(DownloadDir);
@@ -557,10 +557,10 @@ public sealed class UpdateService : IDisposable
         if (!HasFreeSpace(UpdateRoot, 600L * 1024 * 1024))
         {
             AgentLogger.Warn("Update aborted — under 600 MB free for staging.");
-            return (null, "download_failed");
+            return (null, UpdateFailureReason.DownloadFailed);
         }
         if (!await DownloadWithRetryAsync(latest.Url, zipPath, ct))
-            return (null, "download_failed");
+            return (null, UpdateFailureReason.DownloadFailed);
 
         var digest = await ComputeSha256BytesAsync(zipPath, ct);
         if (string.IsNullOrWhiteSpace(latest.Sha256))
@@ -570,7 +570,7 @@ public sealed class UpdateService : IDisposable
                 AgentLogger.Error("Update has no SHA-256 and a checksum is required — refusing to apply. " +
                                   "A real release always carries a hash; a missing one indicates a tampered version response.");
                 TryDelete(zipPath);
-                return (null, "hash_mismatch");
+                return (null, UpdateFailureReason.HashMismatch);
             }
             AgentLogger.Warn("Update has no SHA-256 — applying unverified (RequireBundleChecksum is OFF).");
         }
@@ -581,7 +581,7 @@ public sealed class UpdateService : IDisposable
             {
                 AgentLogger.Error($"Update SHA-256 mismatch (expected {latest.Sha256}, got {actual}) — aborting.");
                 TryDelete(zipPath);
-                return (null, "hash_mismatch");
+                return (null, UpdateFailureReason.HashMismatch);
             }
             AgentLogger.Info("Update bundle SHA-256 verified.");
         }
@@ -589,7 +589,7 @@ public sealed class UpdateService : IDisposable
         if (!VerifyBundleSignature(digest, latest))
         {
             TryDelete(zipPath);
-            return (null, "signature_invalid");
+            return (null, UpdateFailureReason.SignatureInvalid);
         }
 
         try
@@ -601,7 +601,7 @@ public sealed class UpdateService : IDisposable
         catch (Exception ex)
         {
             AgentLogger.Error("Update extract failed", ex);
-            return (null, "apply_failed");
+            return (null, UpdateFailureReason.ApplyFailed);
         }
         finally
         {
@@ -611,7 +611,7 @@ public sealed class UpdateService : IDisposable
         if (!File.Exists(Path.Combine(stagedDir, ExeName)))
         {
             AgentLogger.Error("Staged bundle missing " + ExeName + " — refusing to apply.");
-            return (null, "apply_failed");
+            return (null, UpdateFailureReason.ApplyFailed);
         }
 
         // The bundle must really be the release the manifest announced.
@@ -622,7 +622,7 @@ public sealed class UpdateService : IDisposable
         if (bundleVersion is null || bundleVersion.ToString(3) != remote.ToString(3))
         {
             AgentLogger.Error("Signed bundle version does not match release metadata — refusing update.");
-            return (null, "apply_failed");
+            return (null, UpdateFailureReason.ApplyFailed);
         }
 
         return (stagedDir, null);
@@ -788,7 +788,7 @@ public sealed class UpdateService : IDisposable
         {
             AgentLogger.Error("LaunchApplier failed", ex);
             if (_pendingVersion is not null) UnmarkAttempted(_pendingVersion);
-            SetStatus(UpdatePhase.Failed, _pendingVersion, "apply_failed");
+            SetStatus(UpdatePhase.Failed, _pendingVersion, UpdateFailureReason.ApplyFailed);
         }
     }
 
@@ -892,7 +892,7 @@ public sealed class UpdateService : IDisposable
         {
             AgentLogger.Error("Applier: new build did not stay up — rolling back.");
             RestoreBackup(BackupDir, target);
-            WriteApplyFailure("health_check_failed", CurrentVersion.ToString(3));
+            WriteApplyFailure(UpdateFailureReason.HealthCheckFailed, CurrentVersion.ToString(3));
             StartDetached(relaunch, target);
             return 5;
         }
