@@ -131,11 +131,11 @@ public partial class App : Application
 
     private void WireReservationEvents()
     {
-        ReservationConnector.ReservationShow += OnPredictionCommand;
-        ReservationConnector.ReservationUpdated += OnPredictionUpdate;
-        ReservationConnector.ReservationCancelled += OnPredictionCancel;
-        ReservationConnector.Unlocked += OnLockScreenCommandAsync;
-        ReservationConnector.Locked += OnLockScreenUpdateAsync;
+        ReservationConnector.ReservationShow += OnReservationShowSignal;
+        ReservationConnector.ReservationUpdated += OnReservationUpdatedSignal;
+        ReservationConnector.ReservationCancelled += OnReservationCancelSignal;
+        ReservationConnector.Unlocked += OnUnlockedSignalAsync;
+        ReservationConnector.Locked += OnLockedSignalAsync;
         ReservationConnector.Locked += OnLockBillingStop;
         ReservationConnector.ConnectivityChanged += OnConnectivityChanged;
         ReservationConnector.Reconciled += (stat, active) => { if (stat != null) OnReconciledSignal(stat, active); };
@@ -154,7 +154,7 @@ public partial class App : Application
             return Task.CompletedTask;
         };
         BillingPoller.Updated += OnLiveBillingCore;
-        BillingPoller.Cleared += OnLockoutBillingSync;
+        BillingPoller.Cleared += OnBillingCleared;
         BillingPoller.SessionEndedDetected += OnSessionEndedFromServer;
         // A session counts as active exactly when billing data is present.
         GameLauncher.ActiveSessionCheck = () => LatestBilling is not null;
@@ -397,8 +397,7 @@ public partial class App : Application
         // used.
         var mins = p.RemainingMinutes ?? 0;
         var head = mins <= 1 ? Localizer.L("app.lowBalanceNow") : string.Format(Localizer.L("app.lowBalanceMin"), mins);
-        var body = Localizer.L("app.lowBalanceBody");
-        NotificationService.ShowWarning(head, body);
+        NotificationService.ShowWarning(head, Localizer.L("app.lowBalanceBody"));
         EnsureHud().SetRemaining(mins);
         var toastHead = mins <= 1 ? Localizer.L("toast.lowBalanceNow") : string.Format(Localizer.L("toast.lowBalanceMin"), mins);
         (_gameToast ??= new UI.GameToastWindow()).Show("", toastHead, Localizer.L("app.lowBalanceBody"), 6, ToastAccent(mins));
@@ -446,8 +445,7 @@ public partial class App : Application
         {
             // Tracked games are killed before logout. A failure here is logged and logout still
             // happens.
-            var killed = GameTracker.RunningGamesForKill();
-            foreach (var (pid, _) in killed) TryKillProcess(pid);
+            foreach (var (pid, _) in GameTracker.RunningGamesForKill()) TryKillProcess(pid);
         }
         catch (Exception ex) { AgentLogger.Debug($"finish: kill games: {ex.Message}"); }
         LogoutToLogin();

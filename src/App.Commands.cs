@@ -511,8 +511,7 @@ public partial class App : Application, IXamlMetadataProvider
         }
         else if (billing.Tariff?.PackageDuration is > 0 and var durMin)
         {
-            var bType = billing.Tariff?.BillingType ?? billing.BillingType;
-            if (string.Equals(bType, "PACKAGE", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(billing.Tariff?.BillingType ?? billing.BillingType, "PACKAGE", StringComparison.OrdinalIgnoreCase))
             {
                 var elapsed = serverNow - UtcTime.AsUtc(billing.StartedAt);
                 var activeMs = (long)elapsed.TotalMilliseconds - billing.PausedMs;

@@ -322,24 +322,24 @@ public partial class App : Application
     /// <summary>
     /// These handlers drop the signal when no dispatcher exists yet.
     /// </summary>
-    private void OnPredictionCommand(ReservationCommand cmd)
+    private void OnReservationShowSignal(ReservationCommand cmd)
         => _dispatcher?.TryEnqueue(() => OnReservationShow(cmd));
 
-    private void OnPredictionUpdate(ReservationUpdate u)
+    private void OnReservationUpdatedSignal(ReservationUpdate u)
     {
         _dispatcher?.TryEnqueue(() =>
             GetLockScreen()?.UpdateReservationTimes(u.StartTime, u.EndTime));
     }
 
-    private void OnPredictionCancel(ReservationCancel c)
+    private void OnReservationCancelSignal(ReservationCancel c)
         => _dispatcher?.TryEnqueue(() => OnReservationCancelled(c));
 
-    private async Task OnLockScreenCommandAsync(UnlockPayload p) =>
+    private async Task OnUnlockedSignalAsync(UnlockPayload p) =>
         await DispatchNavigationCommandAsync(
             () => OnUnlocked(p),
             () => p.PreOrder == true && (GameLauncher.HasStartableGame || GameLauncher.HasResumableGame));
 
-    private Task OnLockScreenUpdateAsync(LockPayload payload) =>
+    private Task OnLockedSignalAsync(LockPayload payload) =>
         DispatchNavigationCommandAsync(() => OnLocked(payload),
             () => _mainWindow?.AppFrame.Content is LockScreen
                   || _mainWindow?.AppFrame.Content is LoginPage
@@ -415,7 +415,7 @@ public partial class App : Application
         });
     }
 
-    private void OnLockoutBillingSync()
+    private void OnBillingCleared()
     {
         _dispatcher?.TryEnqueue(() =>
         {

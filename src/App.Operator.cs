@@ -30,8 +30,7 @@ namespace mimeNo
         private void StartTopUpWait(string customerId)
         {
             _topUpWaitCts?.Cancel();
-            var cts = _topUpWaitCts = new CancellationTokenSource();
-            var token = cts.Token;
+            var token = (_topUpWaitCts = new CancellationTokenSource()).Token;
             _ = Task.Run(async () =>
             {
                 try
@@ -510,8 +509,7 @@ namespace mimeNo
             {
                 var wipe = Cleanup.RunAsync();
                 // Waits at most 6 s. On timeout the wipe keeps running and the caller moves on.
-                var done = await Task.WhenAny(wipe, Task.Delay(TimeSpan.FromSeconds(6)));
-                if (done != wipe) AgentLogger.Warn("cleanup on " + reason + " exceeded 6s — continuing (finishes in background).");
+                if (await Task.WhenAny(wipe, Task.Delay(TimeSpan.FromSeconds(6))) != wipe) AgentLogger.Warn("cleanup on " + reason + " exceeded 6s — continuing (finishes in background).");
             }
             catch (Exception ex) { AgentLogger.Warn("cleanup on " + reason + " failed: " + ex.Message); }
         }

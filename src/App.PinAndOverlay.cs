@@ -69,9 +69,9 @@ namespace mimeNo
             var pinBox = new PasswordBox
             {
                 PlaceholderText = "Admin PIN",
-                Background = (Microsoft.UI.Xaml.Media.Brush)ColorOf("#16FFFFFF"),
-                Foreground = (Microsoft.UI.Xaml.Media.Brush)ColorOf("#FFFFFF"),
-                BorderBrush = (Microsoft.UI.Xaml.Media.Brush)ColorOf("#20FFFFFF"),
+                Background = ColorOf("#16FFFFFF"),
+                Foreground = ColorOf("#FFFFFF"),
+                BorderBrush = ColorOf("#20FFFFFF"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(13),
                 Padding = new Thickness(14, 12, 14, 12),
@@ -89,7 +89,7 @@ namespace mimeNo
             {
                 XamlRoot = xamlRoot,
                 RequestedTheme = ElementTheme.Dark,
-                Background = (Microsoft.UI.Xaml.Media.Brush)ColorOf("#14171B"),
+                Background = ColorOf("#14171B"),
                 CornerRadius = new CornerRadius(22)
             };
             var next = new Button
@@ -98,7 +98,7 @@ namespace mimeNo
                 Height = 48,
                 CornerRadius = new CornerRadius(13),
                 Background = (Microsoft.UI.Xaml.Media.Brush)Resources["BrandRedGradient"],
-                Foreground = (Microsoft.UI.Xaml.Media.Brush)ColorOf("#0A0A0C"),
+                Foreground = ColorOf("#0A0A0C"),
                 BorderThickness = new Thickness(0),
                 FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
                 FontSize = 15,
@@ -109,10 +109,10 @@ namespace mimeNo
                 Content = Localizer.L("common.cancel"),
                 Height = 48,
                 CornerRadius = new CornerRadius(13),
-                Background = (Microsoft.UI.Xaml.Media.Brush)ColorOf("#0FFFFFFF"),
-                BorderBrush = (Microsoft.UI.Xaml.Media.Brush)ColorOf("#1FFFFFFF"),
+                Background = ColorOf("#0FFFFFFF"),
+                BorderBrush = ColorOf("#1FFFFFFF"),
                 BorderThickness = new Thickness(1),
-                Foreground = (Microsoft.UI.Xaml.Media.Brush)ColorOf("#D8FFFFFF"),
+                Foreground = ColorOf("#D8FFFFFF"),
                 FontSize = 15,
                 HorizontalAlignment = HorizontalAlignment.Stretch
             };
@@ -140,10 +140,10 @@ namespace mimeNo
 
             const string IconError = "\uE72E";
             var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 13 };
-            var iconBadge = new Border { Width = 44, Height = 44, CornerRadius = new CornerRadius(13), Background = (Microsoft.UI.Xaml.Media.Brush)ColorOf("#24FF3B3B") };
-            iconBadge.Child = new FontIcon { Glyph = IconError, FontSize = 19, Foreground = (Microsoft.UI.Xaml.Media.Brush)ColorOf("#FF3B3B") };
+            var iconBadge = new Border { Width = 44, Height = 44, CornerRadius = new CornerRadius(13), Background = ColorOf("#24FF3B3B") };
+            iconBadge.Child = new FontIcon { Glyph = IconError, FontSize = 19, Foreground = ColorOf("#FF3B3B") };
             header.Children.Add(iconBadge);
-            header.Children.Add(new TextBlock { Text = title, FontFamily = (Microsoft.UI.Xaml.Media.FontFamily)Resources["HeadingFont"], FontWeight = Microsoft.UI.Text.FontWeights.Bold, FontSize = 18, MaxWidth = 270, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, Foreground = (Microsoft.UI.Xaml.Media.Brush)ColorOf("#FFFFFF") });
+            header.Children.Add(new TextBlock { Text = title, FontFamily = (Microsoft.UI.Xaml.Media.FontFamily)Resources["HeadingFont"], FontWeight = Microsoft.UI.Text.FontWeights.Bold, FontSize = 18, MaxWidth = 270, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, Foreground = ColorOf("#FFFFFF") });
             var actions = new Grid { ColumnSpacing = 12 };
             actions.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             actions.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -231,9 +231,8 @@ namespace mimeNo
         {
             try
             {
-                var cfg = await AgentApi.GetOverlayConfigAsync();
                 // A null reply keeps the previous config.
-                _overlayConfig = cfg ?? _overlayConfig;
+                _overlayConfig = await AgentApi.GetOverlayConfigAsync() ?? _overlayConfig;
                 _dispatcher?.TryEnqueue(DispatcherQueuePriority.Normal, ApplyOverlayToShell);
             }
             catch (Exception ex)

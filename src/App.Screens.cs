@@ -24,7 +24,7 @@ public partial class App : Application
     {
         // Statuses are matched case-sensitively. Any other value shows no toast but still
         // refreshes the orders view below.
-        var status = p.EffectiveStatus switch
+        var titleKey = p.EffectiveStatus switch
         {
             "PREPARING" => "order.preparing",
             "READY" => "order.ready",
@@ -32,9 +32,9 @@ public partial class App : Application
             "CANCELLED" => "order.cancelled",
             _ => null
         };
-        if (status != null)
+        if (titleKey != null)
         {
-            string title = Localizer.L(status);
+            string title = Localizer.L(titleKey);
             string body = null;
             // A null or zero ItemCount gives a title-only toast. A null Total is shown as 0.
             if (p.ItemCount is > 0)
@@ -71,15 +71,13 @@ public partial class App : Application
             return;
         }
 
-        var maintOff = GetLockScreen();
-        maintOff?.HideMaintenance();
+        GetLockScreen()?.HideMaintenance();
         // A merged reservation takes precedence over both the ACTIVE and the idle handling.
         if (merged != null) { OnReservationShow(merged); return; }
         if (station.Status == "ACTIVE")
         {
             QrRotator.Stop();
-            var faceResv = GetLockScreen();
-            faceResv?.HideReservation();
+            GetLockScreen()?.HideReservation();
             EnableKiosk();
             Updater.SessionActive = true;
             SetSecondaryDisplaysBlanked(false);
@@ -605,13 +603,13 @@ public partial class App : Application
     {
         if (tariffs == null || tariffs.Length == 0) return null;
         var now = DateTime.Now;
-        bool weekendStyle = now.DayOfWeek == DayOfWeek.Saturday || now.DayOfWeek == DayOfWeek.Sunday;
+        bool isWeekend = now.DayOfWeek == DayOfWeek.Saturday || now.DayOfWeek == DayOfWeek.Sunday;
         TimeSpan time = now.TimeOfDay;
 
         TariffDto byDay = null;     // best day-matched window
         int byDayScore = int.MinValue;
-        TariffDto windDown = null;  // best tariff regardless of day and window
-        int windDownScore = int.MinValue;
+        TariffDto fallback = null;  // best tariff regardless of day and window
+        int fallbackScore = int.MinValue;
         foreach (var t in tariffs)
         {
             if (!string.Equals(t.BillingType, "PER_MINUTE", StringComparison.OrdinalIgnoreCase)) continue;
@@ -623,17 +621,17 @@ public partial class App : Application
 
             // The fallback ignores day type and window, so it can name a tariff that is not valid
             // right now.
-            if (windDownScore < sort) { windDownScore = sort; windDown = t; }
+            if (fallbackScore < sort) { fallbackScore = sort; fallback = t; }
 
             // A null DayType counts as EVERYDAY. Matching is by substring, so any value containing
             // EVERY fits every day.
             string day = (t.DayType ?? "EVERYDAY").ToUpperInvariant();
-            bool dayOk = day.Contains("EVERY") || (weekendStyle ? day.Contains("WEEKEND") : day.Contains("WEEKDAY"));
+            bool dayOk = day.Contains("EVERY") || (isWeekend ? day.Contains("WEEKEND") : day.Contains("WEEKDAY"));
             bool winOk = !hasWindow || TimeInWindow(time, t.WindowFrom, t.WindowTo);
             if (dayOk && winOk && sort > byDayScore) { byDayScore = sort; byDay = t; }
         }
 
-        var pick = byDay ?? windDown;
+        var pick = byDay ?? fallback;
         if (pick == null) return null;
         string rate = null;
         // The per-hour rate is preferred over per-minute. With neither positive, the subtitle is

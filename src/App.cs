@@ -217,10 +217,10 @@ namespace mimeNo
 
                 // Packages.
                 int? tariffDuration = null;
-                var Q1sw = Stopwatch.StartNew();
+                var packagesSw = Stopwatch.StartNew();
                 var packages = await AgentApi.GetPackagesAsync(customerId);
-                AgentLogger.Info($"login step 'packages': {packages?.Length ?? 0} in {Q1sw.ElapsedMilliseconds}ms.");
-                var Q2sw = Stopwatch.StartNew();
+                AgentLogger.Info($"login step 'packages': {packages?.Length ?? 0} in {packagesSw.ElapsedMilliseconds}ms.");
+                var sessionStartSw = Stopwatch.StartNew();
                 SessionStartResult startResult;
 
                 // A null or empty package list opens plain play with no picker.
@@ -238,15 +238,14 @@ namespace mimeNo
                     // returns. Logout is handled first because it ends this login either way.
                     if (!CustomerProfileStore.IsCurrentCustomer(gen, customerId)) return;
 
-                    Q2sw.Restart();
+                    sessionStartSw.Restart();
                     // A StartTariff choice without a tariff id falls through to a plain session
                     // start, the same as open play.
                     if (choice.Kind == PackageChoiceKind.StartTariff && !string.IsNullOrEmpty(choice.TariffId))
                     {
                         // If the chosen id is not in the list, tariffDuration stays null and no
                         // end time is set.
-                        var chosen = Array.Find(packages, p => p.Id == choice.TariffId);
-                        tariffDuration = chosen?.PackageDuration;
+                        tariffDuration = Array.Find(packages, p => p.Id == choice.TariffId)?.PackageDuration;
                         startResult = await AgentApi.StartPackageSessionAsync(customerId, choice.TariffId);
                     }
                     else
@@ -260,7 +259,7 @@ namespace mimeNo
                     if (!CustomerProfileStore.IsCurrentCustomer(gen, customerId)) return;
                     startResult = await AgentApi.RequestSessionStartAsync(customerId);
                 }
-                AgentLogger.Info($"login step 'session-start': {startResult.Outcome} in {Q2sw.ElapsedMilliseconds}ms " +
+                AgentLogger.Info($"login step 'session-start': {startResult.Outcome} in {sessionStartSw.ElapsedMilliseconds}ms " +
                                  $"(login total {swFlow.ElapsedMilliseconds}ms).");
 
                 if (startResult.Outcome == SessionStartOutcome.Started)
@@ -280,8 +279,7 @@ namespace mimeNo
                             // Only a positive package duration sets an end time; open play has none.
                             if (tariffDuration is int dur && dur > 0)
                             {
-                                var startMs = UtcTime.AsUtc(fresh.StartedAt);
-                                SessionEndsAt = startMs.AddMinutes(dur);
+                                SessionEndsAt = UtcTime.AsUtc(fresh.StartedAt).AddMinutes(dur);
                             }
                         }
                     }
@@ -307,8 +305,7 @@ namespace mimeNo
                 {
                     // If the retries are not accepted, the station is locked instead of being left
                     // usable with no billed session.
-                    var acceptedRetry = await RetrySessionStartAsync(customerId);
-                    if (!acceptedRetry)
+                    if (!await RetrySessionStartAsync(customerId))
                     {
                         AgentLogger.Warn("session/start kept failing after retries — locking the station (no free play).");
                         // No active session means the station must not hand out free time.

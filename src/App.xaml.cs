@@ -164,8 +164,7 @@ public partial class App : Application
         {
             // A non-null result means this launch was only the applier. The process exits with
             // that code before the single-instance lock or any UI exists.
-            int? appliedExit = UpdateService.TryRunApplier(Environment.GetCommandLineArgs());
-            if (appliedExit is int applierExit)
+            if (UpdateService.TryRunApplier(Environment.GetCommandLineArgs()) is int applierExit)
             {
                 Environment.Exit(applierExit);
                 return;
@@ -378,7 +377,7 @@ public partial class App : Application
         // Both readers clear their markers, so a crash record is reported by this launch only and
         // never again.
         var lastCrash = NativeCrashHandler.ReadAndClearMarker();
-        string? uncrash = CrashDetector.ReadAndClearManagedCrash();
+        string? managedCrash = CrashDetector.ReadAndClearManagedCrash();
 
         // Cleared-on-clean-exit marker (CrashDetector): present at startup =
         // previous run never shut down cleanly.
@@ -401,7 +400,7 @@ public partial class App : Application
         // "Confirmed crash" = a dirty shutdown with a native crash marker or a
         // managed exception record.
         bool confirmedCrash = dirtyShutdown
-            && (lastCrash != null || uncrash != null);
+            && (lastCrash != null || managedCrash != null);
 
         // Feed the streak counter on EVERY launch (confirmed crash OR clean).
         CrashDetector.RecordCrashStreak(confirmedCrash);
@@ -420,10 +419,10 @@ public partial class App : Application
                     $"[FATAL] Previous run crashed — native {lastCrash.Code} at {lastCrash.Address} " +
                     $"in {lastCrash.Module ?? "unknown"} (accessed {lastCrash.Accessed}), {lastCrash.TimeUtc}, v{lastCrash.Version}.");
             }
-            else if (uncrash != null)
+            else if (managedCrash != null)
             {
                 reason = "crash";
-                AgentLogger.Error("[FATAL] Previous run crashed — managed exception: " + uncrash.Replace("\n", " | "));
+                AgentLogger.Error("[FATAL] Previous run crashed — managed exception: " + managedCrash.Replace("\n", " | "));
             }
             else
             {
@@ -491,7 +490,7 @@ public partial class App : Application
         // ContinueAfterAgentGateAsync once the login page is shown.
         EnableKiosk();
         // The subscription comes before the gate runs, so a provisioning event raised during
-        // RunAgentGateAsync still continues startup.
+        // CheckAuthorizationAsync still continues startup.
         AgentProvisioned += OnAgentProvisioned;
         await CheckAuthorizationAsync();
     }

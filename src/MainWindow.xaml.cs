@@ -161,8 +161,7 @@ public partial class MainWindow : Window
 
         _updateOverlayVisible = true;
         UpdateOverlay.Visibility = Visibility.Visible;
-        var storyboard = BuildUpdateOverlayFade(0, 1, 240);
-        storyboard.Begin();
+        BuildUpdateOverlayFade(0, 1, 240).Begin();
     }
 
     /// <summary>
@@ -184,14 +183,14 @@ public partial class MainWindow : Window
         storyboard.Begin();
     }
 
-    private Storyboard BuildUpdateOverlayFade(double fromO, double toO, int ms)
+    private Storyboard BuildUpdateOverlayFade(double fromOpacity, double toOpacity, int ms)
     {
         var storyboard = new Storyboard();
 
         var fadeAnim = new DoubleAnimation
         {
-            From = fromO,
-            To = toO,
+            From = fromOpacity,
+            To = toOpacity,
             Duration = TimeSpan.FromMilliseconds(ms),
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
         };
@@ -466,16 +465,14 @@ public partial class MainWindow : Window
         _bannerVisible = true;
         // Fades 0 to 1 and slides from -16 to 0 over 260 ms, matching the XAML starting Opacity 0
         // and TranslateY -16.
-        var sb = BuildFadeSlide(ConnectionBanner, ConnectionBannerTransform, 0, 1, -16, 0, 260);
-        sb.Begin();
+        BuildFadeSlide(ConnectionBanner, ConnectionBannerTransform, 0, 1, -16, 0, 260).Begin();
     }
 
     private void HideBanner()
     {
         if (!_bannerVisible) return;
         _bannerVisible = false;
-        var sb = BuildFadeSlide(ConnectionBanner, ConnectionBannerTransform, 1, 0, 0, -16, 220);
-        sb.Begin();
+        BuildFadeSlide(ConnectionBanner, ConnectionBannerTransform, 1, 0, 0, -16, 220).Begin();
     }
 
     private void ScheduleAutoHide()
