@@ -223,8 +223,7 @@ public sealed partial class DashboardContentPage : Page
             var lib = await App.AgentApi.GetLibraryAsync(default);
             // Counts only library entries with a game attached; a null library gives 0. On failure
             // the previous text stays.
-            int n = lib?.Count(i => i.Game != null) ?? 0;
-            GamesCountText.Text = CurrencyFormatter.Num(n);
+            GamesCountText.Text = CurrencyFormatter.Num(lib?.Count(i => i.Game != null) ?? 0);
         }
         catch (Exception ex)
         {
@@ -302,10 +301,9 @@ public sealed partial class DashboardContentPage : Page
             LowBalanceWarn.Visibility = low ? Visibility.Visible : Visibility.Collapsed;
         if (BalanceText is not null)
         {
-            var white = Windows.UI.Color.FromArgb(0xFF, 0xFF, 0xFF, 0xFF);
             BalanceText.Foreground = new SolidColorBrush(low
                 ? Windows.UI.Color.FromArgb(0xFF, 0xFF, 0x3B, 0x3B)   // red accent (low balance)
-                : white);
+                : Windows.UI.Color.FromArgb(0xFF, 0xFF, 0xFF, 0xFF));
         }
 
         // One-shot notification when balance first drops below 5000; re-arms once the
@@ -341,8 +339,7 @@ public sealed partial class DashboardContentPage : Page
         try
         {
             var b = _billing; if (b is null) return;
-            string? currency = App.StationContext.Theme?.Currency;
-            SessionAmountText.Text = CurrencyFormatter.Format(b.TotalAmount, currency);
+            SessionAmountText.Text = CurrencyFormatter.Format(b.TotalAmount, App.StationContext.Theme?.Currency);
         }
         catch { /* fail-soft */ }
     }
@@ -421,7 +418,7 @@ public sealed partial class DashboardContentPage : Page
             NotificationService.ShowInfo(Localizer.L("dash.extended"), string.Format(Localizer.L("dash.extendedBody"), minutes));
             // Refresh the billing snapshot so the FE shows the new end-time without waiting
             // for the next billing event.
-            try { var b = await App.AgentApi.GetCurrentBillingAsync(default); ApplyBilling(b); } catch { }
+            try { ApplyBilling(await App.AgentApi.GetCurrentBillingAsync(default)); } catch { }
         }
         else
         {

@@ -18,7 +18,7 @@ public sealed partial class GamesContentPage : Page
     private readonly DispatcherQueue _dispatcher = DispatcherQueue.GetForCurrentThread();
     private List<GameItem> _items = new();
     private List<GameItem> _shown = new();
-    private CancellationTokenSource? _coverLoadCts;
+    private CancellationTokenSource? _loadCts;
 
     /// <summary>Aynı anda en fazla 4 kapak yüklenir.</summary>
     private static readonly SemaphoreSlim CoverLoadSlots = new(initialCount: 4, maxCount: 4);
@@ -44,15 +44,15 @@ public sealed partial class GamesContentPage : Page
         Core.Services.LaunchProgress.Changed -= OnLaunchProgress;
         Core.Services.LaunchProgress.Changed += OnLaunchProgress;
         // Önceki yüklemenin CTS'si iptal edilip atılır, her yüklemede yenisi oluşturulur.
-        _coverLoadCts?.Cancel();
+        _loadCts?.Cancel();
         // The CTS cancelled in OnUnloaded is disposed here, on the next load.
-        _coverLoadCts?.Dispose();
-        _coverLoadCts = new CancellationTokenSource();
-        await LoadAsync(_coverLoadCts.Token);
+        _loadCts?.Dispose();
+        _loadCts = new CancellationTokenSource();
+        await LoadAsync(_loadCts.Token);
     }
 
     private void OnUnloaded(object sender, RoutedEventArgs e) {
-        _coverLoadCts?.Cancel();
+        _loadCts?.Cancel();
         App.GameSyncService.StatusChanged -= OnSyncStatus;
         Core.Services.SteamManager.SignInRequired -= OnSteamSignInRequired;
         Core.Services.LaunchProgress.Changed -= OnLaunchProgress;
@@ -170,18 +170,18 @@ public sealed partial class GamesContentPage : Page
     private static async Task<List<GameItem>> LoadFromBackendAsync() {
         var list = new List<GameItem>();
         try {
-            var files = await App.AgentApi.GetLibraryAsync();
-            if (files is null) return list;
-            foreach (var f in files) {
-                if (f.Game is null) continue;
+            var library = await App.AgentApi.GetLibraryAsync();
+            if (library is null) return list;
+            foreach (var li in library) {
+                if (li.Game is null) continue;
                 list.Add(new GameItem {
-                    GameId = f.GameId,
-                    Name = f.Game.Name,
-                    Genre = f.Game.Genre ?? "",
-                    IconUrl = f.Game.IconUrl,
+                    GameId = li.GameId,
+                    Name = li.Game.Name,
+                    Genre = li.Game.Genre ?? "",
+                    IconUrl = li.Game.IconUrl,
                     EnsureSynced = true,
-                    State = string.IsNullOrEmpty(f.State) ? "NOT_SYNCED" : f.State,
-                    ProgressPercent = f.ProgressPercent ?? 0
+                    State = string.IsNullOrEmpty(li.State) ? "NOT_SYNCED" : li.State,
+                    ProgressPercent = li.ProgressPercent ?? 0
                 });
             }
         } catch (Exception ex) {

@@ -144,7 +144,7 @@ namespace mimeNo.UI.Pages
                 Text = $"#{r.Rank}", MinWidth = 40, VerticalAlignment = VerticalAlignment.Center,
                 FontFamily = (FontFamily)Microsoft.UI.Xaml.Application.Current.Resources["HeadingFontBlack"],
                 FontWeight = FontWeights.Black, FontSize = 17,
-                Foreground = (Brush)Solid(rankColor),
+                Foreground = Solid(rankColor),
             };
             Grid.SetColumn(rank, 0);
             grid.Children.Add(rank);
@@ -156,11 +156,11 @@ namespace mimeNo.UI.Pages
             {
                 Width = 36, Height = 36, CornerRadius = new CornerRadius(11),
                 VerticalAlignment = VerticalAlignment.Center,
-                Background = (Brush)Solid("#1AFFFFFF"),
+                Background = Solid("#1AFFFFFF"),
                 Child = new TextBlock
                 {
                     Text = init.ToUpperInvariant(), FontWeight = FontWeights.Bold,
-                    Foreground = (Brush)Solid("#FFFFFF"),
+                    Foreground = Solid("#FFFFFF"),
                     HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
                 },
             };
@@ -171,7 +171,7 @@ namespace mimeNo.UI.Pages
             nameRow.Children.Add(new TextBlock
             {
                 Text = r.DisplayName, FontSize = 14.5, FontWeight = FontWeights.SemiBold,
-                Foreground = (Brush)Solid("#FFFFFF"),
+                Foreground = Solid("#FFFFFF"),
                 VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis,
             });
             if (isMe)
@@ -184,7 +184,7 @@ namespace mimeNo.UI.Pages
                     Child = new TextBlock
                     {
                         Text = Localizer.L("lead.you"), FontSize = 10.5, FontWeight = FontWeights.SemiBold,
-                        Foreground = (Brush)Solid("#FFFFFF"),
+                        Foreground = Solid("#FFFFFF"),
                     },
                 });
 
@@ -219,7 +219,7 @@ namespace mimeNo.UI.Pages
             // the fill has zero width and only the background shows.
             track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(share, GridUnitType.Star) });
             track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1 - share, GridUnitType.Star) });
-            var bg = new Border { CornerRadius = new CornerRadius(2), Background = (Brush)Solid("#14FFFFFF") };
+            var bg = new Border { CornerRadius = new CornerRadius(2), Background = Solid("#14FFFFFF") };
             Grid.SetColumnSpan(bg, 2);
             track.Children.Add(bg);
             var fill = new Border

@@ -287,7 +287,7 @@ namespace mimeNo.UI.Pages
             return card;
         }
 
-        /// <summary>Encodes a PNG byte[] into a BitmapImage for WinUI Image.Source.</summary>
+        /// <summary>Decodes a PNG byte[] into a BitmapImage for WinUI Image.Source.</summary>
         private static async Task<BitmapImage> PngToBitmapAsync(byte[] png)
         {
             var ms = new InMemoryRandomAccessStream();
@@ -401,8 +401,7 @@ namespace mimeNo.UI.Pages
 
             var payload = LoginQrPayload.Build(locationId, stationId, nonce.Nonce);
 
-            var png = QrRotator.GenerateQrPng(payload);
-            var bmp = await PngToBitmapAsync(png);
+            var bmp = await PngToBitmapAsync(QrRotator.GenerateQrPng(payload));
             // The same check after decoding keeps a cancelled run from swapping in its image over
             // its successor's.
             cancellationToken.ThrowIfCancellationRequested();
@@ -1102,8 +1101,7 @@ namespace mimeNo.UI.Pages
             // The border is made visible before the fade starts. The storyboard begins at opacity
             // 0, 8 px above its final spot.
             ErrorBorder.Visibility = Visibility.Visible;
-            var sb = BuildFadeSlide(ErrorBorder, ErrorBorderTransform, 0, 1, -8, 0, 220);
-            sb.Begin();
+            BuildFadeSlide(ErrorBorder, ErrorBorderTransform, 0, 1, -8, 0, 220).Begin();
         }
 
         private void HideSignInError()
@@ -1165,8 +1163,7 @@ namespace mimeNo.UI.Pages
             {
                 outgoing.Visibility = Visibility.Collapsed;
                 incoming.Visibility = Visibility.Visible;
-                var inSb = BuildFadeSlideX(incoming, inTransform, 0, 1, fromX, 0, 260);
-                inSb.Begin();
+                BuildFadeSlideX(incoming, inTransform, 0, 1, fromX, 0, 260).Begin();
             };
             outSb.Begin();
         }
@@ -1278,8 +1275,7 @@ namespace mimeNo.UI.Pages
         {
             RegErrorText.Text = message;
             RegErrorBorder.Visibility = Visibility.Visible;
-            var sb = BuildFadeSlide(RegErrorBorder, RegErrorBorderTransform, 0, 1, -8, 0, 220);
-            sb.Begin();
+            BuildFadeSlide(RegErrorBorder, RegErrorBorderTransform, 0, 1, -8, 0, 220).Begin();
         }
 
         private void HideRegisterError()

@@ -71,9 +71,9 @@ public sealed partial class ProfileContentPage : Page
         XpNextText.Text = next > 0
             ? string.Format(Localizer.L("profile.toNextLevel"), level + 1, Math.Max(0L, next - xp))
             : "";
-        var frac = next > 0 ? Math.Clamp(xp / (double)next * 100.0, 2.0, 100.0) : 2.0;
-        XpFillCol.Width = new GridLength(frac, GridUnitType.Star);
-        XpRestCol.Width = new GridLength(100.0 - frac, GridUnitType.Star);
+        var fillPercent = next > 0 ? Math.Clamp(xp / (double)next * 100.0, 2.0, 100.0) : 2.0;
+        XpFillCol.Width = new GridLength(fillPercent, GridUnitType.Star);
+        XpRestCol.Width = new GridLength(100.0 - fillPercent, GridUnitType.Star);
     }
 
     private async Task LoadStatsAsync()

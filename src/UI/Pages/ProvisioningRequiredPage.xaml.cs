@@ -172,7 +172,7 @@ public sealed partial class ProvisioningRequiredPage : Page
         HideError();
         // Re-run validation so Submit reflects the field that just became visible.
         OnInputChanged(sender, null!);
-        (_tokenMode ? (Control)EnrollTokenInput : AgentKeyInput).Focus(FocusState.Programmatic);
+        (_tokenMode ? EnrollTokenInput : AgentKeyInput).Focus(FocusState.Programmatic);
     }
 
     private void OnInputChanged(object sender, TextChangedEventArgs e)

@@ -90,7 +90,7 @@ public sealed partial class RewardsContentPage : Page
             // looks empty — and never shows emoji.
             imageArea.Background = (Brush)Application.Current.Resources["GoldGradient"];
             // Uses the same glyph as the small cost icon next to the price.
-            var placeholder = new FontIcon
+            imageArea.Child = new FontIcon
             {
                 Glyph = "\uEB51",
                 FontSize = 44,
@@ -98,7 +98,6 @@ public sealed partial class RewardsContentPage : Page
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            imageArea.Child = placeholder;
         }
         Grid.SetRow(imageArea, 0);
         grid.Children.Add(imageArea);
@@ -126,7 +125,7 @@ public sealed partial class RewardsContentPage : Page
                 Text = r.Description,
                 Margin = new Thickness(16, 0, 16, 0),
                 FontSize = 12,
-                Foreground = (Brush)Res("TextSecondaryBrush"),
+                Foreground = Res("TextSecondaryBrush"),
                 TextWrapping = TextWrapping.Wrap,
                 MaxLines = 3,
                 TextTrimming = TextTrimming.CharacterEllipsis,
@@ -154,7 +153,7 @@ public sealed partial class RewardsContentPage : Page
         {
             Glyph = "\uEB51",
             FontSize = 14,
-            Foreground = (Brush)Res("GoldBrush"),
+            Foreground = Res("GoldBrush"),
         });
         // The localized "rewards.cost" string receives CostPoints as its {0} argument.
         costPanel.Children.Add(new TextBlock
@@ -162,7 +161,7 @@ public sealed partial class RewardsContentPage : Page
             Text = string.Format(Localizer.L("rewards.cost"), r.CostPoints),
             FontWeight = FontWeights.SemiBold,
             FontSize = 13,
-            Foreground = (Brush)Res("GoldBrush"),
+            Foreground = Res("GoldBrush"),
             VerticalAlignment = VerticalAlignment.Center,
         });
         Grid.SetColumn(costPanel, 0);

@@ -85,7 +85,7 @@ namespace mimeNo.UI.Pages
         /// </summary>
         int _lang;
         string _screen = "dashboard";
-        bool _sliderInit = true;
+        bool _suppressSliderEvents = true;
         readonly Dictionary<string, BitmapImage> _iconCache = new(StringComparer.OrdinalIgnoreCase);
 
         public void NavigateScreen(string key) => SelectScreen(key);
@@ -272,7 +272,7 @@ namespace mimeNo.UI.Pages
                 {
                     foreach (var a in ann)
                     {
-                        NotificationsList.Children.Add(BuildNotificationRow(a));
+                        NotificationsList.Children.Add(BuildAnnouncementRow(a));
                         any = true;
                     }
                 }
@@ -321,7 +321,7 @@ namespace mimeNo.UI.Pages
             return row;
         }
 
-                FrameworkElement BuildNotificationRow(Core.Models.AgentAnnouncementDto a)
+                FrameworkElement BuildAnnouncementRow(Core.Models.AgentAnnouncementDto a)
         {
             var row = new StackPanel
             {
@@ -593,13 +593,13 @@ namespace mimeNo.UI.Pages
 
                 // This is a local copy, so each click toggles from the last state this dialog set,
                 // not from a fresh device read.
-                bool muted2 = muted;
+                bool isMuted = muted;
                 muteBtn.Click += (_, _) =>
                 {
-                    muted2 = !muted2;
-                    if (isMic) { DockSystem.SetMicMute(muted2); App.CustomerSettings.SaveMicMuted(muted2); }
-                    else       { DockSystem.SetOutputMute(muted2); /* LB не хранит mute — per-session */ }
-                    SetMuteBtn(muted2);
+                    isMuted = !isMuted;
+                    if (isMic) { DockSystem.SetMicMute(isMuted); App.CustomerSettings.SaveMicMuted(isMuted); }
+                    else       { DockSystem.SetOutputMute(isMuted); /* LB не хранит mute — per-session */ }
+                    SetMuteBtn(isMuted);
                 };
                 root.Children.Add(muteBtn);
 
@@ -784,7 +784,7 @@ namespace mimeNo.UI.Pages
         static readonly Windows.UI.Color ActiveColor   = Windows.UI.Color.FromArgb(0xFF, 0xFF, 0x3B, 0x3B);
         static readonly Windows.UI.Color InactiveColor = Windows.UI.Color.FromArgb(0x80, 0xFF, 0xFF, 0xFF);
 
-        static readonly Dictionary<string, (string[] t, string[] s)> Titles = new()
+        static readonly Dictionary<string, (string[] title, string[] subtitle)> Titles = new()
         {
             ["dashboard"]   = (new[] { "Главная", "Bosh sahifa", "Home" },
                                new[] { "Добро пожаловать, Alex · ПК 38", "Xush kelibsiz, Alex · PK 38", "Welcome, Alex · PC 38" }),
@@ -825,7 +825,7 @@ namespace mimeNo.UI.Pages
 
             foreach (var nav in EnumerateNavButtons())
             {
-                var active = ((FrameworkElement)nav).Tag as string == key;
+                var active = nav.Tag as string == key;
                 RecolorNav(nav, active);
             }
             ApplyTitle();
@@ -979,10 +979,10 @@ namespace mimeNo.UI.Pages
 
         void OnVolumeChanged(object sender, RangeBaseValueChangedEventArgs e)
         {
-            // While _sliderInit is true, slider changes come from code that mirrors device state.
+            // While _suppressSliderEvents is true, slider changes come from code that mirrors device state.
             // They must not reach SetVolume or be saved. The field starts true so nothing is
             // written before InitDockSystem re-arms it.
-            if (_sliderInit) return;
+            if (_suppressSliderEvents) return;
             int v = (int)e.NewValue;
             VolumeText.Text = $"{v}%";
             DockSystem.SetVolume(v);
@@ -1003,18 +1003,18 @@ namespace mimeNo.UI.Pages
                     if (VolumeSlider == null || (int)VolumeSlider.Value == vol) return;
                     // The flag is raised around the assignment so OnVolumeChanged does not send
                     // the external level back to the device or save it as the player's setting.
-                    _sliderInit = true;
+                    _suppressSliderEvents = true;
                     VolumeSlider.Value = vol;
                     VolumeText.Text = $"{vol}%";
-                    _sliderInit = false;
+                    _suppressSliderEvents = false;
                 }
-                catch { _sliderInit = false; }
+                catch { _suppressSliderEvents = false; }
             });
         }
 
         void OnBrightnessChanged(object sender, RangeBaseValueChangedEventArgs e)
         {
-            if (_sliderInit) return;
+            if (_suppressSliderEvents) return;
             int b = (int)e.NewValue;
             BrightnessText.Text = $"{b}%";
             DockSystem.SetBrightness(b);
@@ -1090,9 +1090,9 @@ namespace mimeNo.UI.Pages
                 BrightnessSlider.Value = 100;
                 BrightnessText.Text = "100%";
                 VolumeText.Text = "—";
-                // Setting _sliderInit to false here re-arms both dock slider handlers for user
+                // Setting _suppressSliderEvents to false here re-arms both dock slider handlers for user
                 // input, even if the volume read below never completes.
-                _sliderInit = false; // re-arm handlers FIRST — apply await blocked on UI_THREAD_BRIDGE (~9s) left them bypassed
+                _suppressSliderEvents = false; // re-arm handlers FIRST — apply await blocked on UI_THREAD_BRIDGE (~9s) left them bypassed
 
                 // Read the real volume off-thread; our set-slider handler has no
                 // user listener yet, so no feedback loop.
@@ -1105,15 +1105,15 @@ namespace mimeNo.UI.Pages
                     {
                         // Suppress: this just mirrors the real volume into the slider, so the ValueChanged must NOT
                         // re-assign it back to the device.
-                        // Wrapped in try/finally so _sliderInit is ALWAYS re-armed (a set-handler throw would otherwise
+                        // Wrapped in try/finally so _suppressSliderEvents is ALWAYS re-armed (a set-handler throw would otherwise
                         // leave it true and pin the dock in display-only mode for the whole shell lifetime).
-                        _sliderInit = true;
+                        _suppressSliderEvents = true;
                         try
                         {
                             VolumeSlider.Value = t.Result;
                             VolumeText.Text = $"{t.Result}%";
                         }
-                        finally { _sliderInit = false; }
+                        finally { _suppressSliderEvents = false; }
                     });
                 });
 
@@ -1134,7 +1134,7 @@ namespace mimeNo.UI.Pages
             {
                 // On failure, the sliders keep their defaults but are still re-armed for user
                 // input.
-                _sliderInit = false;   // init failed: sliders stay default but handlers aren't bypassed
+                _suppressSliderEvents = false;   // init failed: sliders stay default but handlers aren't bypassed
                 AgentLogger.Warn("Dock init failed: " + ex.Message);
             }
         }
@@ -1147,7 +1147,7 @@ namespace mimeNo.UI.Pages
                 // The restored levels must be mirrored into the sliders without their ValueChanged
                 // sending them back to the device: suppress first, then mirror the device's REAL
                 // levels — including the restored BRIGHTNESS.
-                _sliderInit = true;
+                _suppressSliderEvents = true;
                 try
                 {
                     var vol = await DockSystem.GetVolumeAsync();
@@ -1161,7 +1161,7 @@ namespace mimeNo.UI.Pages
                     BrightnessText.Text = $"{(int)BrightnessSlider.Value}%";
                 }
                 catch { }
-                _sliderInit = false;
+                _suppressSliderEvents = false;
                 if (!string.IsNullOrWhiteSpace(lang))
                 {
                     // The server language is lower-cased before mapping, so "UZ" and "uz" both
@@ -1228,8 +1228,8 @@ namespace mimeNo.UI.Pages
         {
             foreach (var nav in EnumerateNavButtons())
             {
-                (nav as UIElement)?.AddHandler(PointerEnteredEvent, new PointerEventHandler(OnNavEnter), false);
-                (nav as UIElement)?.AddHandler(PointerExitedEvent,  new PointerEventHandler(OnNavExit),  false);
+                nav.AddHandler(PointerEnteredEvent, new PointerEventHandler(OnNavEnter), false);
+                nav.AddHandler(PointerExitedEvent,  new PointerEventHandler(OnNavExit),  false);
             }
             if (LogoutBtn != null)
             {
@@ -1321,7 +1321,7 @@ namespace mimeNo.UI.Pages
         {
             // A screen missing from Titles leaves the previous title and subtitle on screen.
             if (!Titles.TryGetValue(_screen, out var t)) return;
-            PageTitle.Text    = t.t[_lang];
+            PageTitle.Text    = t.title[_lang];
             if (_screen == "profile")
             {
                 // Level falls back to 1 when there is no profile. Placeholders: {0} = display
@@ -1333,7 +1333,7 @@ namespace mimeNo.UI.Pages
             {
                 // Subtitles carry a baked-in placeholder name. Personalise with
                 // the logged-in customer so the kiosk shows THIS customer everywhere.
-                PageSubtitle.Text = t.s[_lang].Replace("Alex", DisplayName());
+                PageSubtitle.Text = t.subtitle[_lang].Replace("Alex", DisplayName());
             }
         }
         static readonly string[] ProfileSubtitle = { "{0} · Уровень {1}", "{0} · {1}-daraja", "{0} · Level {1}" };

@@ -128,7 +128,7 @@ public sealed partial class ShopContentPage : Page
         // Alpha 26 and 34 of 255 give roughly 10% and 13% translucent white.
         var baseBg = new SolidColorBrush(Windows.UI.Color.FromArgb(26, 255, 255, 255));
         var baseBr = new SolidColorBrush(Windows.UI.Color.FromArgb(34, 255, 255, 255));
-        var dark = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255));
+        var white = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 255, 255));
         foreach (UIElement ch in FilterBar.Children)
         {
             if (ch is not Button b) continue;
@@ -136,7 +136,7 @@ public sealed partial class ShopContentPage : Page
             bool a = (b.Tag as string) == _filter;
             b.Background = a ? accent : baseBg;
             b.BorderBrush = a ? accent : baseBr;
-            b.Foreground = dark;
+            b.Foreground = white;
         }
     }
 
@@ -221,7 +221,7 @@ public sealed partial class ShopContentPage : Page
             var promo = PromoInput?.Text?.Trim();
             // A blank promo is sent as null. On failure, a non-empty second value is shown as the
             // error text.
-            var (ok, orderId) = await App.AgentApi.CreateOrderAsync((items, string.IsNullOrEmpty(promo) ? null : promo));
+            var (ok, error) = await App.AgentApi.CreateOrderAsync((items, string.IsNullOrEmpty(promo) ? null : promo));
             if (ok)
             {
                 NotificationService.ShowInfo(Localizer.L("shop.orderAccepted"), Localizer.L("shop.orderAcceptedBody"));
@@ -233,7 +233,7 @@ public sealed partial class ShopContentPage : Page
             }
             else
                 NotificationService.ShowError(Localizer.L("common.error"),
-                    string.IsNullOrEmpty(orderId) ? Localizer.L("shop.orderFailedBody") : orderId!);
+                    string.IsNullOrEmpty(error) ? Localizer.L("shop.orderFailedBody") : error!);
         }
         finally
         {
@@ -254,9 +254,9 @@ public sealed partial class ShopContentPage : Page
         }).ToList();
         int sum = _cart.Sum(c => c.Quantity);
         // For example, 2 × 150 + 1 × 90 = 390.
-        int kc = _cart.Sum(c => c.Price * c.Quantity);
+        int total = _cart.Sum(c => c.Price * c.Quantity);
         CartCount.Text = string.Format(Localizer.L("shop.itemsCount"), sum);
-        CartTotal.Text = CurrencyFormatter.Num(kc) + " " + Localizer.L("common.currency");
+        CartTotal.Text = CurrencyFormatter.Num(total) + " " + Localizer.L("common.currency");
         CartEmpty.Visibility = _cart.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         CartFooter.Visibility = _cart.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }

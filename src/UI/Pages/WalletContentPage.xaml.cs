@@ -43,9 +43,8 @@ public sealed partial class WalletContentPage : Page
 
     private FrameworkElement BuildRow(CustomerTransactionDto t)
     {
-        var theme = App.StationContext.Theme;
         // Currency is null when no theme is set; it is passed to the formatter as is.
-        var currency = theme?.Currency;
+        var currency = App.StationContext.Theme?.Currency;
         // Zero counts as a credit, shown with "+" in green.
         bool credit = t.Amount >= 0;
         var row = new Grid { ColumnSpacing = 14 };
