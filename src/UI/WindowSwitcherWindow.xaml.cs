@@ -196,8 +196,7 @@ namespace mimeNo.UI
             SystemBackdrop = null;
 
             _hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
-            var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(_hwnd);
-            _appWindow = AppWindow.GetFromWindowId(windowId);
+            _appWindow = AppWindow.GetFromWindowId(Microsoft.UI.Win32Interop.GetWindowIdFromWindow(_hwnd));
 
             // Chrome and z-order are set only when the presenter is overlapped.
             if (_appWindow.Presenter is OverlappedPresenter ov)
@@ -366,7 +365,7 @@ namespace mimeNo.UI
         private void SizeAndCentre()
         {
             var display = DisplayArea.GetFromWindowId(_appWindow.Id, DisplayAreaFallback.Primary);
-            var work = display.OuterBounds; // full screen — overlay sits above the taskbar
+            var bounds = display.OuterBounds; // full screen — overlay sits above the taskbar
             var dpi = GetDpiForWindow(_hwnd);
             // GetDpiForWindow returns 0 on failure, so this falls back to 96 DPI. At 144 DPI the
             // scale is 1.5.
@@ -381,8 +380,8 @@ namespace mimeNo.UI
             var pixH = (int)Math.Ceiling(h * scale) + 4;
 
             // Centred on the full display bounds, using the integer pixel size.
-            var x = work.X + (work.Width - pixW) / 2;
-            var y = work.Y + (work.Height - pixH) / 2;
+            var x = bounds.X + (bounds.Width - pixW) / 2;
+            var y = bounds.Y + (bounds.Height - pixH) / 2;
             _appWindow.MoveAndResize(new RectInt32(x, y, pixW, pixH));
         }
 

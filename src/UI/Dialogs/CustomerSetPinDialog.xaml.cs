@@ -119,8 +119,7 @@ public sealed partial class CustomerSetPinDialog : ContentDialog
     public static async Task<bool> RequestAsync(XamlRoot root)
     {
         var dlg = new CustomerSetPinDialog { XamlRoot = root };
-        var res = await dlg.ShowAsync();
         // Both are required. Only the Ok outcome sets PinSet.
-        return res == ContentDialogResult.Primary && dlg.PinSet;
+        return await dlg.ShowAsync() == ContentDialogResult.Primary && dlg.PinSet;
     }
 }

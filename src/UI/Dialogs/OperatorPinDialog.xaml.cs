@@ -93,9 +93,8 @@ public sealed partial class OperatorPinDialog : ContentDialog
     public static async Task<VerifyPinResponse?> RequestAsync(XamlRoot root)
     {
         var dlg = new OperatorPinDialog { XamlRoot = root };
-        var result = await dlg.ShowAsync();
         // Any result other than Primary, such as Cancel, yields null even if a PIN was verified
         // earlier.
-        return result == ContentDialogResult.Primary ? dlg.VerifiedOperator : null;
+        return await dlg.ShowAsync() == ContentDialogResult.Primary ? dlg.VerifiedOperator : null;
     }
 }

@@ -40,12 +40,12 @@ public static class PackagePickerDialog
             // ---- header: icon + title + subtitle ----
             var header = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 13 };
 
-            var backGlyph = new FontIcon { Glyph = "\uE7BF", FontSize = 19 };
-            backGlyph.Foreground = Brush("#FF3B3B");
+            var headerGlyph = new FontIcon { Glyph = "\uE7BF", FontSize = 19 };
+            headerGlyph.Foreground = Brush("#FF3B3B");
             header.Children.Add(new Border
             {
                 Width = 44, Height = 44, CornerRadius = new CornerRadius(13),
-                Background = Brush("#1FFF3B3B"), Child = backGlyph
+                Background = Brush("#1FFF3B3B"), Child = headerGlyph
             });
 
             var headText = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };

@@ -143,7 +143,7 @@ public static class NotificationService
         var card = new Border
         {
             Background = B(bg),
-            BorderBrush = B(Tint(accent, (byte)0x59)), // ~35% accent
+            BorderBrush = B(Tint(accent, 0x59)), // ~35% accent
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(16),
             Opacity = 0,

@@ -49,8 +49,7 @@ public sealed class LoginViewModel : INotifyPropertyChanged
     /// </summary>
     public LoginViewModel()
     {
-        var cfg = App.ConfigManager.Current;
-        _authService = new AuthService(cfg.ServerUrl);
+        _authService = new AuthService(App.ConfigManager.Current.ServerUrl);
     }
 
     public string Username
