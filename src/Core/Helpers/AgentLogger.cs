@@ -146,8 +146,7 @@ public static class AgentLogger
             var handler = LogEntry;
             if (handler != null)
             {
-                var line = $"[{Abbrev(level)}] {message}" + (ex != null ? $" ({ex.GetType().Name}: {ex.Message})" : "");
-                handler(line);
+                handler($"[{Abbrev(level)}] {message}" + (ex != null ? $" ({ex.GetType().Name}: {ex.Message})" : ""));
             }
         }
         catch

@@ -35,7 +35,7 @@ public static class HangDump
     /// Counts attempts, not successful dumps, and is never reset, so the cap covers the whole
     /// process lifetime.
     /// </summary>
-    private static int _writtenThisRun;
+    private static int _attemptsThisRun;
 
     // ---- DbgHelp MINIDUMP_TYPE flags --------------------------------------------
     private const uint MiniDumpWithDataSegs                  = 0x00000001;
@@ -129,7 +129,7 @@ public static class HangDump
         // This is incremented before any other check, so a failed, timed-out or fire-and-forget
         // attempt still uses up one of the MaxPerRun slots. Interlocked keeps concurrent watchdog
         // calls from both passing the cap.
-        if (Interlocked.Increment(ref _writtenThisRun) > MaxPerRun)
+        if (Interlocked.Increment(ref _attemptsThisRun) > MaxPerRun)
             return null;
         try
         {

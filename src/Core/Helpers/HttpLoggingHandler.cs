@@ -90,8 +90,8 @@ public sealed class HttpLoggingHandler : DelegatingHandler
         // logged.
         var responseText = await response.Content.ReadAsStringAsync(cancellationToken);
         var responseLog = Truncate(Redact(responseText), 1000);
-        var level = response.IsSuccessStatusCode ? "←" : "⚠";
-        AgentLogger.Debug($"HTTP {level} {(int)response.StatusCode} {method} {url} ({sw.ElapsedMilliseconds}ms) " +
+        var marker = response.IsSuccessStatusCode ? "←" : "⚠";
+        AgentLogger.Debug($"HTTP {marker} {(int)response.StatusCode} {method} {url} ({sw.ElapsedMilliseconds}ms) " +
                    $"clientRequestId={clientRequestId} {serverCf} body={responseLog}");
 
         return response;

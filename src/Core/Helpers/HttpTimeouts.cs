@@ -57,7 +57,6 @@ public static class HttpTimeouts
         var target = uri?.AbsolutePath ?? "?";
         // The ":0" format rounds: a 100 s timeout reads "GET /x timed out after 100s", and an
         // infinite timeout reads "∞s".
-        var msg = $"{method} {target} timed out after {(http.Timeout == System.Threading.Timeout.InfiniteTimeSpan ? "∞" : $"{http.Timeout.TotalSeconds:0}")}s";
-        return new TimeoutException(msg, inner);
+        return new TimeoutException($"{method} {target} timed out after {(http.Timeout == System.Threading.Timeout.InfiniteTimeSpan ? "∞" : $"{http.Timeout.TotalSeconds:0}")}s", inner);
     }
 }

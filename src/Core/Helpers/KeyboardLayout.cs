@@ -106,7 +106,7 @@ public static class KeyboardLayout
             if (langId == 0) return ("", "");
             var ci = new System.Globalization.CultureInfo(langId);
             var code = ci.TwoLetterISOLanguageName.ToUpperInvariant();
-            var display = Capitalize(ci.NativeName);
+            var display = ShortDisplayName(ci.NativeName);
             return (code, display);
         }
         catch
@@ -115,7 +115,7 @@ public static class KeyboardLayout
         }
     }
 
-    private static string Capitalize(string s)
+    private static string ShortDisplayName(string s)
     {
         if (string.IsNullOrEmpty(s)) return s;
         // drop a parenthesised region suffix, e.g. "English (United States)" -> "English"

@@ -110,8 +110,7 @@ namespace mimeNo.Core.Helpers
                     T Fn<T>(string name) where T : Delegate =>
                         Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(lib, name));
 
-                    var init = Fn<InitFn>("nvmlInit_v2");
-                    int rc = init();
+                    int rc = Fn<InitFn>("nvmlInit_v2")();
                     // Init failed, so there is nothing to shut down; just unload and try the next
                     // path.
                     if (rc != NVML_SUCCESS) { reason = $"nvmlInit_v2 returned {rc}"; NativeLibrary.Free(lib); continue; }

@@ -105,7 +105,6 @@ public static class StartupManager
                 return;
             }
 
-            var shortcutPath = userShortcut;
             var exeDir = Path.GetDirectoryName(exe) ?? string.Empty;
             var iconPath = Path.Combine(exeDir, "Assets", "daldaRel.ico");
             // Index 0 selects the first icon. Without the bundled .ico, the exe's own embedded
@@ -120,7 +119,7 @@ public static class StartupManager
             dynamic shell = Activator.CreateInstance(shellType)!;
             // This loads an existing .lnk, or starts a blank one in memory. Nothing is written to
             // disk until Save.
-            dynamic shortcut = shell.CreateShortcut(shortcutPath);
+            dynamic shortcut = shell.CreateShortcut(userShortcut);
             // A matching shortcut is kept as is, so its icon and working directory are not
             // refreshed.
             if (string.Equals((string)shortcut.TargetPath, exe, StringComparison.OrdinalIgnoreCase))
@@ -131,7 +130,7 @@ public static class StartupManager
             shortcut.Description = LogonTaskName;
             shortcut.Save();
 
-            AgentLogger.Info($"Desktop shortcut created: {shortcutPath}");
+            AgentLogger.Info($"Desktop shortcut created: {userShortcut}");
         }
         catch (Exception ex)
         {
