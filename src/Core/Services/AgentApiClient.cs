@@ -307,9 +307,8 @@ public sealed class AgentApiClient
             // No {reason} → fall back to {code}.
             if (hasEnvelope && inner.TryGetProperty("code", out var ce) && ce.ValueKind == JsonValueKind.String)
                 return NormalizeConflictCode(ce.GetString());
-            // The variable is named ct2 because ct is already the cancellation token parameter.
-            if (root.TryGetProperty("code", out var ct2) && ct2.ValueKind == JsonValueKind.String)
-                return NormalizeConflictCode(ct2.GetString());
+            if (root.TryGetProperty("code", out var codeTop) && codeTop.ValueKind == JsonValueKind.String)
+                return NormalizeConflictCode(codeTop.GetString());
         }
         catch
         {

@@ -93,8 +93,7 @@ public sealed class AgentAuthService
 
             // Try the cheap refresh first when we still hold a token. Falls
             // back to full auth only when refresh fails.
-            var refreshed = !string.IsNullOrEmpty(CurrentToken) && await TryRefreshAsync(ct);
-            if (refreshed) return CurrentToken;
+            if (!string.IsNullOrEmpty(CurrentToken) && await TryRefreshAsync(ct)) return CurrentToken;
 
             // A failure here throws AgentAuthException out of EnsureValidAsync. The finally block
             // still releases the gate.
@@ -227,8 +226,7 @@ public sealed class AgentAuthService
             // A JWT must have exactly three dot-separated parts; anything else yields null instead
             // of throwing.
             if (parts.Length != 3) return null;
-            var bytes = Base64UrlDecode(parts[1]);
-            using var doc = JsonDocument.Parse(bytes);
+            using var doc = JsonDocument.Parse(Base64UrlDecode(parts[1]));
             // A non-string "sub" makes GetString throw, and the catch turns that into null.
             return doc.RootElement.TryGetProperty("sub", out var sub) ? sub.GetString() : null;
         }

@@ -17,13 +17,13 @@ public sealed class AudioMonitor : IDisposable
 {
     private sealed class DefaultDeviceWatcher : IMMNotificationClient
     {
-        private readonly AudioMonitor _m;
-        public DefaultDeviceWatcher(AudioMonitor m) { _m = m; }
+        private readonly AudioMonitor _monitor;
+        public DefaultDeviceWatcher(AudioMonitor m) { _monitor = m; }
         public void OnDefaultDeviceChanged(DataFlow flow, Role role, string? defaultDeviceId)
         {
             // Only the default render device for the multimedia role triggers a re-attach. Other
             // flows and roles are ignored.
-            if (flow == DataFlow.Render && role == Role.Multimedia) _m.Attach();
+            if (flow == DataFlow.Render && role == Role.Multimedia) _monitor.Attach();
         }
         public void OnDeviceAdded(string pwstrDeviceId) { }
         public void OnDeviceRemoved(string deviceId) { }

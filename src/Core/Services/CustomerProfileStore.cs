@@ -353,7 +353,7 @@ namespace mimeNo.Core.Services
 				}
 				// Fallback: newest transaction's BalanceAfter.
 				var txPage = await _customerService.GetTransactionsAsync(page: 1, limit: 1);
-				// With pageSize 1 only the newest transaction is read. An empty page leaves
+				// With limit 1 only the newest transaction is read. An empty page leaves
 				// Balance and BalanceLoaded unchanged and raises no event.
 				var latest = txPage?.Items is { Count: > 0 } ? txPage.Items[0] : null;
 				if (latest != null)

@@ -38,19 +38,19 @@ namespace mimeNo.Core.Services
             // Server-default settings are skipped before pending keys are looked at.
             if (s is null || s.IsServerDefault()) return SettingsToApply.Nothing;
             return new SettingsToApply(
-                Pend("volume", pendingKeys) ? null : s.Volume,
-                Pend("brightness", pendingKeys) ? null : s.Brightness,
-                Pend("micVolume", pendingKeys) ? null : s.MicVolume,
-                Pend("micMuted", pendingKeys) ? null : s.MicMuted,
-                Pend("outputDeviceName", pendingKeys) || string.IsNullOrWhiteSpace(s.OutputDeviceName) ? null : s.OutputDeviceName,
-                Pend("language", pendingKeys) ? null : s.Language);
+                IsPending("volume", pendingKeys) ? null : s.Volume,
+                IsPending("brightness", pendingKeys) ? null : s.Brightness,
+                IsPending("micVolume", pendingKeys) ? null : s.MicVolume,
+                IsPending("micMuted", pendingKeys) ? null : s.MicMuted,
+                IsPending("outputDeviceName", pendingKeys) || string.IsNullOrWhiteSpace(s.OutputDeviceName) ? null : s.OutputDeviceName,
+                IsPending("language", pendingKeys) ? null : s.Language);
         }
 
         /// <summary>
         /// The match is ordinal and case-sensitive, so a pending "Volume" does not hold back
         /// "volume".
         /// </summary>
-        private static bool Pend(string key, IReadOnlyCollection<string> pendingKeys)
+        private static bool IsPending(string key, IReadOnlyCollection<string> pendingKeys)
             => pendingKeys.Any(k => string.Equals(k, key, System.StringComparison.Ordinal));
     }
 }

@@ -177,8 +177,7 @@ public sealed class EnrollService
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(MachineIdFile)!);
-            var rec = JsonSerializer.Serialize(new MachineIdRecord { Id = id, Hw = hw });
-            File.WriteAllText(MachineIdFile, rec);
+            File.WriteAllText(MachineIdFile, JsonSerializer.Serialize(new MachineIdRecord { Id = id, Hw = hw }));
         }
         catch (Exception ex) { AgentLogger.Debug($"machine-id write: {ex.Message}"); }
     }
@@ -254,8 +253,7 @@ public sealed class EnrollService
     {
         // Trimming and upper-casing first make padding or case differences in a serial hash alike.
         // The 16 hex chars keep 64 of the 256 bits.
-        var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(raw.Trim().ToUpperInvariant()));
-        return Convert.ToHexString(bytes)[..16];
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(raw.Trim().ToUpperInvariant())))[..16];
     }
 
     /// <summary>

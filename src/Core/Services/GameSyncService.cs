@@ -221,11 +221,11 @@ public sealed class GameSyncService
 
     private static IEnumerable<(string rel, long size, string? sha)> ScanSource(string sourcePath)
     {
-        var baseUri = AppendSep(sourcePath);
+        var sourcePrefix = AppendSep(sourcePath);
         foreach (var f in Directory.EnumerateFiles(sourcePath, "*", SearchOption.AllDirectories))
         {
             // Source "D:\src" turns "D:\src\bin\a.exe" into "bin\a.exe".
-            var rel = f.StartsWith(baseUri, StringComparison.OrdinalIgnoreCase) ? f[baseUri.Length..] : Path.GetFileName(f);
+            var rel = f.StartsWith(sourcePrefix, StringComparison.OrdinalIgnoreCase) ? f[sourcePrefix.Length..] : Path.GetFileName(f);
             // Scanned files carry no hash, so they are never hash-verified.
             yield return (rel, SafeLen(f), null);
         }
@@ -276,8 +276,7 @@ public sealed class GameSyncService
     {
         using var sha = SHA256.Create();
         await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        var hash = await sha.ComputeHashAsync(fs, ct);
-        return Convert.ToHexString(hash).ToLowerInvariant();
+        return Convert.ToHexString(await sha.ComputeHashAsync(fs, ct)).ToLowerInvariant();
     }
 
     private async Task ReportAsync(SyncStatusReport report)

@@ -769,22 +769,22 @@ public sealed class GameTracker : IDisposable
 
             // Tracked names count as games without a path lookup; anything else needs a
             // games-folder verdict.
-            bool pathVerified = tracked.Contains(e.Name);
-            if (!pathVerified)
+            bool isGame = tracked.Contains(e.Name);
+            if (!isGame)
             {
                 // Steady state hits the per-name verdict cache; a never-seen
                 // image, or a games-root change, pays one lookup.
                 bool cached;
                 lock (_lock)
-                    cached = _gamePathCache.TryGetValue(e.Name, out pathVerified);
+                    cached = _gamePathCache.TryGetValue(e.Name, out isGame);
                 if (!cached)
                 {
-                    pathVerified = GameKillSet.IsGamePath(DockSystem.GetProcessImagePath(e.Pid), gamesDir);
+                    isGame = GameKillSet.IsGamePath(DockSystem.GetProcessImagePath(e.Pid), gamesDir);
                     lock (_lock)
-                        _gamePathCache[e.Name] = pathVerified;
+                        _gamePathCache[e.Name] = isGame;
                 }
             }
-            if (pathVerified)
+            if (isGame)
                 playing.Add((e.Name, e.Pid));
         }
 
@@ -1028,7 +1028,7 @@ public sealed class GameTracker : IDisposable
 
         // Any outcome other than Ok or NoBillingSession leaves both flags false. The close then
         // skips the end report and the whole record goes to the buffer.
-        s.StartSent = outcome == GameSessionStartOutcome.Ok;
+        s.StartAccepted = outcome == GameSessionStartOutcome.Ok;
         s.NoBillingSession = outcome == GameSessionStartOutcome.NoBillingSession;
 
         if (outcome == GameSessionStartOutcome.Ok)
@@ -1063,7 +1063,7 @@ public sealed class GameTracker : IDisposable
 
         // The end report is sent only when the server accepted the start. Otherwise the full
         // record (start and end) travels later in the batch flush.
-        if (s.StartSent)
+        if (s.StartAccepted)
         {
             var ended = await _api.ReportGameSessionEndedAsync(
                 r.ClientSessionUuid, r.EndedAt!.Value.ToString("o"), r.DurationSeconds);
@@ -1189,7 +1189,7 @@ public sealed class GameTracker : IDisposable
         public required int Pid { get; init; }
 
         /// <summary>The server accepted the start report with a billing session — safe to report the close.</summary>
-        public bool StartSent { get; set; }
+        public bool StartAccepted { get; set; }
 
         /// <summary>The server said this start has no billing session — the close must be dropped, not reported or buffered.</summary>
         public bool NoBillingSession { get; set; }

@@ -282,13 +282,13 @@ public sealed class HardwareMonitor : IDisposable
             string? line = RunNvidiaSmi("--query-gpu=temperature.gpu,utilization.gpu,power.draw,memory.used --format=csv,noheader,nounits");
             if (string.IsNullOrWhiteSpace(line)) return;
 
-            // "55, 12, 47.83, 1234" fills all four fields; an "[N/A]" field fails TryF and is left
+            // "55, 12, 47.83, 1234" fills all four fields; an "[N/A]" field fails TryParseFloat and is left
             // unchanged. Only the first GPU's line arrives here.
             string[] f = line.Split(',');
-            if (f.Length >= 1 && TryF(f[0], out float t)) stats.GpuTemperatureCelsius = t;
-            if (f.Length >= 2 && TryF(f[1], out float u)) stats.GpuUsagePercent = u;
-            if (f.Length >= 3 && TryF(f[2], out float p)) stats.GpuPowerWatts = p;
-            if (f.Length >= 4 && TryF(f[3], out float m)) stats.GpuMemoryUsedMb = m;
+            if (f.Length >= 1 && TryParseFloat(f[0], out float t)) stats.GpuTemperatureCelsius = t;
+            if (f.Length >= 2 && TryParseFloat(f[1], out float u)) stats.GpuUsagePercent = u;
+            if (f.Length >= 3 && TryParseFloat(f[2], out float p)) stats.GpuPowerWatts = p;
+            if (f.Length >= 4 && TryParseFloat(f[3], out float m)) stats.GpuMemoryUsedMb = m;
         }
         catch (Exception ex) { AgentLogger.Debug("nvidia-smi read: " + ex.Message); }
     }
@@ -320,7 +320,7 @@ public sealed class HardwareMonitor : IDisposable
         return stdout.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0);
     }
 
-    private static bool TryF(string s, out float value) =>
+    private static bool TryParseFloat(string s, out float value) =>
         float.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
 
     /// <summary>Stops background collection and releases the NVML handle.</summary>

@@ -278,10 +278,10 @@ public sealed class HeartbeatService : IDisposable
         {
             req.HwMetrics = new HwMetricsDto
             {
-                CpuUsage = Clamp01_100(hw.CpuUsagePercent),
+                CpuUsage = ClampPercent(hw.CpuUsagePercent),
                 CpuTemp = hw.CpuTemperatureCelsius > 0 ? hw.CpuTemperatureCelsius : null,
                 GpuTemp = hw.GpuTemperatureCelsius > 0 ? hw.GpuTemperatureCelsius : null,
-                GpuUsage = Clamp01_100(hw.GpuUsagePercent),
+                GpuUsage = ClampPercent(hw.GpuUsagePercent),
                 RamUsage = MbToGb(hw.RamUsedMb),
                 RamTotal = MbToGb(hw.RamTotalMb),
                 // Disk %: sample the system drive; skipped when the drive isn't ready.
@@ -334,7 +334,7 @@ public sealed class HeartbeatService : IDisposable
     /// Bounds every percent field to 0..100 so a sensor glitch cannot make the backend reject
     /// the whole heartbeat.
     /// </summary>
-    private static double Clamp01_100(double v) => Math.Clamp(v, 0, 100);
+    private static double ClampPercent(double v) => Math.Clamp(v, 0, 100);
 
     private static double? SampleDiskUsagePercent()
     {
@@ -363,7 +363,7 @@ public sealed class HeartbeatService : IDisposable
             foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
             {
                 // Only interfaces that are up and not loopback count. The total therefore changes
-                // when interfaces come or go, which the clamp above absorbs.
+                // when interfaces come or go, which the clamp below absorbs.
                 if (nic.OperationalStatus != OperationalStatus.Up) continue;
                 if (nic.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
                 var stats = nic.GetIPv4Statistics();

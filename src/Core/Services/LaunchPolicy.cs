@@ -49,7 +49,7 @@ public static class LaunchPolicy
 
     private static Func<Roots>? _roots;
     private static Func<IEnumerable<string>?>? _schemes;
-    private static Func<bool>? _elevated;
+    private static Func<bool>? _serverElevatedLaunch;
 
     /// <summary>When false (the default) refusals are reported and the target still launches.</summary>
     public static bool Enforce { get; set; }
@@ -59,7 +59,7 @@ public static class LaunchPolicy
     {
         _roots = roots;
         _schemes = uriSchemes;
-        _elevated = serverElevatedLaunch;
+        _serverElevatedLaunch = serverElevatedLaunch;
     }
 
     /// <summary>
@@ -100,7 +100,7 @@ public static class LaunchPolicy
     /// <summary>Whether a library game marked RequiresAdmin may be started elevated (AllowServerElevatedLaunch).</summary>
     public static bool ServerElevatedLaunchAllowed()
     {
-        try { return _elevated?.Invoke() ?? false; }
+        try { return _serverElevatedLaunch?.Invoke() ?? false; }
         catch { return false; }
     }
 

@@ -167,7 +167,7 @@ namespace mimeNo.Core.Services {
                     // Working set is truncated to whole MiB, so 1.9 MiB reports as 1.
                     raw.Add((pid, p.ProcessName, Math.Round(cpuPct, 1), (int)(ws / (1024 * 1024))));
                 }
-                catch { /* per-process axes race; ignore */ }
+                catch { /* per-process access races; ignore */ }
                 finally { try { p.Dispose(); } catch { } }
             }
 

@@ -98,8 +98,7 @@ namespace mimeNo.Core.Services {
             using var gen  = new QRCodeGenerator();
             // ECC level M at 12 pixels per module fixes the image size for a given payload length.
             using var data = gen.CreateQrCode(payload, QRCodeGenerator.ECCLevel.M);
-            var pngCode = new PngByteQRCode(data);
-            return pngCode.GetGraphic(pixelsPerModule: 12);
+            return new PngByteQRCode(data).GetGraphic(pixelsPerModule: 12);
         }
 
         public void Dispose() {

@@ -383,16 +383,16 @@ public sealed class SteamManager
         {
             // …\steamapps\common\<Dir>\exe — find the segment after "common".
             var parts = Path.GetFullPath(exePath).Split(Path.DirectorySeparatorChar);
-            int common = -1;
+            int steamappsIndex = -1;
             for (int i = 0; i < parts.Length; i++)
-                if (string.Equals(parts[i], "steamapps", StringComparison.OrdinalIgnoreCase)) { common = i; break; }
+                if (string.Equals(parts[i], "steamapps", StringComparison.OrdinalIgnoreCase)) { steamappsIndex = i; break; }
             // At least "common" and a game folder must follow "steamapps".
-            if (common < 0 || common + 2 >= parts.Length) return null;
-            if (!string.Equals(parts[common + 1], "common", StringComparison.OrdinalIgnoreCase)) return null;
-            var dir = parts[common + 2];
+            if (steamappsIndex < 0 || steamappsIndex + 2 >= parts.Length) return null;
+            if (!string.Equals(parts[steamappsIndex + 1], "common", StringComparison.OrdinalIgnoreCase)) return null;
+            var dir = parts[steamappsIndex + 2];
 
             // The manifests live next to the "common" folder (…\steamapps\appmanifest_*.acf).
-            var steamapps = string.Join(Path.DirectorySeparatorChar.ToString(), parts, 0, common + 1);
+            var steamapps = string.Join(Path.DirectorySeparatorChar.ToString(), parts, 0, steamappsIndex + 1);
             foreach (var acf in Directory.EnumerateFiles(steamapps, "appmanifest_*.acf"))
             {
                 string text;
@@ -532,7 +532,7 @@ public sealed class SteamManager
         string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         var configured = LaunchPolicy.ConfiguredRoots();
         // Configured roots under the user profile or ProgramData are excluded even when allowed.
-        var roots = configured.Allowed.Where(r => !IsUnderRoot(r, profile) && !IsUnderRoot(r, programData)).Cast<string>().ToList();
+        var roots = configured.Allowed.Where(r => !IsUnderRoot(r, profile) && !IsUnderRoot(r, programData)).ToList();
         roots.Add(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
         roots.Add(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
         // ProgramW6432 gives the 64-bit Program Files folder even to a 32-bit process, where

@@ -51,8 +51,7 @@ namespace mimeNo.Core.Services
         /// </summary>
         public async Task<string?> GetAccessTokenAsync()
         {
-            var ok = await EnsureValidAsync();
-            return ok ? _config.Current.AuthToken : null;
+            return await EnsureValidAsync() ? _config.Current.AuthToken : null;
         }
 
         /// <summary>
