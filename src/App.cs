@@ -191,7 +191,9 @@ namespace mimeNo
                     AgentLogger.Info($"login step 'balance': {(bal.HasValue ? "ok" : "unknown")} in {balanceSw.ElapsedMilliseconds}ms.");
                     if (bal.HasValue)
                     {
-                        CustomerProfileStore.SetBalance(bal.Value);
+                        // A logout or newer login while the fetch ran keeps this balance off the store.
+                        if (CustomerProfileStore.IsCurrentCustomer(gen, customerId))
+                            CustomerProfileStore.SetBalance(bal.Value);
                         // A negative balance also counts as zero here, so an overdrawn customer
                         // gets the top-up gate too.
                         zeroBalance = bal.Value <= 0;

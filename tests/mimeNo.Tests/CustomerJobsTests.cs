@@ -86,6 +86,28 @@ public class CustomerJobsTests : IClassFixture<BackendFixture>
     }
 
     [Fact]
+    public async Task SigningOutDropsTheProfileAndBalanceStillLoadingForTheOldAccount()
+    {
+        var club = await SignInAsync("ali", "secret123");
+        await _backend.TopUpAsync("ali", 1000);
+
+        var refresh = club.Profile.RefreshAsync();
+        club.Profile.Clear();
+        await refresh;
+        Assert.Null(club.Profile.Current);
+        // The next login's refresh is its own, not the one the sign-out dropped.
+        _ = club.Profile.RefreshAsync();
+        club.Profile.Clear();
+        Assert.True(await club.Profile.RefreshAsync());
+
+        var balance = club.Profile.RefreshBalanceAsync();
+        club.Profile.Clear();
+        await balance;
+        Assert.False(club.Profile.BalanceLoaded);
+        Assert.Equal(0, club.Profile.Balance);
+    }
+
+    [Fact]
     public async Task TournamentRegistrationTakesASlotOnce()
     {
         var club = await SignInAsync("ali", "secret123");

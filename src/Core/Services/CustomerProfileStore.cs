@@ -84,6 +84,7 @@ namespace mimeNo.Core.Services
 		/// </summary>
 		public (long generation, CancellationToken token) BeginLogin()
 		{
+			lock (_refreshGate) _inflightRefresh = null; // the next refresh is this attempt's own
 			lock (_loginGate)
 			{
 				try
@@ -122,6 +123,7 @@ namespace mimeNo.Core.Services
 				// Make any captured-but-not-cancelled background result fail its guard.
 				_loginGeneration++;
 			}
+			lock (_refreshGate) _inflightRefresh = null; // the next refresh is the next login's own
 		}
 
 		private bool IsCurrentLogin(long generation)
@@ -310,9 +312,14 @@ namespace mimeNo.Core.Services
 				return false;
 			}
 
+			long generation;
+			lock (_loginGate) generation = _loginGeneration;
 			try
 			{
 				var profile = await _customerService.GetMeAsync();
+				// A sign-out or a newer login while the fetch ran drops the earlier account's profile.
+				if (!IsCurrentLogin(generation))
+					return false;
 				StatsLoaded = true;
 				Set(profile);
 				// Discarding the task is tolerable because RefreshBalanceAsync catches and logs
@@ -338,6 +345,8 @@ namespace mimeNo.Core.Services
 			try
 			{
 				var id = Current?.Id;
+				long generation;
+				lock (_loginGate) generation = _loginGeneration;
 				if (!string.IsNullOrEmpty(id))
 				{
 					var amount = await App.AgentApi.GetCustomerBalanceAsync(id);
@@ -345,6 +354,9 @@ namespace mimeNo.Core.Services
 					// the balance.
 					if (amount.HasValue)
 					{
+						// A sign-out or another customer while the fetch ran drops the old balance.
+						if (!IsCurrentCustomer(generation, id))
+							return;
 						Balance = amount.Value;
 						BalanceLoaded = true;
 						BalanceChanged?.Invoke(Balance);
@@ -353,10 +365,11 @@ namespace mimeNo.Core.Services
 				}
 				// Fallback: newest transaction's BalanceAfter.
 				var txPage = await _customerService.GetTransactionsAsync(page: 1, limit: 1);
-				// With limit 1 only the newest transaction is read. An empty page leaves
-				// Balance and BalanceLoaded unchanged and raises no event.
+				// With limit 1 only the newest transaction is read. An empty page, or one that
+				// arrives after a sign-out or for another customer, leaves Balance and
+				// BalanceLoaded unchanged and raises no event.
 				var latest = txPage?.Items is { Count: > 0 } ? txPage.Items[0] : null;
-				if (latest != null)
+				if (latest != null && IsCurrentCustomer(generation, id))
 				{
 					Balance = latest.BalanceAfter;
 					BalanceLoaded = true;
